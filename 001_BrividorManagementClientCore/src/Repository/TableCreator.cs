@@ -1,0 +1,29 @@
+using System;
+namespace Brividor.Management.Client.Core.Repository
+{
+    using Brividor.Management.Shared.Interfaces;
+    using System;
+    using System.Data.SQLite;
+    using System.Xml.Serialization;
+
+    /// <summary>
+    /// Sets the shared static logger again after the base constructor has already used it.
+    /// </summary>
+    public class TableCreator : AbstractSQLiteClient
+    {
+        public TableCreator(ILogger logger, String connection_string): base(connection_string, logger)
+        {
+            if(logger == null)
+            {
+                throw new System.ArgumentNullException("logger");
+            }
+            TableCreator._logger = logger;
+        }
+
+        public void CreateBaseTables()
+        {
+            _logger.Warning("Set AUTO_VACCUUM = FULL");
+            _logger.Verbose("Create SerializedEvents table");
+        }
+    }
+}

@@ -1,0 +1,20 @@
+using System.Configuration.Install;
+using System.ServiceProcess;
+using Microsoft.Practices.Unity;
+namespace RenvaVik.Service
+{
+    internal static class Program
+    {
+        /// <summary>
+        /// The main entry point for the application.
+        /// </summary>
+        private static void Main()
+        {
+            ServiceBase[] ServicesToRun = new ServiceBase[] 
+            {
+                new BraneRo() 
+            };
+            ServiceBase.Run(ServicesToRun);
+        }
+    }
+}
