@@ -305,15 +305,15 @@ namespace Brividor.Management.ClientSDK.Http
         {
             lock (myLock)
             {
-                TokenClient tClient = new TokenClient(
-                    _config.AuthenticationURL + "/connect/token",
-                    _config.Credentials.OAuthClientId,
-                    _config.Credentials.OAuthClientSecret);
+                TokenClient tClient = new TokenClient(new HttpClient(), new TokenClientOptions {
+                    Address = _config.AuthenticationURL + "/connect/token",
+                    ClientId = _config.Credentials.OAuthClientId,
+                    ClientSecret = _config.Credentials.OAuthClientSecret });
 
                 // Blocks on the async token request. The lock covers only the replacement of
                 // _token and _loginTime, not the expiry check before it, so two threads may both
                 // log in one after the other.
-                _token = tClient.RequestClientCredentialsAsync("api api.alert").Result;
+                _token = tClient.RequestClientCredentialsTokenAsync("api api.alert").Result;
                 // The expiry window is counted from the moment the response arrived, not from when
                 // the server issued the token, which keeps the estimate on the early side.
                 _loginTime = DateTime.Now;

@@ -3,10 +3,7 @@ using Brividor.Management.Shared.Models.Alerting;
 using Brividor.Management.Shared.Models.Logging;
 using Brividor.Management.Shared.Models.ManagedService;
 using Brividor.Management.Shared.Models.Monitoring;
-using Brividor.Management.Shared.Models.Plugin;
 using Brividor.Management.Shared.Models.Product;
-using Brividor.Management.Shared.Models.Security;
-using Brividor.Management.Shared.Models.Server;
 using Brividor.Management.Shared.Models.Servers;
 using Brividor.Management.Shared.Models.Update;
 using Brividor.Management.Shared.Models.Utils;
@@ -135,15 +132,14 @@ namespace Brividor.Management.ClientSDK.Http
             lock (myLock)
             {
 
-                TokenClient client = new TokenClient(
-                    $"{_config.AuthenticationURL}/connect/token",
-                    _config.Credentials.OAuthClientId,
-                    _config.Credentials.OAuthClientSecret
-                    );
+                TokenClient client = new TokenClient(new HttpClient(), new TokenClientOptions {
+                    Address = $"{_config.AuthenticationURL}/connect/token",
+                    ClientId = _config.Credentials.OAuthClientId,
+                    ClientSecret = _config.Credentials.OAuthClientSecret });
 
                 // Blocks on the async token request because callers here are synchronous; the
                 // scope string "api api.service" selects the service API.
-                _token = client.RequestClientCredentialsAsync("api api.service").Result;
+                _token = client.RequestClientCredentialsTokenAsync("api api.service").Result;
 
                 _loginTime = DateTime.Now;
             }

@@ -1,8 +1,6 @@
 using Brividor.Management.Shared.Models.Alerting;
 using Brividor.Management.Shared.Models.Monitoring;
 using Brividor.Management.Shared.Models.Product;
-using Brividor.Management.Shared.Models.Security;
-using Brividor.Management.Shared.Models.Server;
 using Brividor.Management.Shared.Models.Servers;
 using Brividor.Management.Shared.Models.Utils;
 using System;
@@ -204,15 +202,14 @@ namespace Brividor.Management.ClientSDK.Http
             lock (myLock)
             {
 
-                TokenClient client = new TokenClient(
-                   $"{_authURL}/connect/token",
-                   _oauthClientId,
-                   _oauthClientSecret
-                   );
+                TokenClient client = new TokenClient(new HttpClient(), new TokenClientOptions {
+                   Address = $"{_authURL}/connect/token",
+                   ClientId = _oauthClientId,
+                   ClientSecret = _oauthClientSecret });
 
                 // Requests the "api api.server" scope, which differs from the service client's
                 // scope.
-                _token = client.RequestClientCredentialsAsync("api api.server").Result;
+                _token = client.RequestClientCredentialsTokenAsync("api api.server").Result;
 
                 _loginTime = DateTime.Now;
             }

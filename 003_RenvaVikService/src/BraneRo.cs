@@ -58,7 +58,7 @@ namespace RenvaVik.Service
 
             ConfigureManagedService();
 
-            _logger.LogMessage("COnfiguration is ready.", LogCategory.INFO);
+            _logger.LogMessage("COnfiguration is ready.", LogCategory.Information);
 
             _managedServiceHost.Start();
 
@@ -74,7 +74,7 @@ namespace RenvaVik.Service
             string serviceName = RenvaVikResources.ServiceName; //<--APS Client Service name
             string serviceDisplayName = RenvaVikResources.ServiceDisplayName; //<--APS Client Service Display Name
 
-            ClientConfiguration config = new ClientConfiguration(ApplicationConfiguration.APP_SERVICE_MGMT_URL, serviceName, SERVICE_TYPE.PRINT, ApplicationConfiguration.APP_SERVICE_AUTH_URL);
+            ClientConfiguration config = new ClientConfiguration(ApplicationConfiguration.APP_SERVICE_MGMT_URL, serviceName, SERVICE_TYPE.ATLAS_PRINT, ApplicationConfiguration.APP_SERVICE_AUTH_URL);
             config.ForceSSL = false;
             config.ServiceDisplayName = String.Format("{0} ({1})", serviceDisplayName, serviceName);
             config.ServiceDescription = "Atlas Printing Solution";
@@ -95,9 +95,9 @@ namespace RenvaVik.Service
 
             _logger = new RenvaVikLogging();
 
-            _logger.LogMessage("==========================================================================================================================", LogCategory.INFO);
-            _logger.LogMessage("==========================================================================================================================", LogCategory.INFO);
-            _logger.LogMessage(string.Format("{0} is Starting.. Registered/Registering under {1}", config.ServiceName, config.TenantURL), LogCategory.INFO);
+            _logger.LogMessage("==========================================================================================================================", LogCategory.Information);
+            _logger.LogMessage("==========================================================================================================================", LogCategory.Information);
+            _logger.LogMessage(string.Format("{0} is Starting.. Registered/Registering under {1}", config.ServiceName, config.TenantURL), LogCategory.Information);
 
             if (!config.ForceSSL)
             {

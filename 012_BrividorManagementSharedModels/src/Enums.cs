@@ -1,6 +1,6 @@
 namespace Brividor.Management.Shared.Models
 {
-    public static class Enums
+    namespace Enums
     {    
         public enum SERVICE_TYPE
         {
@@ -98,6 +98,7 @@ namespace Brividor.Management.Shared.Models
             Information = 0,
             Warning = 1,
             Error = 2,
+            VERBOSE = 3,
         }
 
         public enum PRODUCT_TYPE

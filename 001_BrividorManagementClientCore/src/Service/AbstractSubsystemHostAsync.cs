@@ -133,7 +133,7 @@ namespace Brividor.Management.Client.Core.Service
 
                                 pending_subsystems.ForEach(subsystem =>
                                 {
-                                    if (subsystem.Type == SUBSYSTEM_TYPE.SILENT_PRINTER)
+                                    if (subsystem.Type == SUBSYSTEM_TYPE.ATLASPRINTSERVICE_LISTENER)
                                     {
                                         // An exception here, such as from unreadable settings
                                         // JSON, lands in the catch below, so the whole pass falls
@@ -313,7 +313,7 @@ namespace Brividor.Management.Client.Core.Service
                         TokenSource = subsystem_tks
                     });
 
-                    updateSubsystemState(subsystem, SUBSYSTEM_STATE.STARTING, "Subsystem started at " + DateTimeOffset.Now);
+                    updateSubsystemState(subsystem, SUBSYSTEM_STATE.START_PENDING, "Subsystem started at " + DateTimeOffset.Now);
 
                     if (!added)
                     {

@@ -246,7 +246,7 @@ namespace Brividor.Management.Client.Core.Service
 				
 					var notificationResult = new UpdateResult();
 					notificationResult.UpdateId = $"{info.Id}";
-					notificationResult.Result = UpdateResultType.InProgress;
+					notificationResult.Result = UpdateResultType.UPDATING;
 					notificationResult.ResultText = $"Agent is updating.";
 					notificationResult.Exception = null;
 					notificationResult.PackageVersion = info.Version;
@@ -256,8 +256,8 @@ namespace Brividor.Management.Client.Core.Service
 					// Return the update info
                         switch (_config.EmergencyNotification.Method)
 						{
-							case Shared.Models.ManagedService.EMERGENCY_NOTIF_TYPE.RABBIT:
-								emergency.Method = Atlas.IT.Instrumentation.Communication.Data.NOTIFICATION_TYPE.RABBIT;
+							case Shared.Models.ManagedService.EMERGENCY_NOTIF_TYPE.EMAIL_RELAY:
+								emergency.Method = Atlas.IT.Instrumentation.Communication.Data.NOTIFICATION_TYPE.EMAIL_RELAY;
 								break;
 							case Shared.Models.ManagedService.EMERGENCY_NOTIF_TYPE.POST:
 								emergency.Method = Atlas.IT.Instrumentation.Communication.Data.NOTIFICATION_TYPE.POST;
@@ -266,7 +266,7 @@ namespace Brividor.Management.Client.Core.Service
 								emergency.Method = Atlas.IT.Instrumentation.Communication.Data.NOTIFICATION_TYPE.EMAIL;
 								break;
 							default:
-								emergency.Method = Atlas.IT.Instrumentation.Communication.Data.NOTIFICATION_TYPE.NONE;
+								emergency.Method = Atlas.IT.Instrumentation.Communication.Data.NOTIFICATION_TYPE.UNKNOWN;
 								break;
 						}
 
@@ -320,7 +320,7 @@ namespace Brividor.Management.Client.Core.Service
 					Shared.Models.Update.UpdateInfo info = client.GetUpdateInfo(id);
 
 					// Set last result based on current update
-					if (result.Result == UpdateResultType.Failure)
+					if (result.Result == UpdateResultType.FAILURE)
 					{
 						info.State = "FAILURE";
 						info.Notes = result.ResultText + " [" + result.ElapsedTime + "]";
@@ -333,13 +333,13 @@ namespace Brividor.Management.Client.Core.Service
 						_logger.Error($"{result.ResultText} [{result.ElapsedTime}]");
 
 					}
-					else if (result.Result == UpdateResultType.Success)
+					else if (result.Result == UpdateResultType.SUCCESS)
 					{
 						info.State = "SUCCESS";
 						info.Notes = result.ResultText + " [" + result.ElapsedTime + "]";
 						_logger.LogMessage($"{result.ResultText} [{result.ElapsedTime}]");
 					}
-					else if (result.Result == UpdateResultType.InProgress)
+					else if (result.Result == UpdateResultType.UPDATING)
 					{
 						info.State = "UPDATING";
 						info.Notes = result.ResultText + " [" + result.ElapsedTime + "]";

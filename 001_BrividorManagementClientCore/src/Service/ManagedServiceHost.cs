@@ -155,7 +155,7 @@ namespace Brividor.Management.Client.Core.Service
                     // catch below.
                     task.Exception.Handle(ex =>
                     {
-                        updateServiceState(SERVICE_STATE.SERVICE_CRASHED, $"Service encountered an exception while running at:"
+                        updateServiceState(SERVICE_STATE.CRASHED, $"Service encountered an exception while running at:"
                                 + DateTimeOffset.Now.ToString()
                                 + Environment.NewLine
                                 + ex?.ToString(), true);
@@ -223,7 +223,7 @@ namespace Brividor.Management.Client.Core.Service
                             else
                             {
                                 _logger.Fatal("Service has been crashed on call to Wait().");
-                                updateServiceState(SERVICE_STATE.SERVICE_CRASHED, 
+                                updateServiceState(SERVICE_STATE.CRASHED, 
                                     "Service has been crashed on call to Wait() at:" + DateTimeOffset.Now.ToString());
                             }
 
@@ -239,7 +239,7 @@ namespace Brividor.Management.Client.Core.Service
                 }
 
                 // Notify server that service is stopped.
-                updateServiceState(SERVICE_STATE.SERVICE_STOPPED, "Service stopped at " + DateTimeOffset.Now.ToString());
+                updateServiceState(SERVICE_STATE.STOPPED, "Service stopped at " + DateTimeOffset.Now.ToString());
                 _logger.LogMessage("Shutdown complete. Bye Bye !");
 
             }
@@ -248,7 +248,7 @@ namespace Brividor.Management.Client.Core.Service
                 // The crash is reported without throwOnError, so a failed report is only logged
                 // and the original exception is rethrown.
                 _logger.Fatal(ex, "Fatal ERROR !! Service encountered an exception on stop.");
-                updateServiceState(SERVICE_STATE.SERVICE_CRASHED,
+                updateServiceState(SERVICE_STATE.CRASHED,
                     "Service encountered an exception on stop at:"
                     + DateTimeOffset.Now.ToString()
                     + Environment.NewLine
@@ -352,7 +352,7 @@ namespace Brividor.Management.Client.Core.Service
                     // posted.
                     if (!_config.OfflineMode)
                     {
-                        updateServiceState(SERVICE_STATE.SERVICE_STARTED, "Service started at " + DateTimeOffset.Now.ToString());
+                        updateServiceState(SERVICE_STATE.STARTING, "Service started at " + DateTimeOffset.Now.ToString());
                     }
                 }
             }

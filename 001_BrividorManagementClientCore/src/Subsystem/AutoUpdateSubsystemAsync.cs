@@ -38,7 +38,7 @@ namespace Brividor.Management.Client.Core.Subsystem
             if (config == null)
                 throw new ArgumentNullException(nameof(config));
 
-            if (subsystem.Type != SUBSYSTEM_TYPE.AUTO_UPDATE)
+            if (subsystem.Type != SUBSYSTEM_TYPE.SERVICE_UPDATE)
                 throw new ArgumentException("Invalid Subsystem type");
 
             _logger = logger;

@@ -33,9 +33,9 @@ namespace RenvaVik.Service.ServiceImplementation
         {
             switch (type)
             {
-                case SUBSYSTEM_TYPE.AUTO_UPDATE:
+                case SUBSYSTEM_TYPE.SERVICE_UPDATE:
                     return new AutoUpdateSubsystemAsync();
-                case SUBSYSTEM_TYPE.SILENT_PRINT:
+                case SUBSYSTEM_TYPE.ATLASPRINTSERVICE_LISTENER:
                     return new SubSystemImplementation.SilentPrintSubSystem();
                 default: //unknown 
                     break;
@@ -60,7 +60,7 @@ namespace RenvaVik.Service.ServiceImplementation
                 return null;
             }
 
-            _logger.LogMessage($"Read Service credential file: {fpath}", LogCategory.INFO);
+            _logger.LogMessage($"Read Service credential file: {fpath}", LogCategory.Information);
             using (var stream = File.OpenRead(fpath))
             {
                 byte[] enc_data = new byte[stream.Length];
@@ -127,7 +127,7 @@ namespace RenvaVik.Service.ServiceImplementation
                     Description = $"Service removed on {DateTimeOffset.Now}",
                     Timestamp = DateTimeOffset.Now,
                     ServiceId = config.Credentials.Id,
-                    State = SERVICE_STATE.DISPOSED
+                    State = SERVICE_STATE.UNINSTALLED
                 };
 
                 _logger.Verbose($"Update service state {serviceState.ServiceId + "-" + serviceState.State}");

@@ -47,7 +47,7 @@ namespace RenvaVik.Service.SubSystemImplementation
             if (config == null)
                 throw new ArgumentNullException("config");
 
-            if (subsystem.Type != Brividor.Management.Shared.Models.ManagedService.SUBSYSTEM_TYPE.SILENT_PRINT)
+            if (subsystem.Type != Brividor.Management.Shared.Models.ManagedService.SUBSYSTEM_TYPE.ATLASPRINTSERVICE_LISTENER)
                 throw new ArgumentException("Invalid Subsystem type");
 
             _logger = logger;
@@ -55,9 +55,9 @@ namespace RenvaVik.Service.SubSystemImplementation
             _subsystem = subsystem;
 
             _SilentPrintConfig = JsonConvert.DeserializeObject<SilentPrintClientSettings>(_subsystem.SettingsJson); 
-            _logger.LogMessage(string.Format("AtlasPrintService Listener Config from server :{0}", _subsystem.SettingsJson), LogCategory.INFO);
+            _logger.LogMessage(string.Format("AtlasPrintService Listener Config from server :{0}", _subsystem.SettingsJson), LogCategory.Information);
             _listnerEndPoint = _listenerURL + Helper.ApplicationConfiguration.ListenerPort + "/";
-            _logger.LogMessage(string.Format("Listener End point :{0}", _listnerEndPoint), LogCategory.INFO);
+            _logger.LogMessage(string.Format("Listener End point :{0}", _listnerEndPoint), LogCategory.Information);
 
             _heartbeat = new HeartbeatService(_config, subsystem, _logger);
 
@@ -74,7 +74,7 @@ namespace RenvaVik.Service.SubSystemImplementation
             }
 
             _server = InitializeApi.StartApi(this._listnerEndPoint, this._logger);
-            _logger.LogMessage(string.Format("Print Listener Ready at :{0}", this._listnerEndPoint), LogCategory.INFO);
+            _logger.LogMessage(string.Format("Print Listener Ready at :{0}", this._listnerEndPoint), LogCategory.Information);
 
             while (!token.IsCancellationRequested)
             {

@@ -44,7 +44,7 @@ namespace RenvaVik.WebApi.Controller
 
             _logger.Verbose(String.Format("Response values are set"));
 
-            _logger.LogMessage("Status request returned..", Brividor.Management.Shared.Models.Enums.LogCategory.Normal);
+            _logger.LogMessage("Status request returned..", Brividor.Management.Shared.Models.Enums.LogCategory.Information);
             return _response;
         }
 
@@ -61,7 +61,7 @@ namespace RenvaVik.WebApi.Controller
             _logger.Verbose("GetPrinters request Recieved..");
             _response = _requestParser.EnumeratePrinter();
 
-            _logger.LogMessage(string.Format("StatusCode {0} set with message: {1}", _response.StatusCode, _response.statusMessage), Brividor.Management.Shared.Models.Enums.LogCategory.Normal);
+            _logger.LogMessage(string.Format("StatusCode {0} set with message: {1}", _response.StatusCode, _response.statusMessage), Brividor.Management.Shared.Models.Enums.LogCategory.Information);
             return _response;
         }
 
@@ -78,15 +78,15 @@ namespace RenvaVik.WebApi.Controller
             _logger.Verbose("GetFilteredPrinters request Recieved..");
             _response = _requestParser.EnumeratePrinter();
 
-            _logger.LogMessage(string.Format("StatusCode {0} set with message: {1}", _response.StatusCode, _response.statusMessage), Brividor.Management.Shared.Models.Enums.LogCategory.Normal);
-            _logger.LogMessage("Filter String -->  " + FilterString, Brividor.Management.Shared.Models.Enums.LogCategory.Normal);
+            _logger.LogMessage(string.Format("StatusCode {0} set with message: {1}", _response.StatusCode, _response.statusMessage), Brividor.Management.Shared.Models.Enums.LogCategory.Information);
+            _logger.LogMessage("Filter String -->  " + FilterString, Brividor.Management.Shared.Models.Enums.LogCategory.Information);
 
             List<string> _printers = _response.responseData.printers;
-            _logger.LogMessage("All printers -->" + String.Join(",", _printers), Brividor.Management.Shared.Models.Enums.LogCategory.Normal);
+            _logger.LogMessage("All printers -->" + String.Join(",", _printers), Brividor.Management.Shared.Models.Enums.LogCategory.Information);
 
             List<string> _filterList = _printers.Where(s => { return FilterString.Any(w => s.ToLower().Contains(FilterString.ToLower())); }).ToList();
 
-            _logger.LogMessage("Filtered printers -->" + String.Join(",", _filterList), Brividor.Management.Shared.Models.Enums.LogCategory.Normal);
+            _logger.LogMessage("Filtered printers -->" + String.Join(",", _filterList), Brividor.Management.Shared.Models.Enums.LogCategory.Information);
 
             _response.responseData.printers = _filterList;
             return _response;
@@ -146,7 +146,7 @@ namespace RenvaVik.WebApi.Controller
             _logger.Verbose("Print request Recieved..");
             _response = _requestParser.processRawPrint(printConfig.RequestData.PrinterName, printConfig.RequestData.RawCommand);
 
-            _logger.LogMessage(string.Format("StatusCode {0} set with message: {1}", _response.StatusCode, _response.statusMessage), Brividor.Management.Shared.Models.Enums.LogCategory.Normal);
+            _logger.LogMessage(string.Format("StatusCode {0} set with message: {1}", _response.StatusCode, _response.statusMessage), Brividor.Management.Shared.Models.Enums.LogCategory.Information);
 
             return _response;
         }

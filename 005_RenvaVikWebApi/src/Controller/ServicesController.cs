@@ -30,7 +30,7 @@ namespace RenvaVik.WebApi.Controller
         {
             _logger.Verbose("Status request Recieved..");
             Response<List<KeyValuePair<string, string>>> _response = _requestParser.GetConfigs();            
-            _logger.LogMessage("Status request returned..", LogCategory.Normal);
+            _logger.LogMessage("Status request returned..", LogCategory.Information);
 
             return _response;
         }
@@ -47,7 +47,7 @@ namespace RenvaVik.WebApi.Controller
             {
                 if (string.IsNullOrWhiteSpace(SPSDefaultValue.Key) == true)
                 {
-                    _logger.LogMessage("No valid SPS Default name/value combination passed as Parameter", LogCategory.Normal);
+                    _logger.LogMessage("No valid SPS Default name/value combination passed as Parameter", LogCategory.Information);
                     _response.statusMessage = "No valid SPS Default name/value combination passed as Parameter";
                     _response.isSuccessfull = false;
                     _response.StatusCode = 500;
@@ -56,7 +56,7 @@ namespace RenvaVik.WebApi.Controller
                 {
                     if ((SPSDefaultValue.Key.ToUpper() == "DEFAULT_PDF_DIRECTORY") && (_requestParser.HasWriteAccessToFolder(SPSDefaultValue.Value) == false))
                     {
-                        _logger.LogMessage("PDF directory does not have permission to save a file. ", LogCategory.Normal);
+                        _logger.LogMessage("PDF directory does not have permission to save a file. ", LogCategory.Information);
                         _response.statusMessage = "PDF directory does not have permission to save a file.Please provide a valid directory.";
                         _response.isSuccessfull = false;
                         _response.StatusCode = 500;
@@ -76,7 +76,7 @@ namespace RenvaVik.WebApi.Controller
                         _response.StatusCode = 200;
                         _response.statusMessage = "SPS Default value for " + SPSDefaultValue.Key.Trim() + " is now set to: " + SPSDefaultValue.Value;
 
-                        _logger.LogMessage("SPS Default value for " + SPSDefaultValue.Key.Trim() + " is now set to: " + SPSDefaultValue.Value, LogCategory.Normal);
+                        _logger.LogMessage("SPS Default value for " + SPSDefaultValue.Key.Trim() + " is now set to: " + SPSDefaultValue.Value, LogCategory.Information);
                     }
                 }
             }

@@ -29,7 +29,7 @@ namespace RenvaVik.WebApi.WebApiConfig
 
             config.DependencyResolver = new UnityResolver(_container);
 
-            _logger.LogMessage("Print API Configuring..", LogCategory.Normal);
+            _logger.LogMessage("Print API Configuring..", LogCategory.Information);
 
             //Set the global Exception handler
             config.Services.Replace(typeof(System.Web.Http.ExceptionHandling.IExceptionHandler), new RenvaVikExceptionHandler());

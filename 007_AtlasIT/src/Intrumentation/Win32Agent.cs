@@ -187,7 +187,7 @@ namespace Atlas.IT.Intrumentation
               return -500;
             }
 
-            if ((updateINFO.EmergencyNotification != null) && (updateINFO.EmergencyNotification.Method != NOTIFICATION_TYPE.NONE))
+            if ((updateINFO.EmergencyNotification != null) && (updateINFO.EmergencyNotification.Method != NOTIFICATION_TYPE.UNKNOWN))
             {
               _trace.TraceEvent(TraceEventType.Information, 3006, " Verify emergency notification settings");
               if (!ValidateEmergencySettings(updateINFO.EmergencyNotification))

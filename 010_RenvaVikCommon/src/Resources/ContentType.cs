@@ -7,6 +7,7 @@ namespace RenvaVik.Common.Resources
     {
         html,
         pdfBase64string,
-        plaintext
+        plaintext,
+        Statement
     }
 }

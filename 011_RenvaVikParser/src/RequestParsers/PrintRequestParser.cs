@@ -4,7 +4,6 @@ using System.Configuration;
 using System.Linq;
 using System.Web;
 using HtmlAgilityPack;
-using Microsoft.Practices.ObjectBuilder2;
 using RenvaVik.Common.Interfaces;
 using RenvaVik.Common.Models;
 using RenvaVik.Common.Resources;
@@ -61,7 +60,7 @@ namespace RenvaVik.Parser.RequestParsers
             _logger.Verbose("printContentType : " + printRequest.RequestData.printContentType);
             switch (printRequest.RequestData.printContentType)
             {
-                case ContentType.HTML:
+                case ContentType.html:
                     // With validation on, ValidateHtml either returns true or throws. So in
                     // practice this branch always converts and never leaves pdfByteCode null.
                     if (printRequest.RequestData.ByPassHTMLValidation || ValidateHtml(printRequest))
@@ -74,13 +73,13 @@ namespace RenvaVik.Parser.RequestParsers
                         _logger.Verbose(_response.statusMessage);
                     }
                     break;
-                case ContentType.PDF:
+                case ContentType.pdfBase64string:
                     // PDF content arrives base64 encoded. Invalid base64 throws a FormatException
                     // to the caller.
                     pdfByteCode = Convert.FromBase64String(printRequest.RequestData.printContent);
                     _logger.Verbose("Converted to pdf array from base64string..");
                     break;
-                case ContentType.ZPL:
+                case ContentType.plaintext:
                     pdfByteCode = _pdfConversion.ConvertToPdf(printRequest.RequestData); //ZPL to PDF should convert the printRequest
                     break;
                 default:
@@ -100,7 +99,7 @@ namespace RenvaVik.Parser.RequestParsers
                     _response.statusMessage = statusMessage;
                     _logger.Verbose("Print status : " + _response.statusMessage);
                     break;
-                case RequestType.ConvertToPDF:
+                case RequestType.GeneratePDF:
                     _response.isSuccessfull = true;
                     _response.statusMessage = "PDF generated successfully";
                     _logger.Verbose("Print status : " + _response.statusMessage);
@@ -108,7 +107,7 @@ namespace RenvaVik.Parser.RequestParsers
                     pdfPrint.base64stringPDF = Convert.ToBase64String(pdfByteCode);
                     _response.responseData = pdfPrint;
                     break;
-                case RequestType.SaveToPDF:
+                case RequestType.PrintToFile:
                     // Setting this flag makes PrintPDFDocument write a file instead of printing.
                     // The returned string is then either the file name or an "Error: reason"
                     // message.
@@ -186,7 +185,7 @@ namespace RenvaVik.Parser.RequestParsers
             try
             {
                 int count = 1;
-                ((IEnumerable<HtmlNode>)doc.DocumentNode.SelectNodes("//img") ?? Enumerable.Empty<HtmlNode>()).ForEach(image =>
+                ((IEnumerable<HtmlNode>)doc.DocumentNode.SelectNodes("//img") ?? Enumerable.Empty<HtmlNode>()).ToList().ForEach(image =>
                 {
                     // Appends "?1", "?2", and so on to image URLs that have no query string, so
                     // each src becomes distinct. Base64 PNG data URIs are left alone. A relative
@@ -253,12 +252,12 @@ namespace RenvaVik.Parser.RequestParsers
             if (string.IsNullOrEmpty(printConfig.RequestData.PrinterName) || printConfig.RequestData.IsDefaultPrinter == true)
             {
                 if (DefaultPrinter.ToUpper() == "Dorlafen Save as PDF".ToUpper())
-                    printConfig.RequestType = RequestType.SaveToPDF;
+                    printConfig.RequestType = RequestType.PrintToFile;
             }
             else
             {
                 if (printConfig.RequestData.PrinterName.ToUpper() == "Dorlafen Save as PDF".ToUpper())
-                    printConfig.RequestType = RequestType.SaveToPDF;
+                    printConfig.RequestType = RequestType.PrintToFile;
             }
             return printConfig;
         }

@@ -39,11 +39,11 @@ namespace Brividor.Management.Shared.Models.ManagedService
             _runtimeDirectory = rootRuntimeDirectory;
         }
         /// <summary>
-        /// Every argument is required; SERVICE_TYPE.NONE counts as missing.
+        /// Every argument is required; SERVICE_TYPE.UNKNOWN counts as missing.
         /// </summary>
         public ClientConfiguration(string url, string serviceName, SERVICE_TYPE type, string auth_url)
         {
-            if (type == SERVICE_TYPE.NONE)
+            if (type == SERVICE_TYPE.UNKNOWN)
                 throw new ArgumentNullException("type");
             if (String.IsNullOrWhiteSpace(url))
                 throw new ArgumentNullException("url");

@@ -1,7 +1,7 @@
 namespace Brividor.Management.Shared.Models.ManagedService
 {
     /// <summary>
-    /// Members are listed out of numeric order; value 3 is not assigned.
+    /// Members are listed out of numeric order.
     /// </summary>
     public enum SUBSYSTEM_STATE
     {
@@ -11,6 +11,7 @@ namespace Brividor.Management.Shared.Models.ManagedService
         START_PENDING = 4,
         TROUBLED = 5,
         RUNNING = 1,
-        STOP_PENDING = 7
+        STOP_PENDING = 7,
+        ERROR = 3
     }
 }

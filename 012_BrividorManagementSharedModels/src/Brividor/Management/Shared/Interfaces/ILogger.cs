@@ -1,4 +1,4 @@
-using static Brividor.Management.Shared.Models.Enums;
+using Brividor.Management.Shared.Models.Enums;
 
 namespace Brividor.Management.Shared.Interfaces
 {
