@@ -1,6 +1,6 @@
 using System.Configuration.Install;
 using System.ServiceProcess;
-using Microsoft.Practices.Unity;
+using Unity;
 namespace RenvaVik.Service
 {
     internal static class Program

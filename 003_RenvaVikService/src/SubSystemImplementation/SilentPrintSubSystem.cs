@@ -16,7 +16,7 @@ using RenvaVik.Common.Resources;
 using Brividor.Management.Shared.Models.Settings;
 using Newtonsoft.Json;
 using RenvaVik.WebApi.Unity;
-using Microsoft.Practices.Unity;
+using Unity;
 using RenvaVik.DAL;
 using RenvaVik.Common.Interfaces;
 

@@ -161,9 +161,9 @@ namespace RenvaVik.WebApi.Controller
             _printConfig.RequestData.PrinterName = printConfigValues.Split(';')[0];
             _printConfig.RequestData.BottomMargin = 0;
             _printConfig.RequestData.Copies = 1;
-            _printConfig.RequestData.DocumentPageScaleType = PageScaleType.NoScale;
+            _printConfig.RequestData.DocumentPageScaleType = PageScaleType.NONE;
             _printConfig.RequestData.DocumentPaperSource = "Tray 1";
-            _printConfig.RequestData.DocumentPrintRange = PrintRange.AllPages;
+            _printConfig.RequestData.DocumentPrintRange = PrintRange.ALL;
 
             _printConfig.RequestData.IsAutoCenter = false;
             _printConfig.RequestData.IsAutoRotate = false;

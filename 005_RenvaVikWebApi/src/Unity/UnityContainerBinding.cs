@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics.CodeAnalysis;
-using Microsoft.Practices.Unity;
+using Unity;
+using Unity.Lifetime;
+using Unity.Injection;
 using RenvaVik.WebApi.Controller;
 using RenvaVik.Common.Interfaces;
 using RenvaVik.Common.Resources;

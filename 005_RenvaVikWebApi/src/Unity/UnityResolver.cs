@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Web.Http.Dependencies;
-using Microsoft.Practices.Unity;
+using Unity;
 
 namespace RenvaVik.WebApi.Unity
 {

@@ -6,7 +6,7 @@ using RenvaVik.WebApi.Util;
 using RenvaVik.WebApi.Unity;
 using Brividor.Management.Shared.Interfaces;
 using Brividor.Management.Shared.Models.Enums;
-using Microsoft.Practices.Unity;
+using Unity;
 using Microsoft.Owin.Cors;
 using Owin;
 
