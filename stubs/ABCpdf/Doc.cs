@@ -74,7 +74,8 @@ namespace WebSupergoo.ABCpdf11
 
     public class Doc : IDisposable
     {
-        private const double FontSize = 12, Leading = 14;
+        // The text's top sits at the top of Rect: its baseline is an ascent below it.
+        private const double FontSize = 12, Ascent = 9, Leading = 14;
 
         private class PdfPage
         {
@@ -166,7 +167,7 @@ namespace WebSupergoo.ABCpdf11
             _chains.Remove(id);
             PdfPage page = CurrentPage();
             double top = VisualTop(page), bottom = VisualBottom(page);
-            for (double y = top - FontSize; lines.Count > 0 && y >= bottom; y -= Leading)
+            for (double y = top - Ascent; lines.Count > 0 && y >= bottom; y -= Leading)
                 page.Texts.Add(Text(Rect.Left, y, lines.Dequeue()));
             int next = _nextId++;
             _chains[next] = lines;
@@ -185,7 +186,7 @@ namespace WebSupergoo.ABCpdf11
             double width = text.Length * FontSize * 0.5;
             double top = VisualTop(page), bottom = VisualBottom(page);
             double x = Rect.Left + HPos * Math.Max(0, Rect.Width - width);
-            double y = top - FontSize - VPos * Math.Max(0, top - bottom - FontSize);
+            double y = top - Ascent - VPos * Math.Max(0, top - bottom - FontSize);
             page.Texts.Add(Text(x, y, text));
             return _nextId++;
         }
