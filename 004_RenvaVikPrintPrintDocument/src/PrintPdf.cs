@@ -256,8 +256,9 @@ namespace RenvaVik.Print.PrintDocument
                     throw new Exception("PDFSaveDirectorySearchError");
                 }
 
-                DirectoryInfo dInfo = new DirectoryInfo(fileSaveLocation);
-                DirectorySecurity dSecurity = dInfo.GetAccessControl();
+                // Directory ACLs cannot be read under Mono: a file that cannot be created there
+                // raises the same UnauthorizedAccessException.
+                using (File.Create(Path.Combine(fileSaveLocation, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose)) { }
             }
 
             catch (UnauthorizedAccessException ex)
@@ -460,10 +461,12 @@ namespace RenvaVik.Print.PrintDocument
                     else
                     {
                         _logger.Warning("Using Default printer: " + DefaultPrinter);
-                        printersettings.PrinterName = DefaultPrinter;
+                        // The virtual printer is no device: Mono cannot load printer settings for an unknown name.
+                        if (DefaultPrinter.ToUpper() != "Dorlafen Save as PDF".ToUpper())
+                            printersettings.PrinterName = DefaultPrinter;
                     }
                 }
-                else
+                else if (printConfig.PrinterName.ToUpper() != "Dorlafen Save as PDF".ToUpper())
                 {
                     printersettings.PrinterName = printConfig.PrinterName;
                 }

@@ -13,6 +13,7 @@ namespace RenvaVik.WebApi
         /// </summary>
         public static IDisposable StartApi(string apiEndPoint, ILogger logger)
         {
+            RenvaVik.Common.Configuration.RefreshableConfigSystem.Install();
             WebApiConfig.OwinStartup._logger = logger;
             return WebApp.Start<WebApiConfig.OwinStartup>(apiEndPoint);
         }

@@ -48,14 +48,15 @@ namespace RenvaVik.Parser.RequestParsers
             return response;
         }
         /// <summary>
-        /// Only checks that the directory's ACL can be read. Only UnauthorizedAccessException maps
-        /// to false; other errors, such as a missing folder, still throw.
+        /// Checks that a file can be created in the directory (directory ACLs cannot be read under
+        /// Mono). Only UnauthorizedAccessException maps to false; other errors, such as a missing
+        /// folder, still throw.
         /// </summary>
         public bool HasWriteAccessToFolder(string folderPath)
         {
             try
             {
-                Directory.GetAccessControl(folderPath);
+                using (File.Create(Path.Combine(folderPath, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose)) { }
             
                 return true;
             }
