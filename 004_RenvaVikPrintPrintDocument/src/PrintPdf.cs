@@ -607,7 +607,7 @@ namespace RenvaVik.Print.PrintDocument
                             }
                             if (sourceToSet != null)
                             {
-                                var getKind = Convert.ToInt32(sourceToSet.GetType().GetField("kind", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(sourceToSet));
+                                var getKind = sourceToSet.RawKind;
                                 printersettings.DefaultPageSettings.PaperSource.RawKind = getKind;
                             }
                             else

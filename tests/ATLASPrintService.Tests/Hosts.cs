@@ -9,6 +9,9 @@ using System.Threading;
 using System.Xml.Linq;
 using Newtonsoft.Json.Linq;
 
+// The service tests share the machine's service folders and printer: they run one at a time.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace ATLASPrintService.Tests
 {
     /// <summary>Starts the programs the tests run against, each from its own copy in a temp folder.</summary>
@@ -73,9 +76,13 @@ namespace ATLASPrintService.Tests
         public readonly int Port = Hosts.FreePort();
 
         public readonly ConcurrentQueue<string> Output = new ConcurrentQueue<string>();
+        // The services started against this server store their credential in the machine's own folder: keep the one found there.
+        private readonly string _secret = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Example Vendor", "ATLASPrintService", "secret.key");
+        private readonly byte[] _savedSecret;
 
         public ManagementServerProcess()
         {
+            _savedSecret = File.Exists(_secret) ? File.ReadAllBytes(_secret) : null;
             _process = Hosts.Mono(Dir, "mono", "ManagementServer.exe " + Port, Output);
             Hosts.WaitFor(() => Output.Any(l => l.Contains("listening")), 20);
         }
@@ -101,6 +108,10 @@ namespace ATLASPrintService.Tests
         public void Dispose()
         {
             _process.Kill();
+            if (_savedSecret != null)
+                File.WriteAllBytes(_secret, _savedSecret);
+            else
+                File.Delete(_secret);
         }
     }
 }

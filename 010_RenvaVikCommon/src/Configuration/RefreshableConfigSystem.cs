@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Specialized;
 using System.Configuration;
 using System.Configuration.Internal;
 using System.Reflection;
@@ -6,41 +8,52 @@ namespace RenvaVik.Common.Configuration
 {
     /// <summary>
     /// Makes ConfigurationManager.RefreshSection re-read the configuration file under Mono, whose
-    /// own configuration system ignores it and keeps the file as first read.
+    /// configuration systems ignore it and keep the file as first read. Mono also saves an empty
+    /// appSettings value without its value attribute and reads it back as null: it is read as
+    /// empty again, as written.
     /// </summary>
     public class RefreshableConfigSystem : IInternalConfigSystem
     {
         private static readonly FieldInfo ConfigSystemField = typeof(ConfigurationManager).GetField("configSystem", BindingFlags.NonPublic | BindingFlags.Static);
-        private readonly IInternalConfigSystem _inner;
-        private readonly FieldInfo _cachedConfiguration;
+        private static readonly MethodInfo GetRuntimeObject = typeof(ConfigurationSection).GetMethod("GetRuntimeObject", BindingFlags.NonPublic | BindingFlags.Instance);
+        private System.Configuration.Configuration _configuration = Open();
 
-        private RefreshableConfigSystem(IInternalConfigSystem inner)
+        private static System.Configuration.Configuration Open()
         {
-            _inner = inner;
-            _cachedConfiguration = inner.GetType().GetField("cfg", BindingFlags.NonPublic | BindingFlags.Instance);
+            return ConfigurationManager.OpenMappedExeConfiguration(
+                new ExeConfigurationFileMap { ExeConfigFilename = AppDomain.CurrentDomain.SetupInformation.ConfigurationFile }, ConfigurationUserLevel.None);
         }
 
-        /// <summary>Wraps Mono's configuration system once; elsewhere it changes nothing.</summary>
+        /// <summary>Puts this configuration system in place under Mono; elsewhere it changes nothing.</summary>
         public static void Install()
         {
-            var current = ConfigSystemField?.GetValue(null) as IInternalConfigSystem;
-            if (current != null && !(current is RefreshableConfigSystem))
-                ConfigSystemField.SetValue(null, new RefreshableConfigSystem(current));
+            // System.Web puts its own configuration system in place when first used: it is used
+            // first, so that this one stays.
+            System.Web.HttpUtility.HtmlDecode("&amp;");
+            if (ConfigSystemField != null && !(ConfigSystemField.GetValue(null) is RefreshableConfigSystem))
+                ConfigSystemField.SetValue(null, new RefreshableConfigSystem());
         }
 
         public object GetSection(string configKey)
         {
-            return _inner.GetSection(configKey);
+            ConfigurationSection section = _configuration.GetSection(configKey);
+            var appSettings = section as AppSettingsSection;
+            if (appSettings == null)
+                return section == null ? null : GetRuntimeObject.Invoke(section, null);
+            var values = new NameValueCollection();
+            foreach (KeyValueConfigurationElement setting in appSettings.Settings)
+                values[setting.Key] = setting.Value ?? string.Empty;
+            return values;
         }
 
         public void RefreshConfig(string sectionName)
         {
-            _cachedConfiguration?.SetValue(_inner, null);
+            _configuration = Open();
         }
 
         public bool SupportsUserConfig
         {
-            get { return _inner.SupportsUserConfig; }
+            get { return false; }
         }
     }
 }
