@@ -156,7 +156,7 @@ namespace RenvaVik.Service
         {
             try
             {
-                string appdata_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Northwind Labs\", "ATLASPrintService\\APSSTATUS");
+                string appdata_path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"Atlas Development\", "ATLASPrintService\\APSSTATUS");
                 File.WriteAllText(appdata_path, "Updated");
             }
             catch

@@ -23,7 +23,9 @@ namespace ATLASPrintService.Tests
         {
             Hosts.SetAppSettings(Path.Combine(Dir, "ATLASPrintService.exe.config"), "ListenerPort", new Uri(Url).Port.ToString(),
                 "APP_SERVICE_MGMT_URL", _server.Url, "APP_SERVICE_AUTH_URL", _server.Url, "DefaultPrinter", "APS_Test_Printer", "Default_PDF_Directory", PdfFolder);
-            Hosts.Mono(Dir, "mono-service", $"-l:{Dir}/aps.lock -d:{Dir} -m:ATLASPrintService ATLASPrintService.exe").WaitForExit();
+            // Run through a copy of mono named after the service, so that its process has the service's name.
+            File.Copy("/usr/bin/mono-sgen", Path.Combine(Dir, "ATLASPrintService"));
+            Hosts.Mono(Dir, Path.Combine(Dir, "ATLASPrintService"), $"/usr/lib/mono/4.5/mono-service.exe -l:{Dir}/aps.lock -d:{Dir} -m:ATLASPrintService ATLASPrintService.exe");
             Assert.True(Hosts.WaitFor(() => (bool)Get("print/IsAlive")["isSuccessfull"], 60));
         }
 

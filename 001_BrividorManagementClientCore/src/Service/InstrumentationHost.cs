@@ -137,7 +137,7 @@ namespace Brividor.Management.Client.Core.Service
 					// Updating the flag to Updating
 					try
 					{
-						File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Contoso Systems\\", "ATLASPrintService\\APSSTATUS"), "Updating");
+						File.WriteAllText(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Atlas Development\\", "ATLASPrintService\\APSSTATUS"), "Updating");
 						_logger.LogMessage("Updatethe flag to Updating");
 					}
 					catch (Exception e)

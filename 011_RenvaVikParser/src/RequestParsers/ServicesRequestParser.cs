@@ -56,7 +56,7 @@ namespace RenvaVik.Parser.RequestParsers
         {
             try
             {
-                using (File.Create(Path.Combine(folderPath, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose)) { }
+                using (File.Create(Path.Combine(Path.GetFullPath(folderPath), Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose)) { }
             
                 return true;
             }
