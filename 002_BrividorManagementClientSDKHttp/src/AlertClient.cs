@@ -280,7 +280,19 @@ namespace Brividor.Management.ClientSDK.Http
 
         #region BIGDATA
         public void UploadWebsiteLatency(IEnumerable<WebsiteLatency> latencyBatch)
-        { }
+        {
+            if (latencyBatch == null)
+                throw new ArgumentNullException("latencyBatch");
+
+            if (isTokenExpired())
+                _login();
+
+            string uri = "monitoring/website/latency";
+            _logger?.Verbose($"Upload website latency {uri}");
+
+            _client.SetBearerToken(_token.AccessToken);
+            _client.PostAsync(uri, new StringContent(JsonConvert.SerializeObject(latencyBatch), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+        }
         #endregion
 
         #region Helpers

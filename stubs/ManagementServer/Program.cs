@@ -1,8 +1,10 @@
 // Stand-in for the Brividor management server and its token endpoint (a server that manages other
 // machines is not rebuilt). A console program on 127.0.0.1:<port> serving the routes the client
 // SDK calls. It keeps what is posted in memory and in state.json beside it, answers from it, and
-// logs each call on its console. The subsystem list comes from subsystems.json and the offered
-// update packages from updates.json (each with a "Package" file name beside it).
+// logs each call on its console. The subsystem list comes from subsystems.json, the offered update
+// packages from updates.json (each with a "Package" file name beside it), and the server inventory
+// (clients, folder monitoring, services of an instance, and the OAuth clients allowed to read them)
+// from inventory.json.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -114,7 +116,13 @@ namespace ManagementServer
             });
             Route("POST", "/api/v1/service/(?<id>\\d+)/subsystem/(?<sid>\\d+)/state", (m, body, req) => Keep("subsystemStates", m, body));
             Route("GET", "/api/v1/service/(?<id>\\d+)/update", (m, body, req) => Updates().FirstOrDefault(u => (bool?)u["IsActive"] != false));
-            Route("GET", "/api/v1/service/(?<id>\\d+)/update/(?<uid>\\d+)", (m, body, req) => Updates().FirstOrDefault(u => (string)u["Id"] == m.Groups["uid"].Value));
+            Route("GET", "/api/v1/service/(?<id>\\d+)/update/(?<uid>\\d+)", (m, body, req) =>
+            {
+                var update = Updates().FirstOrDefault(u => (string)u["Id"] == m.Groups["uid"].Value);
+                if (update != null)
+                    update["ServiceId"] = int.Parse(m.Groups["id"].Value);
+                return update;
+            });
             Route("GET", "/api/v1/service/(?<id>\\d+)/update/(?<uid>\\d+)/download", (m, body, req) =>
             {
                 var update = Updates().FirstOrDefault(u => (string)u["Id"] == m.Groups["uid"].Value);
@@ -122,6 +130,67 @@ namespace ManagementServer
             });
             Route("POST", "/api/v1/service/(?<id>\\d+)/update/?", (m, body, req) => Keep("updateResults", m, body));
             Route("POST", "/api/v1/service/(?<id>\\d+)/log", (m, body, req) => Keep("logUploads", m, body));
+
+            // Alerts, alert agents and website monitoring (AlertClient)
+            Route("POST", "/api/v1/alert", (m, body, req) => Keep("alerts", m, body));
+            Route("GET", "/api/v1/alert/active", (m, body, req) => new JArray(List("alerts").Where(a => (int?)a["State"] == 0)));
+            Route("GET", "/api/v1/alert/(?<aid>\\d+)", (m, body, req) => Find("alerts", m.Groups["aid"].Value));
+            Route("DELETE", "/api/v1/alert/(?<aid>\\d+)", (m, body, req) => Remove(List("alerts").Where(a => (string)a["Id"] == m.Groups["aid"].Value)));
+            Route("DELETE", "/api/v1/alert/(?<type>[^/]+)/(?<source>[^/]+)", (m, body, req) => Remove(List("alerts").Where(a =>
+                ((string)a["Type"] == m.Groups["type"].Value || AlertTypeName(a) == m.Groups["type"].Value) && (string)a["SourceUniqueId"] == m.Groups["source"].Value)));
+            Route("POST", "/api/v1/alertagent", (m, body, req) =>
+            {
+                var agent = (JObject)Keep("alertAgents", m, body);
+                var credential = new JObject { ["Id"] = agent["Id"], ["OAuthClientId"] = "agent-" + agent["Id"], ["OAuthClientSecret"] = Guid.NewGuid().ToString("N") };
+                List("clients").Add(credential);
+                return credential;
+            });
+            Route("GET", "/api/v1/alertagent", (m, body, req) => List("alertAgents"));
+            Route("GET", "/api/v1/alertagent/(?<aid>\\d+)", (m, body, req) => Find("alertAgents", m.Groups["aid"].Value));
+            Route("PUT", "/api/v1/alertagent/(?<aid>\\d+)", (m, body, req) =>
+            {
+                var agent = Find("alertAgents", m.Groups["aid"].Value);
+                agent?.Replace(body);
+                return agent == null ? null : body;
+            });
+            Route("GET", "/api/v1/monitoring/website", (m, body, req) => List("websites"));
+            Route("POST", "/api/v1/monitoring/website/latency", (m, body, req) =>
+            {
+                foreach (var latency in (JArray)body)
+                    Keep("websiteLatency", m, latency);
+                return body;
+            });
+
+            // Server inventory (ServerInventoryClient), from inventory.json
+            Route("GET", "/api/v1/client/search/(?<host>[^/]+)/(?<cache>[^/]+)", (m, body, req) => Inventory("clients").FirstOrDefault(c =>
+                (string)c["Hostname"] == m.Groups["host"].Value && (string)c["CacheName"] == m.Groups["cache"].Value));
+            Route("GET", "/api/v1/monitoring/folder/(?<host>[^/]+)/(?<env>[^/]+)", (m, body, req) => new JArray(Inventory("folderMonitoring").Where(f =>
+                (string)f["Hostname"] == m.Groups["host"].Value && (string)f["EnvID"] == m.Groups["env"].Value)));
+            Route("GET", "/api/v1/client/(?<client>\\d+)/instance/(?<instance>\\d+)/service", (m, body, req) => new JArray(Inventory("services").Where(v =>
+                (string)v["ClientId"] == m.Groups["client"].Value && (string)v["InstanceId"] == m.Groups["instance"].Value)));
+        }
+
+        private static JObject Find(string list, string id)
+        {
+            return List(list).OfType<JObject>().FirstOrDefault(i => (string)i["Id"] == id);
+        }
+
+        private static object Remove(IEnumerable<JToken> items)
+        {
+            var removed = new JArray(items.ToList());
+            foreach (var item in removed.ToList())
+                List("alerts").Remove(List("alerts").First(a => JToken.DeepEquals(a, item)));
+            return removed.Count == 0 ? null : removed;
+        }
+
+        private static string AlertTypeName(JToken alert)
+        {
+            return Enum.GetName(typeof(Brividor.Management.Shared.Models.Alerting.ALERT_TYPE), (int)alert["Type"]);
+        }
+
+        private static IEnumerable<JObject> Inventory(string list)
+        {
+            return (JObject.Parse(File.ReadAllText(Path.Combine(Folder, "inventory.json")))[list] ?? new JArray()).OfType<JObject>();
         }
 
         private static IEnumerable<JObject> Updates()
@@ -141,7 +210,7 @@ namespace ManagementServer
                 secret = WebUtility.UrlDecode(pair[1]);
             }
             bool known = List("services").Any(s => (string)s["Credential"]["OAuthClientId"] == id && (string)s["Credential"]["OAuthClientSecret"] == secret)
-                || List("clients").Any(c => (string)c["OAuthClientId"] == id && (string)c["OAuthClientSecret"] == secret);
+                || List("clients").Concat(Inventory("oauthClients")).Any(c => (string)c["OAuthClientId"] == id && (string)c["OAuthClientSecret"] == secret);
             if (!known)
                 return null;
             string token = Guid.NewGuid().ToString("N");
@@ -171,7 +240,7 @@ namespace ManagementServer
                     {
                         var route = Routes.FirstOrDefault(r => r.Item1 == req.HttpMethod && r.Item2.IsMatch(path));
                         string auth = req.Headers["Authorization"];
-                        bool open = path == "/api/v1/service/search" || (req.HttpMethod == "POST" && path == "/api/v1/service");
+                        bool open = path == "/api/v1/service/search" || (req.HttpMethod == "POST" && (path == "/api/v1/service" || path.ToLower() == "/api/v1/alertagent"));
                         if (route == null)
                             status = 404;
                         else if (!open && (auth == null || !auth.StartsWith("Bearer ") || !Tokens.TryGetValue(auth.Substring(7), out DateTime expiry) || expiry < DateTime.Now))

@@ -72,7 +72,7 @@ namespace ATLASPrintService.Tests
     public class ManagementServerProcess : IDisposable
     {
         private readonly Process _process;
-        public readonly string Dir = Hosts.CopyBuild("ManagementServer.exe", "Newtonsoft.Json.dll", "subsystems.json", "updates.json");
+        public readonly string Dir = Hosts.CopyBuild("ManagementServer.exe", "Newtonsoft.Json.dll", "Brividor.Management.Shared.Models.dll", "protobuf-net.dll", "*.json");
         public readonly int Port = Hosts.FreePort();
 
         public readonly ConcurrentQueue<string> Output = new ConcurrentQueue<string>();

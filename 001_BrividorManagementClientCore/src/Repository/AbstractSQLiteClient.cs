@@ -37,6 +37,12 @@ namespace Brividor.Management.Client.Core.Repository
 
         public void VaccuumDatabase()
         {
+            _logger.Verbose("Vacuum database");
+            using (SQLiteCommand cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "VACUUM";
+                cmd.ExecuteNonQuery();
+            }
         }
 
         public void Dispose()

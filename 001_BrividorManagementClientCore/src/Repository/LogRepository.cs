@@ -1,6 +1,7 @@
 using Brividor.Management.Client.Core.Model;
 using Brividor.Management.Shared.Interfaces;
 using Brividor.Management.Shared.Models.Logging;
+using Dapper;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
@@ -74,13 +75,20 @@ namespace Brividor.Management.Client.Core.Repository
             return rnt;
         }
 
+        /// <summary>
+        /// Returns at most 500 rows older than limit, oldest first.
+        /// </summary>
         public async Task<IEnumerable<SerializedEvents>> RetrievePastEventsDapperAsync(DateTime limit, SQLiteTransaction trans = null)
         {
-            return null;
+            return await conn.QueryAsync<SerializedEvents>("SELECT Id, Data, Timestamp FROM SerializedEvents WHERE Timestamp < @limit ORDER BY Id LIMIT 500", new { limit }, trans);
         }
 
+        /// <summary>
+        /// Deletes the given rows by their Id.
+        /// </summary>
         public async Task DeletePastEventsDapperAsync(IEnumerable<SerializedEvents> evts, SQLiteTransaction trans = null)
         {
+            await conn.ExecuteAsync("DELETE FROM SerializedEvents WHERE Id = @Id", evts, trans);
         }
 
         /// <summary>

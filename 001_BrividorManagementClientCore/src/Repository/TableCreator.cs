@@ -23,7 +23,15 @@ namespace Brividor.Management.Client.Core.Repository
         public void CreateBaseTables()
         {
             _logger.Warning("Set AUTO_VACCUUM = FULL");
-            _logger.Verbose("Create SerializedEvents table");
+            using (SQLiteCommand cmd = conn.CreateCommand())
+            {
+                cmd.CommandText = "PRAGMA auto_vacuum = FULL";
+                cmd.ExecuteNonQuery();
+
+                _logger.Verbose("Create SerializedEvents table");
+                cmd.CommandText = "CREATE TABLE IF NOT EXISTS SerializedEvents(Id INTEGER PRIMARY KEY AUTOINCREMENT, Data TEXT NOT NULL, Timestamp DATETIME NOT NULL)";
+                cmd.ExecuteNonQuery();
+            }
         }
     }
 }

@@ -160,8 +160,9 @@ namespace Brividor.Management.Client.Core.Service
 					using (Package package = Package.Open(packagefile, FileMode.Open, FileAccess.ReadWrite))
 					{
 						// Verify signatures
-						PackageDigitalSignatureManager pdsm = new PackageDigitalSignatureManager(package);
-						if (pdsm.IsSigned)
+						// Mono has no PackageDigitalSignatureManager: a package without a signature origin needs none.
+						PackageDigitalSignatureManager pdsm = package.GetRelationshipsByType("http://schemas.openxmlformats.org/package/2006/relationships/digital-signature/origin").Any() ? new PackageDigitalSignatureManager(package) : null;
+						if (pdsm != null && pdsm.IsSigned)
 						{
 							_logger.LogMessage($"Verify package signature {packagefile}");
 							VerifyResult result = pdsm.VerifySignatures(false);
