@@ -19,10 +19,17 @@ namespace ATLASPrintService.Tests
         public readonly string Url = "http://127.0.0.1:" + Hosts.FreePort() + "/";
         public readonly string PdfFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "aps-pdf-" + Guid.NewGuid().ToString("N"))).FullName;
 
-        public ApiFixture()
+        public ApiFixture() : this(false, null)
         {
-            Hosts.SetAppSettings(Path.Combine(Dir, "ATLASPrintService.exe.config"), "ListenerPort", new Uri(Url).Port.ToString(),
+        }
+
+        protected ApiFixture(bool printQueue, string queueConnectionString)
+        {
+            string config = Path.Combine(Dir, "ATLASPrintService.exe.config");
+            Hosts.SetAppSettings(config, "ListenerPort", new Uri(Url).Port.ToString(), "ENABLE_PRINT_QUEUE", printQueue.ToString().ToUpper(),
                 "APP_SERVICE_MGMT_URL", _server.Url, "APP_SERVICE_AUTH_URL", _server.Url, "DefaultPrinter", "APS_Test_Printer", "Default_PDF_Directory", PdfFolder);
+            if (queueConnectionString != null)
+                File.WriteAllText(config, File.ReadAllText(config).Replace("Data Source=127.0.0.1,14330;", queueConnectionString));
             // Run through a copy of mono named after the service, so that its process has the service's name.
             File.Copy("/usr/bin/mono-sgen", Path.Combine(Dir, "ATLASPrintService"));
             Hosts.Mono(Dir, Path.Combine(Dir, "ATLASPrintService"), $"/usr/lib/mono/4.5/mono-service.exe -l:{Dir}/aps.lock -d:{Dir} -m:ATLASPrintService ATLASPrintService.exe");
