@@ -135,9 +135,9 @@ namespace ManagementServer
             Route("POST", "/api/v1/alert", (m, body, req) => Keep("alerts", m, body));
             Route("GET", "/api/v1/alert/active", (m, body, req) => new JArray(List("alerts").Where(a => (int?)a["State"] == 0)));
             Route("GET", "/api/v1/alert/(?<aid>\\d+)", (m, body, req) => Find("alerts", m.Groups["aid"].Value));
-            Route("DELETE", "/api/v1/alert/(?<aid>\\d+)", (m, body, req) => Remove(List("alerts").Where(a => (string)a["Id"] == m.Groups["aid"].Value)));
-            Route("DELETE", "/api/v1/alert/(?<type>[^/]+)/(?<source>[^/]+)", (m, body, req) => Remove(List("alerts").Where(a =>
-                ((string)a["Type"] == m.Groups["type"].Value || AlertTypeName(a) == m.Groups["type"].Value) && (string)a["SourceUniqueId"] == m.Groups["source"].Value)));
+            Route("DELETE", "/api/v1/alert/(?<aid>\\d+)", (m, body, req) => RemoveAlerts(a => (string)a["Id"] == m.Groups["aid"].Value));
+            Route("DELETE", "/api/v1/alert/(?<type>[^/]+)/(?<source>[^/]+)", (m, body, req) => RemoveAlerts(a =>
+                ((string)a["Type"] == m.Groups["type"].Value || AlertTypeName(a) == m.Groups["type"].Value) && (string)a["SourceUniqueId"] == m.Groups["source"].Value));
             Route("POST", "/api/v1/alertagent", (m, body, req) =>
             {
                 var agent = (JObject)Keep("alertAgents", m, body);
@@ -175,11 +175,11 @@ namespace ManagementServer
             return List(list).OfType<JObject>().FirstOrDefault(i => (string)i["Id"] == id);
         }
 
-        private static object Remove(IEnumerable<JToken> items)
+        private static object RemoveAlerts(Func<JToken, bool> match)
         {
-            var removed = new JArray(items.ToList());
-            foreach (var item in removed.ToList())
-                List("alerts").Remove(List("alerts").First(a => JToken.DeepEquals(a, item)));
+            var removed = new JArray(List("alerts").Where(match).ToList());
+            foreach (var alert in List("alerts").Where(match).ToList())
+                alert.Remove();
             return removed.Count == 0 ? null : removed;
         }
 

@@ -20,8 +20,7 @@ namespace System.Management
 
     public class ManagementScope
     {
-        public ManagementScope(string path) { Path = path; }
-        public string Path { get; }
+        public ManagementScope(string path) { }
     }
 
     public class ManagementPath
@@ -34,8 +33,7 @@ namespace System.Management
 
     public class PropertyData
     {
-        public PropertyData(string name, object value) { Name = name; Value = value; }
-        public string Name { get; }
+        public PropertyData(object value) { Value = value; }
         public object Value { get; }
     }
 
@@ -49,7 +47,7 @@ namespace System.Management
             {
                 if (!_values.ContainsKey(name))
                     throw new ManagementException("Not found: " + name);
-                return new PropertyData(name, _values[name]);
+                return new PropertyData(_values[name]);
             }
         }
     }
@@ -110,7 +108,6 @@ namespace System.Management
     {
         private readonly List<ManagementObject> _items;
         internal ManagementObjectCollection(List<ManagementObject> items) { _items = items; }
-        public int Count { get { return _items.Count; } }
         public ManagementObjectEnumerator GetEnumerator() { return new ManagementObjectEnumerator(_items.GetEnumerator()); }
         IEnumerator IEnumerable.GetEnumerator() { return GetEnumerator(); }
         public void Dispose() { }
