@@ -282,16 +282,20 @@ namespace Brividor.Management.ClientSDK.Http
         public void UploadWebsiteLatency(IEnumerable<WebsiteLatency> latencyBatch)
         {
             if (latencyBatch == null)
-                throw new ArgumentNullException("latencyBatch");
-
+                throw new ArgumentNullException(nameof(latencyBatch));
             if (isTokenExpired())
+            {
                 _login();
+            }
+            System.Diagnostics.Stopwatch chrono = new System.Diagnostics.Stopwatch();
+            chrono.Start();
 
             string uri = "monitoring/website/latency";
             _logger?.Verbose($"Upload website latency {uri}");
-
             _client.SetBearerToken(_token.AccessToken);
+
             _client.PostAsync(uri, new StringContent(JsonConvert.SerializeObject(latencyBatch), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
+            _logger?.Verbose($"{"POST"} {uri} ({200}) [{chrono.Elapsed}]");
         }
         #endregion
 

@@ -468,7 +468,10 @@ namespace RenvaVik.Print.PrintDocument
                 }
                 else if (printConfig.PrinterName.ToUpper() != "Dorlafen Save as PDF".ToUpper())
                 {
-                    printersettings.PrinterName = printConfig.PrinterName;
+                    // Mono's setter throws NullReferenceException for a printer that is not installed, where
+                    // .NET Framework takes the name and the next use of the settings throws InvalidPrinterException.
+                    try { printersettings.PrinterName = printConfig.PrinterName; }
+                    catch (NullReferenceException) { throw new InvalidPrinterException(printersettings); }
                 }
                 sbrHighestpapersize.AppendLine("Printer name : " + printConfig.PrinterName);
 

@@ -3,8 +3,8 @@
 // SDK calls. It keeps what is posted in memory and in state.json beside it, answers from it, and
 // logs each call on its console. The subsystem list comes from subsystems.json, the offered update
 // packages from updates.json (each with a "Package" file name beside it), and the server inventory
-// (clients, folder monitoring, services of an instance, and the OAuth clients allowed to read them)
-// from inventory.json.
+// (clients, folder monitoring, services of an instance, website monitoring definitions, and the
+// OAuth clients allowed to read them) from inventory.json.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -131,7 +131,7 @@ namespace ManagementServer
             Route("POST", "/api/v1/service/(?<id>\\d+)/update/?", (m, body, req) => Keep("updateResults", m, body));
             Route("POST", "/api/v1/service/(?<id>\\d+)/log", (m, body, req) => Keep("logUploads", m, body));
 
-            // Alerts, alert agents and website monitoring (AlertClient)
+            // Alerts, alert agents and website monitoring (AlertClient); the website definitions from inventory.json
             Route("POST", "/api/v1/alert", (m, body, req) => Keep("alerts", m, body));
             Route("GET", "/api/v1/alert/active", (m, body, req) => new JArray(List("alerts").Where(a => (int?)a["State"] == 0)));
             Route("GET", "/api/v1/alert/(?<aid>\\d+)", (m, body, req) => Find("alerts", m.Groups["aid"].Value));
@@ -153,7 +153,7 @@ namespace ManagementServer
                 agent?.Replace(body);
                 return agent == null ? null : body;
             });
-            Route("GET", "/api/v1/monitoring/website", (m, body, req) => List("websites"));
+            Route("GET", "/api/v1/monitoring/website", (m, body, req) => new JArray(Inventory("websites")));
             Route("POST", "/api/v1/monitoring/website/latency", (m, body, req) =>
             {
                 foreach (var latency in (JArray)body)

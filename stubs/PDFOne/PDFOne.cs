@@ -1,13 +1,15 @@
 // Stand-in for Gnostice PDFOne (not served by any registry here). PDFDocument loads and saves PDF
 // bytes; PDFPrinter prints the loaded document through System.Drawing.Printing with the
-// PrinterSettings given in PrintOptions, one printed page per PDF page, raising AfterPrintPage, and
-// PrintError on failure. It renders no PDF content (a renderer is not rebuilt): each printed page
-// carries only the header and footer text added to the document. It checks no licence key, as the
-// product runs without one in its trial mode.
+// PrinterSettings given in PrintOptions, one printed page per PDF page (only the SelectedPages when
+// the print range is SomePages), raising AfterPrintPage, and PrintError on failure. It renders no PDF
+// content (a renderer is not rebuilt): each printed page carries only the header and footer text
+// added to the document. It checks no licence key, as the product runs without one in its trial mode.
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.Drawing.Printing;
 using System.IO;
+using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 
@@ -126,16 +128,16 @@ namespace Gnostice.PDFOne.PDFPrinter
 
         public void Print()
         {
-            int page = 0;
+            int page = 0, printed = 0;
             try
             {
-                int count = Document.PageCount;
+                List<int> pages = PagesToPrint(Document.PageCount);
                 using (var document = new PrintDocument { PrinterSettings = PrintOptions, DocumentName = "PDF document" })
                 {
                     document.DefaultPageSettings = PrintOptions.DefaultPageSettings;
                     document.PrintPage += (sender, e) =>
                     {
-                        page++;
+                        page = pages[printed++];
                         using (var font = new Font(FontFamily.GenericSansSerif, 12))
                         {
                             if (Document.HeaderText != null)
@@ -143,7 +145,7 @@ namespace Gnostice.PDFOne.PDFPrinter
                             if (Document.FooterText != null)
                                 e.Graphics.DrawString(Document.FooterText, font, Brushes.Black, e.MarginBounds.Left, e.MarginBounds.Bottom);
                         }
-                        e.HasMorePages = page < count;
+                        e.HasMorePages = printed < pages.Count;
                         AfterPrintPage?.Invoke(this, page, e);
                     };
                     document.Print();
@@ -153,6 +155,23 @@ namespace Gnostice.PDFOne.PDFPrinter
             {
                 PrintError?.Invoke(this, page, ex);
             }
+        }
+
+        /// <summary>With the print range SomePages, the page numbers listed in SelectedPages (such as
+        /// "1,3-4") that the document has, in their order; else every page.</summary>
+        private List<int> PagesToPrint(int count)
+        {
+            if (PrintOptions.PrintRange != PrintRange.SomePages || string.IsNullOrWhiteSpace(SelectedPages))
+                return Enumerable.Range(1, count).ToList();
+            var pages = new List<int>();
+            foreach (string part in SelectedPages.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] range = part.Split('-');
+                for (int number = int.Parse(range[0]); number <= int.Parse(range[range.Length - 1]); number++)
+                    if (number >= 1 && number <= count && !pages.Contains(number))
+                        pages.Add(number);
+            }
+            return pages;
         }
 
         public void Dispose() { }

@@ -182,12 +182,19 @@ namespace ATLASPrintService.Tests
         }
 
         [Fact]
-        public void ThePaperSizeReachesThePrintedJobWhateverTheSource()
+        public void ThePaperSizeAndThePageSelectionReachThePrintedJob()
         {
             string a3 = _api.NewJob(() => _api.Print(0, Html, more: new JObject { ["DocumentPaperSize"] = "A3", ["DocumentPaperSource"] = "Manual Feed" }));
             string a4 = _api.NewJob(() => _api.Print(0, Html, more: new JObject { ["DocumentPaperSize"] = "A4", ["DocumentPaperSource"] = "Cassette" }));
             Assert.Contains("%%DocumentMedia: A3 842 1190", a3);
             Assert.Contains("%%DocumentMedia: A4 595 842", a4);
+
+            // 250 lines flow over five pages.
+            string fivePages = "<html><body>" + string.Concat(Enumerable.Range(1, 250).Select(i => $"<p>Line {i}</p>")) + "</body></html>";
+            string selected = _api.NewJob(() => _api.Print(0, fivePages, more: new JObject { ["DocumentPrintRange"] = "PAGES", ["SelectedPages"] = "1,3-4" }));
+            string all = _api.NewJob(() => _api.Print(0, fivePages, more: new JObject { ["SelectedPages"] = "1,3-4" }));
+            Assert.Contains("%%Pages: 3", selected);
+            Assert.Contains("%%Pages: 5", all);
         }
 
         [Fact]
@@ -262,6 +269,8 @@ namespace ATLASPrintService.Tests
             Assert.Equal("SP_ERR_004", (string)_api.Print(0, "not base64!", contentType: 1)["errorDetail"]["errorCode"]);
             Assert.Equal("SP_ERR_013", (string)_api.Print(1, Html, more: new JObject { ["PrintFileName"] = "/nonexistent/x" })["errorDetail"]["errorCode"]);
             Assert.Equal("SP_ERR_012", (string)_api.Print(1, Html, more: new JObject { ["PrintFileName"] = "/sys/x" })["errorDetail"]["errorCode"]);
+            Assert.Equal("SP_ERR_007", (string)_api.Print(0, Html, printer: "No_Such_Printer")["errorDetail"]["errorCode"]);
+            Assert.Equal("SP_ERR_007", (string)_api.Print(0, Html, printer: "No_Such_Printer", more: new JObject { ["IsAsyncPrint"] = true })["errorDetail"]["errorCode"]);
 
             _api.Set("DefaultPrinter", "");
             try

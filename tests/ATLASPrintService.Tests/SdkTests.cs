@@ -54,7 +54,11 @@ namespace ATLASPrintService.Tests
                     client.PutAlertAgent(agent);
                     Assert.Equal("Print agent", client.GetAlertAgent().DisplayName);
 
-                    Assert.Empty(client.GetAllWebMonitoringDefinition());
+                    WebsiteMonitoring website = client.GetAllWebMonitoringDefinition().Single();
+                    Assert.Equal("Print API", website.DisplayName);
+                    Assert.Equal("https://labhost/api/print/IsAlive", website.URL);
+                    Assert.Equal(Guid.Parse("6f1c2a3e-4b5d-4e6f-8a9b-0c1d2e3f4a5b"), website.UniqueId);
+                    Assert.Equal(WebsiteType.HTTPS, website.Type);
                     client.UploadWebsiteLatency(new[] { new WebsiteLatency { URL = "http://127.0.0.1/", ResponseTime = 12, Timestamp = DateTimeOffset.Now } });
                     Assert.Equal(12, (int)server.State()["websiteLatency"][0]["ResponseTime"]);
                 }

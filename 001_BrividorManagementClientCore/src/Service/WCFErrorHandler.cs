@@ -25,6 +25,7 @@ namespace Brividor.Management.Client.Core.Service
 			foreach (ChannelDispatcherBase cdb in serviceHostBase.ChannelDispatchers)
 			{
 				ChannelDispatcher cd = cdb as ChannelDispatcher;
+				cd?.ErrorHandlers.Add(new WCFErrorHandler());
 			}
 		}
 	}

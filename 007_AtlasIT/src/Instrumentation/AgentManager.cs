@@ -9,6 +9,10 @@ using System.Diagnostics;
 using System.Linq;
 using System.Management.Instrumentation;
 
+// The namespace AutoUpdateSubsystemAsync invokes Win32_Agent.Update in; Update stops and starts
+// services and writes into the install folder, so WMI hosts the provider itself as LocalSystem.
+[assembly: WmiConfiguration(@"root\NordaDex\AtlasAgent", HostingModel = ManagementHostingModel.LocalSystem)]
+
 namespace Atlas.IT.Instrumentation
 {
 	/// <summary>
