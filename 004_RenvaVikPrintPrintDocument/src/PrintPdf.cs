@@ -463,15 +463,12 @@ namespace RenvaVik.Print.PrintDocument
                         _logger.Warning("Using Default printer: " + DefaultPrinter);
                         // The virtual printer is no device: Mono cannot load printer settings for an unknown name.
                         if (DefaultPrinter.ToUpper() != "Dorlafen Save as PDF".ToUpper())
-                            printersettings.PrinterName = DefaultPrinter;
+                            SetPrinterName(DefaultPrinter);
                     }
                 }
                 else if (printConfig.PrinterName.ToUpper() != "Dorlafen Save as PDF".ToUpper())
                 {
-                    // Mono's setter throws NullReferenceException for a printer that is not installed, where
-                    // .NET Framework takes the name and the next use of the settings throws InvalidPrinterException.
-                    try { printersettings.PrinterName = printConfig.PrinterName; }
-                    catch (NullReferenceException) { throw new InvalidPrinterException(printersettings); }
+                    SetPrinterName(printConfig.PrinterName);
                 }
                 sbrHighestpapersize.AppendLine("Printer name : " + printConfig.PrinterName);
 
@@ -732,6 +729,16 @@ namespace RenvaVik.Print.PrintDocument
             {
                 _logger.Verbose("" + sbrHighestpapersize.ToString());
             }
+        }
+
+        /// <summary>
+        /// Mono's setter throws NullReferenceException for a printer that is not installed, where
+        /// .NET Framework takes the name and the next use of the settings throws InvalidPrinterException.
+        /// </summary>
+        private void SetPrinterName(string printerName)
+        {
+            try { printersettings.PrinterName = printerName; }
+            catch (NullReferenceException) { throw new InvalidPrinterException(printersettings); }
         }
 
         private string GetUserName()

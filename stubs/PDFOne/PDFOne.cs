@@ -167,7 +167,8 @@ namespace Gnostice.PDFOne.PDFPrinter
             foreach (string part in SelectedPages.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries))
             {
                 string[] range = part.Split('-');
-                for (int number = int.Parse(range[0]); number <= int.Parse(range[range.Length - 1]); number++)
+                int first = int.Parse(range[0]), last = int.Parse(range[range.Length - 1]);
+                for (int number = first; number <= last; number++)
                     if (number >= 1 && number <= count && !pages.Contains(number))
                         pages.Add(number);
             }

@@ -276,6 +276,8 @@ namespace ATLASPrintService.Tests
             try
             {
                 Assert.Equal("SP_ERR_006", (string)_api.Print(0, Html, printer: null)["errorDetail"]["errorCode"]);
+                _api.Set("DefaultPrinter", "No_Such_Printer");
+                Assert.Equal("SP_ERR_007", (string)_api.Print(0, Html, printer: null)["errorDetail"]["errorCode"]);
             }
             finally
             {
