@@ -80,7 +80,7 @@ namespace Brividor.Management.ClientSDK.Http
             _client.DefaultRequestHeaders
                 .Accept.Add(new MediaTypeWithQualityHeaderValue("application/json")); //ACCEPT header
 
-            _logger.LogMessage($"API : {config.ManagementURL}");
+            _logger?.LogMessage($"API : {config.ManagementURL}");
 
             //if authentication needed then login
             if (config.Credentials != null)
@@ -97,8 +97,8 @@ namespace Brividor.Management.ClientSDK.Http
                     catch (Exception ex)
                     {
                         _config.OfflineMode = true;
-                        _logger.Warning($"Auth login failed: Attempt to run in offline mode.");
-                        _logger.Error(ex,"Unable to login");
+                        _logger?.Warning($"Auth login failed: Attempt to run in offline mode.");
+                        _logger?.Error(ex,"Unable to login");
                     }
                 }
             }
@@ -127,7 +127,7 @@ namespace Brividor.Management.ClientSDK.Http
 
         void _login()
         {
-            _logger.LogMessage($"Auth Call Url {_config.AuthenticationURL}");
+            _logger?.LogMessage($"Auth Call Url {_config.AuthenticationURL}");
 
             lock (myLock)
             {
@@ -139,7 +139,12 @@ namespace Brividor.Management.ClientSDK.Http
 
                 // Blocks on the async token request because callers here are synchronous; the
                 // scope string "api api.service" selects the service API.
-                _token = client.RequestClientCredentialsTokenAsync("api api.service").Result;
+                var token = client.RequestClientCredentialsTokenAsync("api api.service").Result;
+                if (token.IsError)
+                {
+                    throw new Exception($"Auth login failed: {token.Error}", token.Exception);
+                }
+                _token = token;
 
                 _loginTime = DateTime.Now;
             }
@@ -167,7 +172,7 @@ namespace Brividor.Management.ClientSDK.Http
 
             if (isTokenExpired()) { _login(); }
 
-            _logger.Verbose($"Send Service logs: {url}");
+            _logger?.Verbose($"Send Service logs: {url}");
 
             using (var mem = new MemoryStream())
             {
@@ -184,7 +189,7 @@ namespace Brividor.Management.ClientSDK.Http
                 using (var response = await _client.SendAsync(message))
                 {
                     response.EnsureSuccessStatusCode();
-                    _logger.Verbose($"PUT {url} (200) [{stw.Elapsed}]");
+                    _logger?.Verbose($"PUT {url} (200) [{stw.Elapsed}]");
                 }
             }
         }
@@ -200,7 +205,7 @@ namespace Brividor.Management.ClientSDK.Http
             stw.Start();
             string _url = $"service/{_config.Credentials.Id}/Update";
 
-            _logger.Verbose($"Check for updates {_url}");
+            _logger?.Verbose($"Check for updates {_url}");
 
             _client.SetBearerToken(_token.AccessToken);
 
@@ -208,7 +213,7 @@ namespace Brividor.Management.ClientSDK.Http
             {
                 if (response.IsSuccessStatusCode)
                 {
-                    _logger.Verbose($"GET {_url} (200) [{stw.Elapsed}]");
+                    _logger?.Verbose($"GET {_url} (200) [{stw.Elapsed}]");
 
                     UpdateInfo? res = Newtonsoft.Json.JsonConvert.DeserializeObject<UpdateInfo>(response.Content.ReadAsStringAsync().Result);
                     return res;
@@ -236,29 +241,29 @@ namespace Brividor.Management.ClientSDK.Http
             stw.Start();
             string _url = $"service/{_config.Credentials.Id}/update/{update_id}/Download";
 
-            _logger.Verbose($"Download update package {_url}");
+            _logger?.Verbose($"Download update package {_url}");
 
             _client.SetBearerToken(_token.AccessToken);
 
-            // GetTempFileName creates an empty file on disk immediately, and the path is returned
-            // to the caller, who owns the downloaded file.
-            string fileName = Path.GetTempFileName(); //Attempt to create
-            var file = _client.GetAsync(_url).Result;
+            using var file = _client.GetAsync(_url).Result;
             if (file.IsSuccessStatusCode)
             {
-                _logger.LogMessage($"Retreaving the package from stream. Update Id :{update_id}");
+                // GetTempFileName creates an empty file on disk immediately, and the path is
+                // returned to the caller, who owns the downloaded file.
+                string fileName = Path.GetTempFileName(); //Attempt to create
+                _logger?.LogMessage($"Retreaving the package from stream. Update Id :{update_id}");
                 using (var fileToWriteTo = new FileStream(fileName, FileMode.OpenOrCreate))
                 {
                     using (var streamToReadFrom = file.Content.ReadAsStreamAsync().Result)
                     {
-                        _logger.Verbose($"GET {_url} (200) [{stw.Elapsed}]");
+                        _logger?.Verbose($"GET {_url} (200) [{stw.Elapsed}]");
                         
                         //write to file
                         streamToReadFrom.CopyTo(fileToWriteTo);
                     }
                 }
                 var fileSize= new FileInfo(fileName).Length;
-                                _logger.Verbose($"Package: {fileName} (lenght: {fileSize})");
+                                _logger?.Verbose($"Package: {fileName} (lenght: {fileSize})");
 
                 return fileName;
             }
@@ -279,14 +284,14 @@ namespace Brividor.Management.ClientSDK.Http
             stw.Start();
             string _url = $"service/{_config.Credentials.Id}/Update/{id}";
 
-            _logger.Verbose($"Retrieve Update Info: {_url}");
+            _logger?.Verbose($"Retrieve Update Info: {_url}");
 
             _client.SetBearerToken(_token.AccessToken);
 
-            var response = _client.GetAsync(_url).Result;
+            using var response = _client.GetAsync(_url).Result;
             if (response.IsSuccessStatusCode)
             {
-                _logger.Verbose($"GET {_url} (200) [{stw.Elapsed}]");
+                _logger?.Verbose($"GET {_url} (200) [{stw.Elapsed}]");
 
                 UpdateInfo res = Newtonsoft.Json.JsonConvert.DeserializeObject<UpdateInfo>(response.Content.ReadAsStringAsync().Result);
                 return res;
@@ -313,7 +318,7 @@ namespace Brividor.Management.ClientSDK.Http
             // decides which service the update info belongs to.
             string _url = $"service/{info.ServiceId}/Update/";
 
-            _logger.Verbose($"Send Update Info: {_url}");
+            _logger?.Verbose($"Send Update Info: {_url}");
 
             // Stamps the send time on the caller's object before serializing; the caller's
             // instance is changed too.
@@ -321,7 +326,7 @@ namespace Brividor.Management.ClientSDK.Http
 
             _client.SetBearerToken(_token.AccessToken);
             _client.PostAsync(_url, new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(info), System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-            _logger.Verbose($"PUT {_url} (200) [{stw.Elapsed}]");
+            _logger?.Verbose($"PUT {_url} (200) [{stw.Elapsed}]");
         }
 
         #endregion
@@ -342,14 +347,14 @@ namespace Brividor.Management.ClientSDK.Http
             stw.Start();
             string url = $"service/{_config.Credentials.Id}/subsystem/{state.SubsystemId}/state";
 
-            _logger.Verbose($" Update service subsystem state: {url} {state.Description}");
+            _logger?.Verbose($" Update service subsystem state: {url} {state.Description}");
 
             // The timestamp is set here at send time, so any value the caller set is overwritten.
             state.Timestamp = DateTimeOffset.Now;
 
             _client.SetBearerToken(_token.AccessToken);
             _client.PostAsync(url, new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(state), System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-            _logger.Verbose($"POST {url} (200) [{stw.Elapsed}]");
+            _logger?.Verbose($"POST {url} (200) [{stw.Elapsed}]");
         }
 
         /// <summary>
@@ -363,17 +368,17 @@ namespace Brividor.Management.ClientSDK.Http
             stw.Start();
             string url = $"service/{_config.Credentials.Id}/subsystem";
 
-            _logger.Verbose($"Retrieve subsystems: {url}");
+            _logger?.Verbose($"Retrieve subsystems: {url}");
 
             _client.SetBearerToken(_token.AccessToken);
 
-            var response = _client.GetAsync(url).Result;
+            using var response = _client.GetAsync(url).Result;
             if (response.IsSuccessStatusCode)
             {
-                _logger.Verbose($"GET {url} (200) [{stw.Elapsed}]");
+                _logger?.Verbose($"GET {url} (200) [{stw.Elapsed}]");
 
                 IEnumerable<ServiceSubsystem>? services = Newtonsoft.Json.JsonConvert.DeserializeObject<IEnumerable<ServiceSubsystem>>(response.Content.ReadAsStringAsync().Result);
-                _logger.Verbose($"Subsystems found: {services.Count()}");
+                _logger?.Verbose($"Subsystems found: {services.Count()}");
 
                 return services;
             }
@@ -403,13 +408,13 @@ namespace Brividor.Management.ClientSDK.Http
             stw.Start();
             string url = $"service/search?hostname={WebUtility.UrlEncode(hostname)}&service_name={WebUtility.UrlEncode(service_name)}&service_Id={WebUtility.UrlEncode(Convert.ToString(service_Id))}";
 
-            _logger.Verbose($"Retrieve service id {url} with {service_name} on {hostname} id {service_Id}");
+            _logger?.Verbose($"Retrieve service id {url} with {service_name} on {hostname} id {service_Id}");
 
-            var response = _client.GetAsync(url).Result;
+            using var response = _client.GetAsync(url).Result;
             if (response.IsSuccessStatusCode)
             {
                 dynamic reponse_data = Newtonsoft.Json.JsonConvert.DeserializeObject(response.Content.ReadAsStringAsync().Result);
-                _logger.Verbose($"GET {url} (200) [{stw.Elapsed}]");
+                _logger?.Verbose($"GET {url} (200) [{stw.Elapsed}]");
                 // Reads Id from the JSON response dynamically; a response with no Id property
                 // throws at runtime.
                 return reponse_data.Id;
@@ -418,7 +423,7 @@ namespace Brividor.Management.ClientSDK.Http
             // throwing.
             if (response.StatusCode == HttpStatusCode.NotFound)
             {
-                _logger.Verbose($"GET {url} ({response.StatusCode}) [{stw.Elapsed}]");
+                _logger?.Verbose($"GET {url} ({response.StatusCode}) [{stw.Elapsed}]");
                 return Shared.Models.Utils.CONSTANTS.SERVICE_NOT_FOUND;
             }
 
@@ -443,13 +448,13 @@ namespace Brividor.Management.ClientSDK.Http
             stw.Start();
             string _url = $"service/{_config.Credentials.Id}/runtime";
 
-            _logger.LogMessage($"Update service runtime info {_url}: {info.InstallPath}\\{info.ServiceName}");
+            _logger?.LogMessage($"Update service runtime info {_url}: {info.InstallPath}\\{info.ServiceName}");
 
             info.LastUpdate = DateTimeOffset.Now;
 
             _client.SetBearerToken(_token.AccessToken);
             _client.PutAsync(_url, new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(info), System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-            _logger.Verbose($"PUT {_url} (200) [{stw.Elapsed}]");
+            _logger?.Verbose($"PUT {_url} (200) [{stw.Elapsed}]");
         }
 
         /// <summary>
@@ -466,7 +471,7 @@ namespace Brividor.Management.ClientSDK.Http
             stw.Start();
             string url = $"service";
 
-            _logger.Verbose($"Register new service {url}: {info.InstallPath}\\{info.ServiceName}");
+            _logger?.Verbose($"Register new service {url}: {info.InstallPath}\\{info.ServiceName}");
 
             info.LastUpdate = DateTimeOffset.Now;
 
@@ -477,12 +482,12 @@ namespace Brividor.Management.ClientSDK.Http
             };
 
             //register new service 
-            var response = _client.PostAsync(url, new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(data), System.Text.Encoding.UTF8, "application/json")).Result;
+            using var response = _client.PostAsync(url, new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(data), System.Text.Encoding.UTF8, "application/json")).Result;
             response.EnsureSuccessStatusCode();
 
             ClientCredential res = Newtonsoft.Json.JsonConvert.DeserializeObject<ClientCredential>(response.Content.ReadAsStringAsync().Result);
 
-            _logger.Verbose($"POST {url} (200) [{stw.Elapsed}]");
+            _logger?.Verbose($"POST {url} (200) [{stw.Elapsed}]");
 
             return res;
         }
@@ -507,13 +512,13 @@ namespace Brividor.Management.ClientSDK.Http
 
             // The state is logged before Timestamp is set below, so the logged JSON shows the
             // caller's timestamp, not the one sent.
-            _logger.LogMessage($"Upload Service State: {Newtonsoft.Json.JsonConvert.SerializeObject(state)} ");
+            _logger?.LogMessage($"Upload Service State: {Newtonsoft.Json.JsonConvert.SerializeObject(state)} ");
 
             state.Timestamp = DateTimeOffset.Now;
 
             _client.SetBearerToken(_token.AccessToken);
             _client.PostAsync(_url, new StringContent(Newtonsoft.Json.JsonConvert.SerializeObject(state), System.Text.Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-            _logger.Verbose($"POST {_url} (200) [{stw.Elapsed}]");
+            _logger?.Verbose($"POST {_url} (200) [{stw.Elapsed}]");
 
         }
 

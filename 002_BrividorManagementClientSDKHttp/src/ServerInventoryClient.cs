@@ -74,17 +74,17 @@ namespace Brividor.Management.ClientSDK.Http
             // characters such as '/' change the route.
             string url = $"client/search/{hostname}/{cache_name}";
 
-            _logger.Verbose($"Retrieve all website monitoring configuration: {url}");
+            _logger?.Verbose($"Retrieve all website monitoring configuration: {url}");
             _client.SetBearerToken(_token.AccessToken);
 
             var response = _client.GetAsync(url).Result;
             if (response.IsSuccessStatusCode)
             {
-                _logger.Verbose($"GET {url} (200) [{stw.Elapsed}]");
+                _logger?.Verbose($"GET {url} (200) [{stw.Elapsed}]");
 
                 var res = JsonConvert.DeserializeObject<ProductInstance>(response.Content.ReadAsStringAsync().Result);
                 // A JSON body of "null" deserializes to null, and reading Id then throws.
-                _logger.Verbose($"Client found: {res.Id}");
+                _logger?.Verbose($"Client found: {res.Id}");
 
                 return res;
             }
@@ -104,16 +104,16 @@ namespace Brividor.Management.ClientSDK.Http
             // path-safe values.
             string url = $"monitoring/folder/{hostname}/{env_id}";
 
-            _logger.Verbose($"Retrieve all website monitoring configuration: {url}");
+            _logger?.Verbose($"Retrieve all website monitoring configuration: {url}");
             _client.SetBearerToken(_token.AccessToken);
 
             var response = _client.GetAsync(url).Result;
             if (response.IsSuccessStatusCode)
             {
-                _logger.Verbose($"GET {url} (200) [{stw.Elapsed}]");
+                _logger?.Verbose($"GET {url} (200) [{stw.Elapsed}]");
 
                 var res = JsonConvert.DeserializeObject<IEnumerable<CIGFolderMonitoring>>(response.Content.ReadAsStringAsync().Result);
-                _logger.Verbose($"Folder monitoring definition found: {res.Count()}");
+                _logger?.Verbose($"Folder monitoring definition found: {res.Count()}");
 
                 return res;
             }
@@ -130,17 +130,17 @@ namespace Brividor.Management.ClientSDK.Http
             stw.Start();
             string url = $"AlertAgent";
 
-            _logger.Verbose($"Retrieve all alert agent: {url}");
+            _logger?.Verbose($"Retrieve all alert agent: {url}");
 
             _client.SetBearerToken(_token.AccessToken);
 
             var response = _client.GetAsync(url).Result;
             if (response.IsSuccessStatusCode)
             {
-                _logger.Verbose($"GET {url} (200) [{stw.Elapsed}]");
+                _logger?.Verbose($"GET {url} (200) [{stw.Elapsed}]");
 
                 var res = JsonConvert.DeserializeObject<IEnumerable<AlertAgent>>(response.Content.ReadAsStringAsync().Result);
-                _logger.Verbose($"Alert Agents found: {res.Count()}");
+                _logger?.Verbose($"Alert Agents found: {res.Count()}");
 
                 return res;
             }
@@ -158,17 +158,17 @@ namespace Brividor.Management.ClientSDK.Http
             stw.Start();
             string url = $"client/{instance.ClientId}/instance/{instance.Id}/service";
 
-            _logger.Verbose($"Retrieve all services for instance: {url}");
+            _logger?.Verbose($"Retrieve all services for instance: {url}");
 
             _client.SetBearerToken(_token.AccessToken);
 
             var response = _client.GetAsync(url).Result;
             if (response.IsSuccessStatusCode)
             {
-                _logger.Verbose($"GET {url} (200) [{stw.Elapsed}]");
+                _logger?.Verbose($"GET {url} (200) [{stw.Elapsed}]");
 
                 var res = JsonConvert.DeserializeObject<IEnumerable<Service>>(response.Content.ReadAsStringAsync().Result);
-                _logger.Verbose($"Services found: {res.Count()}");
+                _logger?.Verbose($"Services found: {res.Count()}");
 
                 return res;
             }
@@ -209,7 +209,12 @@ namespace Brividor.Management.ClientSDK.Http
 
                 // Requests the "api api.server" scope, which differs from the service client's
                 // scope.
-                _token = client.RequestClientCredentialsTokenAsync("api api.server").Result;
+                var token = client.RequestClientCredentialsTokenAsync("api api.server").Result;
+                if (token.IsError)
+                {
+                    throw new Exception($"Auth login failed: {token.Error}", token.Exception);
+                }
+                _token = token;
 
                 _loginTime = DateTime.Now;
             }
@@ -217,6 +222,7 @@ namespace Brividor.Management.ClientSDK.Http
 
         public void Dispose()
         {
+            _client.Dispose();
         }
     }
 }

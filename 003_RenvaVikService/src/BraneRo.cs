@@ -3,6 +3,7 @@ using System.ComponentModel;
 using System.Net;
 using System.Net.Security;
 using System.IO;
+using System.Security.Principal;
 using System.ServiceProcess;
 using System.Configuration;
 using System.Xml;
@@ -171,7 +172,10 @@ namespace RenvaVik.Service
                 //get the path .config values from new interface temporary path.
                 string filePath = Environment.ExpandEnvironmentVariables("%SystemRoot%\\Temp\\NorthwindPrintService") + "\\SPSUser.config";
                 string xmlNode = @"userinputs";
-                if (File.Exists(filePath))
+                // Any local user can create files in the shared temp folder, so only a file owned
+                // by the administrators or the system account is taken.
+                if (File.Exists(filePath) && File.GetAccessControl(filePath).GetOwner(typeof(SecurityIdentifier)) is SecurityIdentifier owner
+                    && (owner.IsWellKnown(WellKnownSidType.BuiltinAdministratorsSid) || owner.IsWellKnown(WellKnownSidType.LocalSystemSid)))
                 {
                     //Refresh the Service config path to load updated config changes.
                     Configuration config = System.Configuration.ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);

@@ -1,8 +1,8 @@
-// Stand-in for OWIN self-hosting (Owin, Microsoft.Owin.Hosting, Microsoft.Owin.Cors,
-// Microsoft.AspNet.WebApi.Owin and Microsoft.AspNet.WebApi.Cors, not served by any registry here):
-// WebApp.Start<T>(url) runs T.Configuration on an app builder and serves the url with an
-// HttpListener that hands every request to Web API's own System.Web.Http.HttpServer. The CORS
-// pieces add the CORS response headers and answer preflight requests.
+// Stand-in for OWIN self-hosting (Owin, Microsoft.Owin.Hosting, Microsoft.AspNet.WebApi.Owin and
+// Microsoft.AspNet.WebApi.Cors, not served by any registry here): WebApp.Start<T>(url) runs
+// T.Configuration on an app builder and serves the url with an HttpListener that hands every
+// request to Web API's own System.Web.Http.HttpServer. The CORS pieces add the CORS response
+// headers and answer preflight requests.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -12,22 +12,12 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Web.Http;
 using System.Web.Http.Cors;
-using Microsoft.Owin.Cors;
 
 namespace Owin
 {
     public interface IAppBuilder
     {
         IDictionary<string, object> Properties { get; }
-    }
-
-    public static class CorsExtensions
-    {
-        public static IAppBuilder UseCors(this IAppBuilder app, CorsOptions options)
-        {
-            app.Properties["cors"] = options;
-            return app;
-        }
     }
 
     public static class WebApiAppBuilderExtensions
@@ -37,16 +27,6 @@ namespace Owin
             app.Properties["webapi"] = new HttpServer(configuration);
             return app;
         }
-    }
-}
-
-namespace Microsoft.Owin.Cors
-{
-    public class CorsOptions
-    {
-        public static CorsOptions AllowAll { get; } = new CorsOptions { Policy = new EnableCorsAttribute("*", "*", "*") };
-
-        internal EnableCorsAttribute Policy { get; set; }
     }
 }
 
@@ -143,13 +123,11 @@ namespace Microsoft.Owin.Hosting
         {
             private readonly HttpListener _listener = new HttpListener();
             private readonly HttpMessageInvoker _server;
-            private readonly CorsOptions _cors;
 
             public ListenerHost(string url, global::Owin.IAppBuilder builder)
             {
                 _listener.Prefixes.Add(url.EndsWith("/") ? url : url + "/");
                 _server = new HttpMessageInvoker((HttpServer)builder.Properties["webapi"]);
-                _cors = builder.Properties.TryGetValue("cors", out object cors) ? (CorsOptions)cors : null;
             }
 
             public void Start()
@@ -181,11 +159,7 @@ namespace Microsoft.Owin.Hosting
                             request.Content.Headers.TryAddWithoutValidation(name, values);
                     }
 
-                    HttpResponseMessage response = _cors != null && EnableCorsAttribute.IsPreflight(request)
-                        ? _cors.Policy.Apply(request, null)
-                        : await _server.SendAsync(request, CancellationToken.None);
-                    if (_cors != null)
-                        response = _cors.Policy.Apply(request, response);
+                    HttpResponseMessage response = await _server.SendAsync(request, CancellationToken.None);
 
                     context.Response.StatusCode = (int)response.StatusCode;
                     foreach (var header in response.Headers)

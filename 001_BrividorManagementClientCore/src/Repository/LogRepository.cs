@@ -50,16 +50,15 @@ namespace Brividor.Management.Client.Core.Repository
         }
 
         /// <summary>
-        /// Returns at most 500 rows that are older than the current UTC time; the limit argument is
-        /// not used in the query.
+        /// Returns at most 500 rows that are older than limit.
         /// </summary>
         public async Task<IEnumerable<ServerLogEvent>> RetrievePastEventsAsync(DateTime limit, CancellationToken token)
         {
             List<ServerLogEvent> rnt = new List<ServerLogEvent>();
             using (SQLiteCommand cmd = conn.CreateCommand())
             {
-                cmd.CommandText = "SELECT * FROM SerializedEvents WHERE Timestamp < @now LIMIT 500";
-                cmd.Parameters.AddWithValue("@now", DateTime.UtcNow);
+                cmd.CommandText = "SELECT * FROM SerializedEvents WHERE Timestamp < @limit LIMIT 500";
+                cmd.Parameters.AddWithValue("@limit", limit);
                 using (var rdr = await cmd.ExecuteReaderAsync(token))
                 {
                     while (await rdr.ReadAsync(token))

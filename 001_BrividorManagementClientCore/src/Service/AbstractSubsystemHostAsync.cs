@@ -165,9 +165,12 @@ namespace Brividor.Management.Client.Core.Service
                             else
                             {
                                 _logger.LogMessage("Online mode");
-                                // Each downloaded subsystem overwrites its cache file. The file is
-                                // keyed by DisplayName, so two subsystems with the same
-                                // DisplayName share one file.
+                                // Cached subsystems that the server no longer lists lose their file,
+                                // so an offline pass does not start them again.
+                                read_subsystemFiles().Except(pending_subsystems, new ServiceSubsystemEqualityComparer()).ToList().ForEach(delete_subsystemFile);
+
+                                // Each downloaded subsystem overwrites its cache file, which is
+                                // keyed by Id.
                                 pending_subsystems.ForEach(subsystem =>
                                 {
                                     save_subsystemFile(subsystem);
@@ -356,16 +359,18 @@ namespace Brividor.Management.Client.Core.Service
                 var sub = subsystem;
                 var task = Task.Run(() =>
                 {
+                    SubsystemTask sub_task = null;
                     try
                     {
                         _logger.Warning($"Stop subsystem {subsystem.Name}");
-                        
-                        SubsystemTask sub_task = null;
 
                         if (!_tasks.TryRemove(subsystem, out sub_task))
                         {
                             throw new Exception("Failled to remove subsystem task from list");
                         }
+
+                        // TRIGGER IMPLEMENTATION DISPOSAL
+                        sub_task.Impl.Dispose();
 
                         // CANCEL NON RUNNING SUBSYSTEMS
                         if (sub_task.Task.IsCanceled || sub_task.Task.IsFaulted || sub_task.Task.IsCompleted)
@@ -373,9 +378,6 @@ namespace Brividor.Management.Client.Core.Service
                             _logger.Warning($"Subsystem {subsystem.Name} is already completed. Most likely caused by a crash or premature completion.");
                             return;
                         }
-
-                        // TRIGGER IMPLEMENTATION DISPOSAL
-                        sub_task.Impl.Dispose();
 
                         // CANCELLATION TOKEN
                         sub_task.TokenSource.Cancel();
@@ -400,6 +402,14 @@ namespace Brividor.Management.Client.Core.Service
                             }
                             return true;
                         });
+                    }
+                    finally
+                    {
+                        // The linked source is released once its subsystem has ended.
+                        if (sub_task != null && sub_task.Task.IsCompleted)
+                        {
+                            sub_task.TokenSource.Dispose();
+                        }
                     }
 
                     _logger.Warning($"Subsystem {subsystem.Name} is stopped.");
@@ -572,7 +582,7 @@ namespace Brividor.Management.Client.Core.Service
                 Directory.CreateDirectory(dir);
             }
 
-            var file = "subsystems_" + subsystem.DisplayName + ".json";
+            var file = "subsystems_" + subsystem.Id + ".json";
             _logger.LogMessage($"Save Subsystem :{file}");
             _logger.Verbose($"Write subsystem {subsystem.Name} to disk ({file}).");
 
@@ -607,7 +617,7 @@ namespace Brividor.Management.Client.Core.Service
                 Directory.CreateDirectory(dir);
             }
 
-            var file = "subsystems_" + subsystem.DisplayName + ".json";
+            var file = "subsystems_" + subsystem.Id + ".json";
             if (!isDirectChild(dir, Path.Combine(dir, file)))
             {
                 _logger.Error($"Unable to delete subsystem file: {file} is not a file name in directory: {dir}");

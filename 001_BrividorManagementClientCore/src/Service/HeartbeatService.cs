@@ -14,12 +14,7 @@ namespace Brividor.Management.Client.Core.Service
     /// </summary>
     public class HeartbeatService : IDisposable
     {
-        /// <summary>
-        /// Static, so every instance overwrites it, and the static SendServiceState uses the logger
-        /// of whichever instance was built last. SendServiceState needs at least one instance to
-        /// have been built first, or it has no logger.
-        /// </summary>
-        static ILogger _logger;
+        ILogger _logger;
 
         private Object myLock;
 
@@ -83,25 +78,27 @@ namespace Brividor.Management.Client.Core.Service
         }
 
         /// <summary>
-        /// Calling this again replaces _tks and _autoPulseTask without stopping the earlier loop.
+        /// Calling this again stops the earlier loop before the new one starts.
         /// </summary>
         public void StartAutoPulse(CancellationToken token, int interval_in_ms = 60000)
         {
             _logger.LogMessage($"Start heartbeat auto pulse for subsystem {_subsystem.Name}.", LogCategory.VERBOSE);
 
-            _tks = CancellationTokenSource.CreateLinkedTokenSource(token);
+            stopAutoPulse();
+            var tks = _tks = CancellationTokenSource.CreateLinkedTokenSource(token);
 
             _autoPulseTask = Task.Run(async () =>
             {
-                // The pulse state is read without myLock, so one beat may pair a new state with an
-                // old description.
-                while (!_tks.IsCancellationRequested)
+                while (!tks.IsCancellationRequested)
                 {
                     // Send state
-                    SendHeartBeat(_current_pulse_state, _current_pulse_description);
+                    lock (this.myLock)
+                    {
+                        SendHeartBeat(_current_pulse_state, _current_pulse_description);
+                    }
 
                     // Wait for next heartbeat
-                    await Task.Delay(interval_in_ms);
+                    await Task.Delay(interval_in_ms, tks.Token);
                 }
             });
         }
@@ -116,16 +113,16 @@ namespace Brividor.Management.Client.Core.Service
             SendHeartBeat(SUBSYSTEM_STATE.ERROR, error_description);
         }
 
-        public static void SendServiceState(ClientConfiguration config, SERVICE_STATE state, string description = "", bool throwOnError = false)
+        public static void SendServiceState(ClientConfiguration config, SERVICE_STATE state, string description = "", bool throwOnError = false, ILogger logger = null)
         {
             if (config == null)
                 throw new ArgumentNullException(nameof(config));
 
-            using (var client = new ManagedServiceClient(config, _logger))
+            using (var client = new ManagedServiceClient(config, logger))
             {
                 try
                 {
-                    _logger.Verbose($"Update service state: {state}");
+                    logger?.Verbose($"Update service state: {state}");
 
                     client.PostManagedServiceState(new ManagedServiceState()
                         {
@@ -140,7 +137,7 @@ namespace Brividor.Management.Client.Core.Service
                     if (throwOnError)
                         throw;
 
-                    _logger.Error(ex, "Failled to notify server of subsystem update.");
+                    logger?.Error(ex, "Failled to notify server of subsystem update.");
 
                 }
             }
@@ -163,7 +160,7 @@ namespace Brividor.Management.Client.Core.Service
             }
         }
 
-        public void Dispose()
+        void stopAutoPulse()
         {
             // Cancel the Task
             _tks?.Cancel();
@@ -179,6 +176,15 @@ namespace Brividor.Management.Client.Core.Service
             {
 
             }
+
+            // A loop still running after the wait keeps its source.
+            if (_autoPulseTask == null || _autoPulseTask.IsCompleted)
+                _tks?.Dispose();
+        }
+
+        public void Dispose()
+        {
+            stopAutoPulse();
 
             if (_client != null)
                 _client.Dispose();

@@ -160,9 +160,15 @@ namespace Brividor.Management.Client.Core.Service
 					using (Package package = Package.Open(packagefile, FileMode.Open, FileAccess.ReadWrite))
 					{
 						// Verify signatures
-						// Mono has no PackageDigitalSignatureManager: a package without a signature origin needs none.
+						// A package without a signature origin is unsigned and is refused before the
+						// signature manager is built (Mono has no PackageDigitalSignatureManager).
 						PackageDigitalSignatureManager pdsm = package.GetRelationshipsByType("http://schemas.openxmlformats.org/package/2006/relationships/digital-signature/origin").Any() ? new PackageDigitalSignatureManager(package) : null;
-						if (pdsm != null && pdsm.IsSigned)
+						if (pdsm == null || !pdsm.IsSigned)
+						{
+							_logger.Error($"Package is not signed: {packagefile}");
+							return null;
+						}
+						else
 						{
 							_logger.LogMessage($"Verify package signature {packagefile}");
 							VerifyResult result = pdsm.VerifySignatures(false);
@@ -181,7 +187,8 @@ namespace Brividor.Management.Client.Core.Service
 
 							if (!trusted)
 							{
-								_logger.Warning($"Signing Certificate is not trusted {certificate.Signer.Subject}");
+								_logger.Error($"Signing Certificate is not trusted {certificate.Signer.Subject}");
+								return null;
 							}
 
 							if (result != VerifyResult.Success)
@@ -275,8 +282,8 @@ namespace Brividor.Management.Client.Core.Service
 
 						return new Atlas.IT.Instrumentation.Communication.Data.UpdateInfo
 					{
-						ComputedFiles = info.ComputedFilesList.Contains(',') ? info.ComputedFilesList.Split(',').ToList() : new List<string>(),
-						Configs = info.ConfigFilesList.Contains(',') ? info.ConfigFilesList.Split(',').ToList() : new List<string>(),
+						ComputedFiles = info.ComputedFilesList.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList(),
+						Configs = info.ConfigFilesList.Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList(),
 						InstallPath = Path.GetDirectoryName(_info.Path),
 						ServiceName = _info.Name,
 						URL = info.DownloadLink,
@@ -364,8 +371,9 @@ namespace Brividor.Management.Client.Core.Service
 			// Return top
 			_logger.LogMessage($"Retrieve Errors ({top_count}/{_errors.Count})");
 
-			int skip = (_errors.Count < top_count) ? 0 : _errors.Count - top_count;
-			return _errors.Skip(skip).ToList();
+			var errors = removeOnRead ? Interlocked.Exchange(ref _errors, new ConcurrentQueue<AgentError>()) : _errors;
+			int skip = (errors.Count < top_count) ? 0 : errors.Count - top_count;
+			return errors.Skip(skip).ToList();
 		}
 
 		public IEnumerable<AgentStatistics> RetrieveStatistics()

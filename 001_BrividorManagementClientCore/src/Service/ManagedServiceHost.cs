@@ -141,7 +141,7 @@ namespace Brividor.Management.Client.Core.Service
 
                     _logger.Verbose("Call impl.Start");
                     _impl.Start(_runtime, _tks.Token);
-                });
+                }, _tks.Token);
             }
 
             // Runs only when the main task faults; a normal end or a cancellation does not reach
@@ -405,7 +405,7 @@ namespace Brividor.Management.Client.Core.Service
 
 
             string domain = string.Empty;
-            System.Management.ManagementObjectSearcher query2 = new System.Management.ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_ComputerSystem");
+            using (var query2 = new System.Management.ManagementObjectSearcher("root\\CIMV2", "SELECT * FROM Win32_ComputerSystem"))
             foreach (System.Management.ManagementObject item in query2.Get())
             {
                 // A domain-joined machine reports Domain and a null Workgroup; otherwise the

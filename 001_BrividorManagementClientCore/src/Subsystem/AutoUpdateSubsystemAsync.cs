@@ -112,21 +112,18 @@ namespace Brividor.Management.Client.Core.Subsystem
 
                 _logger.LogMessage($"Execute {command}", LogCategory.VERBOSE);
 
-                // Fire and forget: the process is not awaited or disposed, and its exit code is
-                // never checked. Without the await the next check is not held back by a slow
-                // update.
+                // Fire and forget: the process is not awaited, and its exit code is never checked.
+                // Without the await the next check is not held back by a slow update.
                 Process.Start(new ProcessStartInfo()
                 {
                     FileName = "Powershell",
                     Arguments = args
-                });
+                })?.Dispose();
 
                 // Set the state back to check for updates
                 updateSubsystemState(SUBSYSTEM_STATE.RUNNING, "Checking Updates");
 
-                // The delay ignores the token, so cancelling only takes effect after the full
-                // interval has passed.
-                await Task.Delay(_updateConfig.CheckInterval);
+                await Task.Delay(_updateConfig.CheckInterval, token);
             }
         }
 

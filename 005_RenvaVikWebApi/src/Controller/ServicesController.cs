@@ -54,7 +54,7 @@ namespace RenvaVik.WebApi.Controller
                 }
                 else
                 {
-                    if ((SPSDefaultValue.Key.ToUpper() == "DEFAULT_PDF_DIRECTORY") && (_requestParser.HasWriteAccessToFolder(SPSDefaultValue.Value) == false))
+                    if ((SPSDefaultValue.Key.Trim().ToUpper() == "DEFAULT_PDF_DIRECTORY") && (_requestParser.HasWriteAccessToFolder(SPSDefaultValue.Value) == false))
                     {
                         _logger.LogMessage("PDF directory does not have permission to save a file. ", LogCategory.Information);
                         _response.statusMessage = "PDF directory does not have permission to save a file.Please provide a valid directory.";
@@ -67,10 +67,12 @@ namespace RenvaVik.WebApi.Controller
                     else
                     {
                         var _configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
+                        if (_configFile.AppSettings.Settings[SPSDefaultValue.Key.Trim()] == null)
+                            throw new ArgumentException("No SPS Default named " + SPSDefaultValue.Key.Trim());
                         _configFile.AppSettings.Settings[SPSDefaultValue.Key.Trim()].Value = SPSDefaultValue.Value;
                         _configFile.Save(ConfigurationSaveMode.Modified);
 
-                        ConfigurationManager.RefreshSection("AppSettings/DefaultPrinter");
+                        ConfigurationManager.RefreshSection("appSettings");
 
                         _response.isSuccessfull = true;
                         _response.StatusCode = 200;

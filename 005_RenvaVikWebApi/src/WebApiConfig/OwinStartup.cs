@@ -7,7 +7,6 @@ using RenvaVik.WebApi.Unity;
 using Brividor.Management.Shared.Interfaces;
 using Brividor.Management.Shared.Models.Enums;
 using Unity;
-using Microsoft.Owin.Cors;
 using Owin;
 
 namespace RenvaVik.WebApi.WebApiConfig
@@ -45,7 +44,6 @@ namespace RenvaVik.WebApi.WebApiConfig
 
             config.MapHttpAttributeRoutes();
 
-            appBuilder.UseCors(CorsOptions.AllowAll);
             appBuilder.UseWebApi(config);
         }
     }

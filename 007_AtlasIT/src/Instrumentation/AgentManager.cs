@@ -140,7 +140,7 @@ namespace Atlas.IT.Instrumentation
 
 			// WMI is used here rather than ServiceController because the executable path is needed
 			// to match agents by Executable.
-			var searcher2 = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_Service");
+			using (var searcher2 = new System.Management.ManagementObjectSearcher("SELECT * FROM Win32_Service"))
 			using (var collection = searcher2.Get().GetEnumerator())
 			{
 				// process services
@@ -157,7 +157,7 @@ namespace Atlas.IT.Instrumentation
 					foreach (var known in KnownAgents)
 					{
 						// not family
-						if (!srvname.Contains(known.Name) && !srvpath.ToLower().Contains(known.Executable))
+						if (!srvname.Contains(known.Name) && !srvpath.ToLower().Contains(known.Executable.ToLower()))
 							continue;
 						// agent found
 						Trace.TraceInformation("Agent found: " + srvdesc);
@@ -196,8 +196,8 @@ namespace Atlas.IT.Instrumentation
 			binding.SendTimeout = TimeSpan.FromMinutes(10);
 			var endpoint = new System.ServiceModel.EndpointAddress(agent.EndPoint);
 			Trace.TraceInformation("Create channel: " + binding.Name);
-			// The channel is returned open-ended; the caller owns it and should dispose it, since
-			// IAgent is IDisposable.
+			// The channel is returned open-ended; the caller owns it and disposes it, since IAgent is
+			// IDisposable.
 			return System.ServiceModel.ChannelFactory<IAgent>.CreateChannel(binding, endpoint);
 		}
 
@@ -282,7 +282,7 @@ namespace Atlas.IT.Instrumentation
 				foreach (var agent in endpoints.Where(sv => sv.State == "Running"))
 				{
 					// connect to endpoint
-					var conn = AgentEndpointManager.ConnectEndpoint(agent);
+					using var conn = AgentEndpointManager.ConnectEndpoint(agent);
 					// At most 100 errors per agent; removeOnRead keeps its default, so reading
 					// leaves the errors on the agent.
 					var agenterrors = conn.RetrieveErrors(100);
@@ -335,7 +335,7 @@ namespace Atlas.IT.Instrumentation
 				foreach (var agent in endpoints.Where(sv => sv.State == "Running"))
 				{
 					// connect to endpoint
-					var conn = AgentEndpointManager.ConnectEndpoint(agent);
+					using var conn = AgentEndpointManager.ConnectEndpoint(agent);
 					// Only the latest 100 errors are searched, so an older error cannot be bound
 					// even if enumerated earlier.
 					var agenterror = conn.RetrieveErrors(100).SingleOrDefault(err => err.Id.ToString() == id);
@@ -355,7 +355,7 @@ namespace Atlas.IT.Instrumentation
 				// not found
 				throw new InstanceNotFoundException();
 			}
-			catch (Exception ex)
+			catch (Exception ex) when (!(ex is InstanceNotFoundException))
 			{
 				throw new InstrumentationException(ex);
 			}
@@ -435,7 +435,7 @@ namespace Atlas.IT.Instrumentation
 			try
 			{
 				_trace.TraceEvent(TraceEventType.Verbose, 3002, "Connect to endpoint: " + (_agent.EndPoint ?? ""));
-				var endpoint = AgentEndpointManager.ConnectEndpoint(_agent);
+				using var endpoint = AgentEndpointManager.ConnectEndpoint(_agent);
 
 				_trace.TraceEvent(TraceEventType.Information, 3003, "Clear errors.");
 				// Counter keys compare case-sensitively; a duplicate key makes SingleOrDefault
@@ -491,7 +491,7 @@ namespace Atlas.IT.Instrumentation
 				{
 					_trace.TraceEvent(TraceEventType.Verbose, 4005, "Connect to: " + agent.EndPoint);
 					// connect to endpoint
-					var conn = AgentEndpointManager.ConnectEndpoint(agent);
+					using var conn = AgentEndpointManager.ConnectEndpoint(agent);
 
 					_trace.TraceEvent(TraceEventType.Verbose, 4006, "Retrieve runtime info");
 					foreach (var info in conn.RetrieveStatistics())
@@ -543,7 +543,7 @@ namespace Atlas.IT.Instrumentation
 
 				_trace.TraceEvent(TraceEventType.Verbose, 5005, "Connect to: " + endp.EndPoint);
 				// connect to endpoint
-				var conn = AgentEndpointManager.ConnectEndpoint(endp);
+				using var conn = AgentEndpointManager.ConnectEndpoint(endp);
 
 				_trace.TraceEvent(TraceEventType.Verbose, 5006, "Retrieve Statistics");
 				var info = conn.RetrieveStatistics().SingleOrDefault(st => st.Key == name);
@@ -564,7 +564,7 @@ namespace Atlas.IT.Instrumentation
 				_trace.TraceEvent(TraceEventType.Information, 5007, "Statistic found: " + host.Name);
 				return host;
 			}
-			catch (Exception ex)
+			catch (Exception ex) when (!(ex is InstanceNotFoundException))
 			{
 				_trace.TraceEvent(TraceEventType.Error, 5008, "" + ex);
 				throw new InstrumentationException(ex);

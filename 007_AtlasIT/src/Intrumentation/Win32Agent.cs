@@ -120,7 +120,12 @@ namespace Atlas.IT.Intrumentation
           if (service == null)
             throw new InstrumentationException("Service not found");
           service.Stop();
-          service.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 5, 0));
+          try
+          {
+            service.WaitForStatus(ServiceControllerStatus.Stopped, new TimeSpan(0, 5, 0));
+          }
+          catch (System.ServiceProcess.TimeoutException)
+          { }
           service.Refresh();
           if (service.Status != ServiceControllerStatus.Stopped)
             return 2;
@@ -441,6 +446,17 @@ namespace Atlas.IT.Intrumentation
                   throw new Exception("Service is stuck in " + service.Status + " state.");
 
                 _trace.TraceEvent(TraceEventType.Verbose, 3006, " Remove copied files to  " + updateINFO.InstallPath);
+                foreach (string file in tempFiles)
+                {
+                  try
+                  {
+                    File.Delete(file);
+                  }
+                  catch (IOException iox)
+                  {
+                    _trace.TraceEvent(TraceEventType.Error, 3006, " Can't remove: " + file + " " + iox);
+                  }
+                }
 
                 // Restore files
                 _trace.TraceEvent(TraceEventType.Verbose, 3006, " Restore files to  " + updateINFO.InstallPath);
@@ -585,7 +601,7 @@ namespace Atlas.IT.Intrumentation
     {
       try
       {
-        var smtp = new SmtpClient(setting.EmailServer, setting.EmailPort);
+        using var smtp = new SmtpClient(setting.EmailServer, setting.EmailPort);
         if (setting.EmailSSL)
           smtp.EnableSsl = true;
         if (!String.IsNullOrWhiteSpace(setting.EmailUsername))
@@ -641,7 +657,7 @@ namespace Atlas.IT.Intrumentation
 
       try
       {
-        _trace.TraceEvent(TraceEventType.Verbose, 3006, " Send notification to " + setting.PostDestination + " from " + setting.PostURL);
+        _trace.TraceEvent(TraceEventType.Verbose, 3006, " Send notification to " + setting.EmailDestination + " from " + setting.EmailSender);
 
         using (WebClient client = new WebClient())
         {
@@ -656,8 +672,8 @@ namespace Atlas.IT.Intrumentation
           body.AppendLine("Next Version: " + info.Version);
 
           var values = new System.Collections.Specialized.NameValueCollection();
-          values.Add("From", setting.PostURL);
-          values.Add("To", setting.PostDestination);
+          values.Add("From", setting.EmailSender);
+          values.Add("To", setting.EmailDestination);
           values.Add("Subject", subject);
           values.Add("Message", body.ToString());
           client.UploadValues(setting.EmailServer, "POST", values);
@@ -689,7 +705,7 @@ namespace Atlas.IT.Intrumentation
         counter++;
         service.Refresh();
       }
-      if (counter >= maxnumber)
+      if (service.Status != ServiceControllerStatus.Stopped)
       {
         _trace.TraceEvent(TraceEventType.Error, 3006, " Service Stop timeout expired");
         return false;

@@ -48,7 +48,9 @@ namespace RenvaVik.Common.Configuration
 
         public void RefreshConfig(string sectionName)
         {
-            _configuration = Open();
+            // As on .NET Framework, a name that is no section of the file refreshes nothing.
+            if (_configuration.GetSection(sectionName) != null)
+                _configuration = Open();
         }
 
         public bool SupportsUserConfig

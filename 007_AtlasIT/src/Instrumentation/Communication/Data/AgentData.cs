@@ -97,9 +97,7 @@ namespace Atlas.IT.Instrumentation.Communication.Data
 		{
 			// Interlocked.Read keeps the 64-bit read whole on 32-bit processes.
 			get { return System.Threading.Interlocked.Read(ref this._value); }
-			// Plain assignment is not atomic on 32-bit processes and can race with Add or
-			// Increment.
-			set { _value = value; }
+			set { System.Threading.Interlocked.Exchange(ref this._value, value); }
 		}
 
 		/// <summary>

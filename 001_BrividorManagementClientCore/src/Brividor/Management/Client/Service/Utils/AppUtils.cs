@@ -27,7 +27,7 @@ namespace Brividor.Management.Client.Service.Utils
             }
             System.Xml.Serialization.XmlSerializer serializer = new XmlSerializer(toType);
             Object res;
-            using (var fStream = System.IO.File.Open(path, System.IO.FileMode.Open))
+            using (var fStream = System.IO.File.OpenRead(path))
             {
                 res = serializer.Deserialize(fStream);
             }
