@@ -84,6 +84,7 @@ namespace RenvaVik.Print.PrintDocument
                     {
                         if (result2.IsCompleted == true)
                         {
+                            baseDel.EndInvoke(result2);
                             if (isPrintError == false)
                             {
                                 output = "Print Successful";
@@ -104,6 +105,7 @@ namespace RenvaVik.Print.PrintDocument
                     Thread.Sleep(200);
                     if (result2.IsCompleted == true)
                     {
+                        baseDel.EndInvoke(result2);
                         if (isPrintError == true)
                         {
                             output = printOutput;
@@ -198,7 +200,7 @@ namespace RenvaVik.Print.PrintDocument
                 else
                 {
                     //--> Adding Timestamp if a file with same name already exists and OVERWRITE_SAVED_FILE is set to false
-                    if (File.Exists(Path.Combine(saveFilePath, fileName + ".pdf")) && ConfigurationManager.AppSettings["OVERWRITE_SAVED_FILE"].ToUpper() == "FALSE")
+                    if (File.Exists(Path.Combine(saveFilePath, fileName + ".pdf")) && ConfigurationManager.AppSettings["OVERWRITE_SAVED_FILE"]?.ToUpper() == "FALSE")
                     {
                         fileName = fileName + "_" + DateTime.Now.ToString("yyyyMMdd_HHmmssfff");
                     }
@@ -227,7 +229,14 @@ namespace RenvaVik.Print.PrintDocument
             }
             else
             {
-                PDFPrinter1.Print();
+                try
+                {
+                    PDFPrinter1.Print();
+                }
+                finally
+                {
+                    sampleDoc.Close();
+                }
                 if (!isPrintError)
                 {
                     _logger.Verbose("Print successfull. PrintID: " + printID);
@@ -308,7 +317,7 @@ namespace RenvaVik.Print.PrintDocument
             get
             {
                 ConfigurationManager.RefreshSection("appSettings");
-                var whitelist = Convert.ToString(ConfigurationManager.AppSettings.Get("PrinterConnectivityCheckWhitelist")).ToUpper();
+                var whitelist = Convert.ToString(ConfigurationManager.AppSettings.Get("PrinterConnectivityCheckWhitelist"))?.ToUpper();
                 if (!string.IsNullOrEmpty(whitelist))
                 {
                     return whitelist.Split(';').ToList();
@@ -423,7 +432,7 @@ namespace RenvaVik.Print.PrintDocument
         private void MapPrintConfig(PrintConfiguration printConfig)
         {
             StringBuilder sbrHighestpapersize = new StringBuilder();
-            Regex regexPaperName = new Regex("^([\\d*\\.?\\d*][Xx][\\d*\\.?\\d*])$");
+            Regex regexPaperName = new Regex("^(\\d*\\.?\\d+[Xx]\\d*\\.?\\d+)$");
             try
             {
                 fileName = printConfig.PrintFileName;
@@ -595,7 +604,7 @@ namespace RenvaVik.Print.PrintDocument
                             break;
                         default:
                             System.Drawing.Printing.PrintDocument document1 = new System.Drawing.Printing.PrintDocument();
-                            document1.PrinterSettings.PrinterName = printConfig.PrinterName;
+                            document1.PrinterSettings.PrinterName = printersettings.PrinterName;
                             PaperSource sourceToSet = null;
                             foreach (PaperSource source in document1.PrinterSettings.PaperSources)
                             {
@@ -632,7 +641,7 @@ namespace RenvaVik.Print.PrintDocument
                     {
                         if (Enum.TryParse(printConfig.DocumentPaperSize, true, out PaperKind value))
                         {
-                            if (printConfig.DocumentPaperSize.Equals("Custom"))
+                            if (value == PaperKind.Custom)
                             {
                                 paperSize.RawKind = (int)PaperKind.Custom;
                                 if (printConfig.PageWidth != 0 && printConfig.PageHeight != 0)
@@ -744,8 +753,8 @@ namespace RenvaVik.Print.PrintDocument
         private string GetUserName()
         {
             string OWNER = "NO OWNER";
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_Process Where Name = \"explorer.exe\"");
-            ManagementObjectCollection moc = searcher.Get();
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("Select * from Win32_Process Where Name = \"explorer.exe\""))
+            using (ManagementObjectCollection moc = searcher.Get())
             foreach (ManagementObject mo in moc)
             {
                 string[] o = new String[] { String.Empty, String.Empty };
@@ -795,11 +804,7 @@ namespace RenvaVik.Print.PrintDocument
             {
                 isPrinterConnOk = PingHost(portIP);
             }
-            else if (wmiPrinterProperties.port.StartsWith("WSD"))
-            {
-                isPrinterConnOk = PingHost(wmiPrinterProperties.shareName);
-            }
-            else if (wmiPrinterProperties.port.StartsWith("USB"))
+            else if (wmiPrinterProperties.port.StartsWith("WSD") || wmiPrinterProperties.port.StartsWith("USB"))
             {
                 isPrinterConnOk = PingHost(wmiPrinterProperties.serverName.Substring(wmiPrinterProperties.serverName.LastIndexOf(@"\") + 1));
             }

@@ -29,7 +29,7 @@ namespace RenvaVik.Print.PrintDocument
                 spooler.WaitForExit();
                 if (spooler.ExitCode != 0)
                 {
-                    return "Error: " + error.Trim();
+                    throw new InvalidOperationException(error.Trim());
                 }
                 return "Label sent to printer successfully. " + output.Trim();
             }

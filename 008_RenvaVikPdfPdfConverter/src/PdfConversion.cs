@@ -222,35 +222,35 @@ namespace RenvaVik.Pdf.PdfConverter
                 {
                     logs.AppendLine("Landscape:True");
                     // rotate the page so everything aligns with the left/bottom
-                    pdfDoc.Transform.Rotate(!string.IsNullOrEmpty(printConfig.RotationAngle) ? GetValue<double>(printConfig.RotationAngle) : 90, !string.IsNullOrEmpty(printConfig.RotationAnchorX) ? GetValue<double>(printConfig.RotationAnchorX) : pdfDoc.MediaBox.Left, !string.IsNullOrEmpty(printConfig.RotationAnchorY) ?  GetValue<double>(printConfig.RotationAnchorY) : pdfDoc.MediaBox.Bottom);
+                    pdfDoc.Transform.Rotate(GetValue<double>(printConfig.RotationAngle, 90), GetValue<double>(printConfig.RotationAnchorX, pdfDoc.MediaBox.Left), GetValue<double>(printConfig.RotationAnchorY, pdfDoc.MediaBox.Bottom));
                     // move the current point to the correct position after rotation
-                    pdfDoc.Transform.Translate(!string.IsNullOrEmpty(printConfig.TranslateX) ? GetValue<double>(printConfig.TranslateX) : pdfDoc.MediaBox.Width + printConfig.TopMargin, !string.IsNullOrEmpty(printConfig.TranslateY) ? GetValue<double>(printConfig.TranslateY) : printConfig.LeftMargin);
+                    pdfDoc.Transform.Translate(GetValue<double>(printConfig.TranslateX, pdfDoc.MediaBox.Width + printConfig.TopMargin), GetValue<double>(printConfig.TranslateY, printConfig.LeftMargin));
                     // adjust the rectangle where i can write   
                     pdfDoc.Rect.Width = pdfDoc.MediaBox.Height;
                     // Width and height are swapped because the content is drawn rotated, so the
                     // writable area must match the turned page.
                     pdfDoc.Rect.Height = pdfDoc.MediaBox.Width;
-                    pdfDoc.Rect.Move(!string.IsNullOrEmpty(printConfig.RectMoveX) ? GetValue<double>(printConfig.RectMoveX) : 50, !string.IsNullOrEmpty(printConfig.RectMoveY) ? GetValue<double>(printConfig.RectMoveY) : -5);//This is used to maintain the report align to top.
+                    pdfDoc.Rect.Move(GetValue<double>(printConfig.RectMoveX, 50), GetValue<double>(printConfig.RectMoveY, -5));//This is used to maintain the report align to top.
 
                     // scale the report table(rect) down until it fits
-                    pdfDoc.Transform.Magnify(!string.IsNullOrEmpty(printConfig.MagnifyScaleX) ? GetValue<double>(printConfig.MagnifyScaleX) : 0.93, !string.IsNullOrEmpty(printConfig.MagnifyScaleY) ? GetValue<double>(printConfig.MagnifyScaleY) : 1, !string.IsNullOrEmpty(printConfig.MagnifyAnchorX) ? GetValue<double>(printConfig.MagnifyAnchorX) : 0, !string.IsNullOrEmpty(printConfig.MagnifyAnchorY) ? GetValue<double>(printConfig.MagnifyAnchorY) : 0);
+                    pdfDoc.Transform.Magnify(GetValue<double>(printConfig.MagnifyScaleX, 0.93), GetValue<double>(printConfig.MagnifyScaleY, 1), GetValue<double>(printConfig.MagnifyAnchorX, 0), GetValue<double>(printConfig.MagnifyAnchorY, 0));
                 }
                 else
                 {
                     logs.AppendLine("Portriat:True");
                     if (!string.IsNullOrEmpty(printConfig.RotationAngle))
                     {
-                        pdfDoc.Transform.Rotate(GetValue<double>(printConfig.RotationAngle), !string.IsNullOrEmpty(printConfig.RotationAnchorX) ? GetValue<double>(printConfig.RotationAnchorX) : pdfDoc.MediaBox.Left, !string.IsNullOrEmpty(printConfig.RotationAnchorY) ? GetValue<double>(printConfig.RotationAnchorY) : pdfDoc.MediaBox.Bottom);
+                        pdfDoc.Transform.Rotate(GetValue<double>(printConfig.RotationAngle), GetValue<double>(printConfig.RotationAnchorX, pdfDoc.MediaBox.Left), GetValue<double>(printConfig.RotationAnchorY, pdfDoc.MediaBox.Bottom));
                     }
-                    pdfDoc.Transform.Translate(!string.IsNullOrEmpty(printConfig.TranslateX) ? GetValue<double>(printConfig.TranslateX) : 0, !string.IsNullOrEmpty(printConfig.TranslateY) ? GetValue<double>(printConfig.TranslateY) : 0);
+                    pdfDoc.Transform.Translate(GetValue<double>(printConfig.TranslateX, 0), GetValue<double>(printConfig.TranslateY, 0));
                     //This Check is preventing PDF to be generated with header and footer when making multiple copies.
                     if (printConfig.AvailableMaxHeight > 0)
                     {
                         //Update the rect value to show this header on page
-                        pdfDoc.Rect.Move(!string.IsNullOrEmpty(printConfig.RectMoveX) ? GetValue<double>(printConfig.RectMoveX) : 5, !string.IsNullOrEmpty(printConfig.RectMoveY) ? GetValue<double>(printConfig.RectMoveY) : -8);//"5 -8" This is used to maintain the report align to top.
+                        pdfDoc.Rect.Move(GetValue<double>(printConfig.RectMoveX, 5), GetValue<double>(printConfig.RectMoveY, -8));//"5 -8" This is used to maintain the report align to top.
                         // Unless overridden, this scales vertically to 0.95 around the point (302,
                         // 500). It is applied only when AvailableMaxHeight is positive.
-                        pdfDoc.Transform.Magnify(!string.IsNullOrEmpty(printConfig.MagnifyScaleX) ?GetValue<double>(printConfig.MagnifyScaleX) : 1, !string.IsNullOrEmpty(printConfig.MagnifyScaleY) ? GetValue<double>(printConfig.MagnifyScaleY) : 0.95, !string.IsNullOrEmpty(printConfig.MagnifyAnchorX) ? GetValue<double>(printConfig.MagnifyAnchorX) : 302, !string.IsNullOrEmpty(printConfig.MagnifyAnchorY) ? GetValue<double>(printConfig.MagnifyAnchorY) : 500);
+                        pdfDoc.Transform.Magnify(GetValue<double>(printConfig.MagnifyScaleX, 1), GetValue<double>(printConfig.MagnifyScaleY, 0.95), GetValue<double>(printConfig.MagnifyAnchorX, 302), GetValue<double>(printConfig.MagnifyAnchorY, 500));
                     }
 
                 }
@@ -342,6 +342,7 @@ namespace RenvaVik.Pdf.PdfConverter
             {
                 // Runs even if a setting throws, so the settings applied so far are still logged.
                 _logger.Verbose(logs.ToString());
+                logs.Clear();
             }
 
         }
@@ -377,17 +378,16 @@ namespace RenvaVik.Pdf.PdfConverter
         {
         }
 
-        private T GetValue<T>(string input)
+        private T GetValue<T>(string input, T fallback = default(T))
         {
             // Looks up a static TryParse(string, out T) by reflection, so T must declare one.
             // Otherwise parser is null and Invoke throws.
             var parser = typeof(T).GetMethod("TryParse", new[] { typeof(string), typeof(T).MakeByRefType() });
-            T result = default(T);
+            T result = fallback;
             object[] parameters = new object[] { input, result };
-            // After Invoke, the out value sits in parameters[1], not in result. If parsing fails,
-            // default(T) is returned, which is 0 for double, so an unparsable setting becomes 0
-            // instead of falling back to the default used in the callers.
-            if ((bool)parser.Invoke(null, parameters))
+            // After Invoke, the out value sits in parameters[1], not in result. A missing or
+            // unparsable setting gives the caller's fallback.
+            if (!string.IsNullOrEmpty(input) && (bool)parser.Invoke(null, parameters))
             {
                 result = (T)parameters[1];
             }

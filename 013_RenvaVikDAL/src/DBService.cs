@@ -46,20 +46,13 @@ namespace RenvaVik.DAL
                         // method reports as no record affected.
                         res = cmd.ExecuteNonQuery();
                     }
-                    catch (Exception ex)
-                    {
-                        _logger.Error(ex.ToString());
-                        dbResponse.IsSuccess = false;
-                        dbResponse.Message = ex.Message;
-                    }
                     finally
                     {
                         myconn.CloseConnection();
                     }
                 }
 
-                // res stays 0 when the inner catch runs, so a failed call is reported as "No
-                // record affected" and the exception message is overwritten.
+                // A failed call reaches the outer catch with its own message.
                 if (res > 0)
                 {
                     dbResponse.IsSuccess = true;

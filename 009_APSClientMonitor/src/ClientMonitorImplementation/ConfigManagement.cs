@@ -188,7 +188,7 @@ namespace APSClientMonitor.ClientMonitorImplementation
         }
 
         /// <summary>
-        /// Returns null only when the service check fails. Any exception, error status or missing
+        /// Returns null when the service check or the request fails. An error status or missing
         /// key yields an empty string, which callers treat as "not configured".
         /// </summary>
         private string GetDefaultPdfDirectoryPath()
@@ -219,8 +219,8 @@ namespace APSClientMonitor.ClientMonitorImplementation
                             if (pdfDirReqObj.responseData!=null && pdfDirReqObj.responseData.Count>0)
                             {
                                 // FirstOrDefault on a KeyValuePair list gives a default pair when
-                                // the key is absent, so Value is null then, not an exception.
-                                defaultPDFDirPath = pdfDirReqObj.responseData.FirstOrDefault(x=>x.Key=="Default_PDF_Directory").Value;
+                                // the key is absent, whose null Value means not configured.
+                                defaultPDFDirPath = pdfDirReqObj.responseData.FirstOrDefault(x=>x.Key=="Default_PDF_Directory").Value ?? "";
                             }                            
                         }
 
@@ -238,7 +238,8 @@ namespace APSClientMonitor.ClientMonitorImplementation
             }
             catch (Exception ex)
             {
-                
+                // A timeout, a refused connection or an unreadable answer is no answer.
+                return null;
             }
 
 
@@ -273,7 +274,7 @@ namespace APSClientMonitor.ClientMonitorImplementation
                             Response<List<KeyValuePair<string, string>>> defaultConfigs = JsonConvert.DeserializeObject<Response<List<KeyValuePair<string, string>>>>(respprt.Content.ReadAsStringAsync().Result);
                             if (defaultConfigs.responseData != null && defaultConfigs.responseData.Count > 0)
                             {
-                                defaultPrinter = defaultConfigs.responseData.FirstOrDefault(x => x.Key == "DefaultPrinter").Value;
+                                defaultPrinter = defaultConfigs.responseData.FirstOrDefault(x => x.Key == "DefaultPrinter").Value ?? "";
                             }                       
                         }
                     }

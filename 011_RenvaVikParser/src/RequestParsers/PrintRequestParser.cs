@@ -236,8 +236,10 @@ namespace RenvaVik.Parser.RequestParsers
             // characters the printer expects.
             string Decodedraw = HttpUtility.HtmlDecode(rawCommand);
             Response<PrintResponse> _response = new Response<PrintResponse>() { StatusCode = 200 };
+            // A printer that refuses the label throws, and the API's exception handler answers.
             string returned = _rawPrint.SendZPLToPrinter(printerName, Decodedraw);
 
+            _response.isSuccessfull = true;
             _response.statusMessage = returned;
             return _response;
         }
@@ -251,7 +253,7 @@ namespace RenvaVik.Parser.RequestParsers
         {
             if (string.IsNullOrEmpty(printConfig.RequestData.PrinterName) || printConfig.RequestData.IsDefaultPrinter == true)
             {
-                if (DefaultPrinter.ToUpper() == "Dorlafen Save as PDF".ToUpper())
+                if (DefaultPrinter?.ToUpper() == "Dorlafen Save as PDF".ToUpper())
                     printConfig.RequestType = RequestType.PrintToFile;
             }
             else
