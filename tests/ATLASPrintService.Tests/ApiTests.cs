@@ -188,6 +188,7 @@ namespace ATLASPrintService.Tests
             string a4 = _api.NewJob(() => _api.Print(0, Html, more: new JObject { ["DocumentPaperSize"] = "A4", ["DocumentPaperSource"] = "Cassette" }));
             Assert.Contains("%%DocumentMedia: A3 842 1190", a3);
             Assert.Contains("%%DocumentMedia: A4 595 842", a4);
+            Assert.Contains(" 612 792", _api.NewJob(() => _api.Print(0, Html, more: new JObject { ["DocumentPaperSize"] = "8.5x11" })));
 
             // 250 lines flow over five pages.
             string fivePages = "<html><body>" + string.Concat(Enumerable.Range(1, 250).Select(i => $"<p>Line {i}</p>")) + "</body></html>";
@@ -216,8 +217,10 @@ namespace ATLASPrintService.Tests
         [Fact]
         public void RawPrintLabelSendsTheDecodedLabelTextUnchanged()
         {
-            string job = _api.NewJob(() => _api.Post("print/RawPrintLabel", new JObject { ["RequestData"] = new JObject { ["PrinterName"] = "APS_Test_Printer", ["RawCommand"] = "^XA^FO50,50^FDA &amp; B^FS^XZ" } }));
+            Func<string, JObject> label = printer => _api.Post("print/RawPrintLabel", new JObject { ["RequestData"] = new JObject { ["PrinterName"] = printer, ["RawCommand"] = "^XA^FO50,50^FDA &amp; B^FS^XZ" } });
+            string job = _api.NewJob(() => Assert.True((bool)label("APS_Test_Printer")["isSuccessfull"]));
             Assert.Equal("^XA^FO50,50^FDA & B^FS^XZ", job);
+            Assert.False((bool)label("No_Such_Printer")["isSuccessfull"]);
         }
 
         [Fact]
@@ -269,6 +272,7 @@ namespace ATLASPrintService.Tests
             Assert.Equal("SP_ERR_004", (string)_api.Print(0, "not base64!", contentType: 1)["errorDetail"]["errorCode"]);
             Assert.Equal("SP_ERR_013", (string)_api.Print(1, Html, more: new JObject { ["PrintFileName"] = "/nonexistent/x" })["errorDetail"]["errorCode"]);
             Assert.Equal("SP_ERR_012", (string)_api.Print(1, Html, more: new JObject { ["PrintFileName"] = "/sys/x" })["errorDetail"]["errorCode"]);
+            Assert.Equal("SP_ERR_013", (string)_api.Print(1, Html, more: new JObject { ["PrintFileName"] = "/nonexistent/x", ["IsAsyncPrint"] = true })["errorDetail"]["errorCode"]);
             Assert.Equal("SP_ERR_007", (string)_api.Print(0, Html, printer: "No_Such_Printer")["errorDetail"]["errorCode"]);
             Assert.Equal("SP_ERR_007", (string)_api.Print(0, Html, printer: "No_Such_Printer", more: new JObject { ["IsAsyncPrint"] = true })["errorDetail"]["errorCode"]);
 

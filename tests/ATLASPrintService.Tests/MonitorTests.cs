@@ -65,6 +65,27 @@ namespace ATLASPrintService.Tests
         }
 
         [Fact]
+        public void DefaultsWithoutThePdfDirectoryMeanNotConfigured()
+        {
+            object config = Activator.CreateInstance(_configManagement, true);
+            FieldInfo port = _configManagement.GetField("port", BindingFlags.NonPublic | BindingFlags.Instance);
+            int listenerPort = Hosts.FreePort();
+            using (var listener = new System.Net.HttpListener())
+            {
+                listener.Prefixes.Add($"http://127.0.0.1:{listenerPort}/");
+                listener.Start();
+                listener.GetContextAsync().ContinueWith(t =>
+                {
+                    byte[] body = Encoding.UTF8.GetBytes("{\"isSuccessfull\":true,\"responseData\":[{\"Key\":\"DefaultPrinter\",\"Value\":\"APS_Test_Printer\"}]}");
+                    t.Result.Response.OutputStream.Write(body, 0, body.Length);
+                    t.Result.Response.Close();
+                });
+                port.SetValue(config, listenerPort.ToString());
+                Assert.Equal("", _configManagement.GetProperty("defaultPDFDirPath").GetValue(config));
+            }
+        }
+
+        [Fact]
         public void ValidateFolderExpandsVariablesAndNeedsAnExistingFolder()
         {
             object config = Activator.CreateInstance(_configManagement, true);

@@ -3,7 +3,6 @@ using System.IO;
 using System.IO.Packaging;
 using System.Linq;
 using System.Threading;
-using System.Xml.Linq;
 using Atlas.IT.Instrumentation.Communication.Data;
 using Brividor.Management.Client.Core.Model;
 using Brividor.Management.Client.Core.Repository;
@@ -70,7 +69,7 @@ namespace ATLASPrintService.Tests
         {
             using (var server = new ManagementServerProcess())
             {
-                using (var client = new ServerInventoryClient(server.Url, server.Url, "inventory-reader", "inventory-secret", Logger))
+                using (var client = new ServerInventoryClient(server.Url, server.Url, "inventory-reader", "inventory-secret"))
                 {
                     ProductInstance instance = client.GetClientByServerAndCacheName("labhost", "LABCACHE");
                     Assert.Equal(7, instance.Id);
@@ -79,8 +78,7 @@ namespace ATLASPrintService.Tests
                     Assert.Empty(client.GetAllAlertAgent());
                     Assert.ThrowsAny<Exception>(() => client.GetClientByServerAndCacheName("otherhost", "LABCACHE"));
                 }
-                using (var refused = new ServerInventoryClient(server.Url, server.Url, "inventory-reader", "wrong", Logger))
-                    Assert.Contains("401", Assert.ThrowsAny<Exception>(() => refused.GetAllAlertAgent()).Message);
+                Assert.StartsWith("Auth login failed", Assert.ThrowsAny<Exception>(() => new ServerInventoryClient(server.Url, server.Url, "inventory-reader", "wrong", Logger)).Message);
             }
         }
 
@@ -116,6 +114,11 @@ namespace ATLASPrintService.Tests
                     Assert.Equal(1, server.Count("logUploads"));
                 }
 
+                // Refused credentials put a client built without a logger in offline mode.
+                var refused = new ClientConfiguration(server.Url, "SdkTestService", SERVICE_TYPE.ATLAS_PRINT, server.Url) { Credentials = new ClientCredential { Id = config.Credentials.Id, OAuthClientId = config.Credentials.OAuthClientId, OAuthClientSecret = "wrong" } };
+                using (new ManagedServiceClient(refused))
+                    Assert.True(refused.OfflineMode);
+
                 var heartbeat = new HeartbeatService(config, new ServiceSubsystem { Id = 1, Type = SUBSYSTEM_TYPE.ATLASPRINTSERVICE_LISTENER, DisplayName = "listener" }, Logger);
                 heartbeat.SendHeartBeat(SUBSYSTEM_STATE.RUNNING, "beat");
                 Assert.True(Hosts.WaitFor(() => server.Count("subsystemStates", s => (string)s["Description"] == "beat") == 1, 10));
@@ -126,6 +129,11 @@ namespace ATLASPrintService.Tests
                     Assert.True(Hosts.WaitFor(() => server.Count("subsystemStates", s => (string)s["Description"] == "pulse") >= 2, 10));
                     stop.Cancel();
                 }
+                // Dispose ends a pulse that waits for its next beat at once.
+                heartbeat.StartAutoPulse(CancellationToken.None, 60000);
+                var watch = System.Diagnostics.Stopwatch.StartNew();
+                heartbeat.Dispose();
+                Assert.True(watch.Elapsed < TimeSpan.FromSeconds(5));
                 HeartbeatService.SendServiceState(config, SERVICE_STATE.STOPPED, "stopped by test");
                 Assert.Equal(1, server.Count("serviceStates", s => (string)s["Description"] == "stopped by test"));
             }
@@ -146,12 +154,13 @@ namespace ATLASPrintService.Tests
 
                 repository.DeletePastEventsDapperAsync(rows.Take(1)).Wait();
                 Assert.Equal("two", repository.RetrievePastEventsAsync(DateTime.UtcNow, CancellationToken.None).Result.Single().Message);
+                Assert.Empty(repository.RetrievePastEventsAsync(DateTime.UtcNow.AddMinutes(-1), CancellationToken.None).Result);
                 repository.VaccuumDatabase();
             }
         }
 
         [Fact]
-        public void InstrumentationHostKeepsTheNewestErrorsAndAppliesAnOfferedUpdate()
+        public void InstrumentationHostKeepsTheNewestErrorsAndRefusesAnUnsignedUpdate()
         {
             using (var server = new ManagementServerProcess())
             {
@@ -166,36 +175,13 @@ namespace ATLASPrintService.Tests
                 host.ClearErrors();
                 Assert.Empty(host.RetrieveErrors());
 
-                // A package whose configuration the ConfigMapping.xml merges with the installed one.
-                string package = Path.Combine(server.Dir, "update.zip");
-                using (Package zip = Package.Open(package, FileMode.Create))
-                {
-                    Action<string, string> add = (name, text) =>
-                    {
-                        using (var writer = new StreamWriter(zip.CreatePart(new Uri("/" + name, UriKind.Relative), "text/xml").GetStream()))
-                            writer.Write(text);
-                    };
-                    add("ATLASPrintService.exe.config", "<configuration><appSettings><add key=\"ListenerPort\" value=\"1\" /><add key=\"TenantURL\" value=\"packaged\" /><add key=\"PrinterPort\" value=\"3\" /></appSettings></configuration>");
-                    add("ATLASPrintService.ExceptionHandling.config", "<configuration><loggingConfiguration><categorySources><add name=\"Verbose\" switchValue=\"All\" /></categorySources></loggingConfiguration></configuration>");
-                    add("ConfigMapping.xml", "<ConfigMapping><ATLASPrintService.exe><EditConfigs path=\"configuration/appSettings\">"
-                        + "<add key=\"ListenerPort\" override=\"No\" /><add key=\"TenantURL\" value=\"mapped\" override=\"Yes\" /><add key=\"PrinterPort\" oldName=\"ListenerPort\" override=\"No\" />"
-                        + "</EditConfigs></ATLASPrintService.exe><ATLASPrintService.ExceptionHandling><EditConfigs path=\"configuration/loggingConfiguration/categorySources\">"
-                        + "<add name=\"Verbose\" switchValue=\"Off\" override=\"Yes\" /></EditConfigs></ATLASPrintService.ExceptionHandling></ConfigMapping>");
-                }
-                File.WriteAllText(Path.Combine(server.Dir, "updates.json"), "[{\"Id\":5,\"Version\":\"1.1.0.0\",\"IsActive\":true,\"Package\":\"update.zip\",\"ComputedFilesList\":\"a.dll,b.dll\",\"ConfigFilesList\":\"\"}]");
-
-                UpdateInfo update = host.RetrieveUpdate();
-                Assert.True(update.DoUpdate);
-                Assert.Equal("1.1.0.0", update.Version);
-                Assert.Equal(new[] { "a.dll", "b.dll" }, update.ComputedFiles);
-                XElement settings = XDocument.Load(Path.Combine(update.SourcePath, "ATLASPrintService.exe.config")).Root.Element("appSettings");
-                string installedPort = XDocument.Load(Path.Combine(Hosts.BuildDir, "ATLASPrintService.exe.config")).Root.Element("appSettings").Elements("add").First(e => (string)e.Attribute("key") == "ListenerPort").Attribute("value").Value;
-                Func<string, string> value = key => settings.Elements("add").First(e => (string)e.Attribute("key") == key).Attribute("value").Value;
-                Assert.Equal(installedPort, value("ListenerPort"));
-                Assert.Equal("mapped", value("TenantURL"));
-                Assert.Equal(installedPort, value("PrinterPort"));
-                Assert.Contains("switchValue=\"Off\"", File.ReadAllText(Path.Combine(update.SourcePath, "ATLASPrintService.ExceptionHandling.config")));
-                Assert.Equal("UPDATING", (string)server.State()["updateResults"].Last()["State"]);
+                // An update package that carries no signature is not extracted.
+                using (Package zip = Package.Open(Path.Combine(server.Dir, "update.zip"), FileMode.Create))
+                using (var writer = new StreamWriter(zip.CreatePart(new Uri("/ATLASPrintService.exe.config", UriKind.Relative), "text/xml").GetStream()))
+                    writer.Write("<configuration />");
+                File.WriteAllText(Path.Combine(server.Dir, "updates.json"), "[{\"Id\":5,\"Version\":\"1.1.0.0\",\"IsActive\":true,\"Package\":\"update.zip\",\"ComputedFilesList\":\"a.dll\",\"ConfigFilesList\":\"\"}]");
+                Assert.Null(host.RetrieveUpdate());
+                Assert.Equal(0, server.Count("updateResults"));
 
                 host.NotifyUpdateResult(new UpdateResult { UpdateId = "5", Result = UpdateResultType.SUCCESS, ResultText = "done" });
                 Assert.Equal("SUCCESS", (string)server.State()["updateResults"].Last()["State"]);

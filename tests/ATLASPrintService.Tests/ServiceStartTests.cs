@@ -5,6 +5,7 @@ using System.Net;
 using Brividor.Management.Client.Core.Service;
 using Brividor.Management.Shared.Models.Enums;
 using Brividor.Management.Shared.Models.ManagedService;
+using Brividor.Management.Shared.Models.Utils;
 using Xunit;
 
 namespace ATLASPrintService.Tests
@@ -33,11 +34,21 @@ namespace ATLASPrintService.Tests
                     Assert.True(Hosts.WaitFor(() => server.Count("serviceStates", s => (int)s["State"] == (int)SERVICE_STATE.STOPPED) == start, 40));
                 }
 
-                // Known to the server but without its stored credential, the service refuses to start.
-                File.Delete(Path.Combine(new ClientConfiguration(server.Url, "ATLASPrintService", SERVICE_TYPE.ATLAS_PRINT, server.Url).RuntimeDirectory, "secret.key"));
+                // A subsystem the server no longer lists loses its cached copy, so an offline start does not run it.
+                string runtime = new ClientConfiguration(server.Url, "ATLASPrintService", SERVICE_TYPE.ATLAS_PRINT, server.Url).RuntimeDirectory;
+                string cached = Path.Combine(runtime, CONSTANTS.SUBSYSTEM_DIRECTORY, "subsystems_ATLAS Print Service Listener.json");
+                Assert.True(File.Exists(cached));
+                File.WriteAllText(Path.Combine(server.Dir, "subsystems.json"), "[]");
                 Hosts.Mono(dir, "mono-service", $"-l:{dir}/aps.lock -d:{dir} -m:ATLASPrintService ATLASPrintService.exe").WaitForExit();
-                Assert.True(Hosts.WaitFor(() => server.Calls("service/search") == 3, 30));
-                Assert.False(Hosts.WaitFor(() => server.Calls("/runtime") == 2 || server.Calls("POST /api/v1/service ") == 2, 5));
+                Assert.True(Hosts.WaitFor(() => !File.Exists(cached), 60));
+                Process.Start("kill", File.ReadAllText(Path.Combine(dir, "aps.lock")).Trim()).WaitForExit();
+                Assert.True(Hosts.WaitFor(() => server.Count("serviceStates", s => (int)s["State"] == (int)SERVICE_STATE.STOPPED) == 3, 40));
+
+                // Known to the server but without its stored credential, the service refuses to start.
+                File.Delete(Path.Combine(runtime, "secret.key"));
+                Hosts.Mono(dir, "mono-service", $"-l:{dir}/aps.lock -d:{dir} -m:ATLASPrintService ATLASPrintService.exe").WaitForExit();
+                Assert.True(Hosts.WaitFor(() => server.Calls("service/search") == 4, 30));
+                Assert.False(Hosts.WaitFor(() => server.Calls("/runtime") == 3 || server.Calls("POST /api/v1/service ") == 2, 5));
                 Assert.Equal(1, server.Count("services"));
             }
         }

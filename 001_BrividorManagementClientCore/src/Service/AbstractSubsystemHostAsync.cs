@@ -169,8 +169,9 @@ namespace Brividor.Management.Client.Core.Service
                                 // so an offline pass does not start them again.
                                 read_subsystemFiles().Except(pending_subsystems, new ServiceSubsystemEqualityComparer()).ToList().ForEach(delete_subsystemFile);
 
-                                // Each downloaded subsystem overwrites its cache file, which is
-                                // keyed by Id.
+                                // Each downloaded subsystem overwrites its cache file. The file is
+                                // keyed by DisplayName, so two subsystems with the same
+                                // DisplayName share one file.
                                 pending_subsystems.ForEach(subsystem =>
                                 {
                                     save_subsystemFile(subsystem);
@@ -582,7 +583,7 @@ namespace Brividor.Management.Client.Core.Service
                 Directory.CreateDirectory(dir);
             }
 
-            var file = "subsystems_" + subsystem.Id + ".json";
+            var file = "subsystems_" + subsystem.DisplayName + ".json";
             _logger.LogMessage($"Save Subsystem :{file}");
             _logger.Verbose($"Write subsystem {subsystem.Name} to disk ({file}).");
 
@@ -617,7 +618,7 @@ namespace Brividor.Management.Client.Core.Service
                 Directory.CreateDirectory(dir);
             }
 
-            var file = "subsystems_" + subsystem.Id + ".json";
+            var file = "subsystems_" + subsystem.DisplayName + ".json";
             if (!isDirectChild(dir, Path.Combine(dir, file)))
             {
                 _logger.Error($"Unable to delete subsystem file: {file} is not a file name in directory: {dir}");
