@@ -76,13 +76,15 @@ namespace ATLASPrintService.Tests
         public readonly int Port = Hosts.FreePort();
 
         public readonly ConcurrentQueue<string> Output = new ConcurrentQueue<string>();
-        // The services started against this server store their credential in the machine's own folder: keep the one found there.
+        // The services started against this server store their credential in the machine's own folder: keep the one found there,
+        // and start without it, since another server's credential is refused here.
         private readonly string _secret = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Example Vendor", "ATLASPrintService", "secret.key");
         private readonly byte[] _savedSecret;
 
         public ManagementServerProcess()
         {
             _savedSecret = File.Exists(_secret) ? File.ReadAllBytes(_secret) : null;
+            File.Delete(_secret);
             _process = Hosts.Mono(Dir, "mono", "ManagementServer.exe " + Port, Output);
             Hosts.WaitFor(() => Output.Any(l => l.Contains("listening")), 20);
         }
