@@ -329,12 +329,7 @@ namespace Brividor.Management.ClientSDK.Http
                 // Blocks on the async token request. The lock covers only the replacement of
                 // _token and _loginTime, not the expiry check before it, so two threads may both
                 // log in one after the other.
-                var token = tClient.RequestClientCredentialsTokenAsync("api api.alert").Result;
-                if (token.IsError)
-                {
-                    throw new Exception($"Auth login failed: {token.Error}", token.Exception);
-                }
-                _token = token;
+                _token = tClient.RequestClientCredentialsTokenAsync("api api.alert").Result.ThrowIfError();
                 // The expiry window is counted from the moment the response arrived, not from when
                 // the server issued the token, which keeps the estimate on the early side.
                 _loginTime = DateTime.Now;

@@ -139,12 +139,7 @@ namespace Brividor.Management.ClientSDK.Http
 
                 // Blocks on the async token request because callers here are synchronous; the
                 // scope string "api api.service" selects the service API.
-                var token = client.RequestClientCredentialsTokenAsync("api api.service").Result;
-                if (token.IsError)
-                {
-                    throw new Exception($"Auth login failed: {token.Error}", token.Exception);
-                }
-                _token = token;
+                _token = client.RequestClientCredentialsTokenAsync("api api.service").Result.ThrowIfError();
 
                 _loginTime = DateTime.Now;
             }

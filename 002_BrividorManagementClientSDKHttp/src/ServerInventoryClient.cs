@@ -209,12 +209,7 @@ namespace Brividor.Management.ClientSDK.Http
 
                 // Requests the "api api.server" scope, which differs from the service client's
                 // scope.
-                var token = client.RequestClientCredentialsTokenAsync("api api.server").Result;
-                if (token.IsError)
-                {
-                    throw new Exception($"Auth login failed: {token.Error}", token.Exception);
-                }
-                _token = token;
+                _token = client.RequestClientCredentialsTokenAsync("api api.server").Result.ThrowIfError();
 
                 _loginTime = DateTime.Now;
             }

@@ -179,7 +179,10 @@ namespace Brividor.Management.Client.Core.Service
 
             // A loop still running after the wait keeps its source.
             if (_autoPulseTask == null || _autoPulseTask.IsCompleted)
+            {
                 _tks?.Dispose();
+                _tks = null;
+            }
         }
 
         public void Dispose()

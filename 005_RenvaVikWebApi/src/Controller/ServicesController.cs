@@ -67,9 +67,10 @@ namespace RenvaVik.WebApi.Controller
                     else
                     {
                         var _configFile = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-                        if (_configFile.AppSettings.Settings[SPSDefaultValue.Key.Trim()] == null)
+                        var setting = _configFile.AppSettings.Settings[SPSDefaultValue.Key.Trim()];
+                        if (setting == null)
                             throw new ArgumentException("No SPS Default named " + SPSDefaultValue.Key.Trim());
-                        _configFile.AppSettings.Settings[SPSDefaultValue.Key.Trim()].Value = SPSDefaultValue.Value;
+                        setting.Value = SPSDefaultValue.Value;
                         _configFile.Save(ConfigurationSaveMode.Modified);
 
                         ConfigurationManager.RefreshSection("appSettings");
