@@ -5,7 +5,7 @@ using System.Text;
 using Atlas.IT.Instrumentation.Communication.Data;
 using Atlas.IT.Instrumentation.Data;
 
-namespace Atlas.IT.Intrumentation
+namespace Atlas.IT.Instrumentation
 {
   public partial class Win32Agent
   {

@@ -10,13 +10,12 @@ using System.Net.Mail;
 using System.Net;
 using System.Diagnostics;
 using System.Collections;
-using Atlas.IT.Instrumentation;
 using Atlas.IT.Instrumentation.Data;
 using System.Threading;
 using Atlas.IT.Instrumentation.Communication.Data;
 using Atlas.IT.Instrumentation.Communication;
 
-namespace Atlas.IT.Intrumentation
+namespace Atlas.IT.Instrumentation
 {
   [ManagementEntity(Name = "Win32_Agent")]
   public partial class Win32Agent
