@@ -1,6 +1,6 @@
 // Stand-in for the print queue's SQL Server (a database server is not rebuilt): a console program on
 // 127.0.0.1:<port> that speaks enough TDS for System.Data.SqlClient to log in without encryption and
-// to run RPC calls of the four stored procedures of 013_RenvaVikDAL/sql/APSQueue.sql, with the same
+// to run RPC calls of the four stored procedures of RenvaVik.DAL/sql/APSQueue.sql, with the same
 // behaviour, on rows kept in queue.json beside it (a restart keeps the queue). Any other request
 // gets a TDS error. Each call is logged on its console.
 using System;
