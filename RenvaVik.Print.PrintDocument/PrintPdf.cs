@@ -157,7 +157,6 @@ namespace RenvaVik.Print.PrintDocument
             PDFPrinter1.PrintError += PDFPrinter1_PrintError;
             PDFPrinter1.RenderError += PDFPrinter1_RenderError;
             PDFPrinter1.AfterPrintPage += PDFPrinter1_AfterPrintPage;
-            string output = string.Empty;
             PDFPrinter1.PrintOptions = printersettings;
             printOutput = CallToPrinter();
             PDFPrinter1.CloseDocument();
@@ -359,7 +358,7 @@ namespace RenvaVik.Print.PrintDocument
         private void PDFPrinter1_AfterPrintPage(object sender, int pageNumber, PrintPageEventArgs e)
         {
             printOutput = "\r" + "Printing page #" + pageNumber.ToString();
-            _logger.Verbose("" + printOutput);
+            _logger.Verbose(printOutput);
         }
         #endregion EventHandling
 
@@ -374,15 +373,14 @@ namespace RenvaVik.Print.PrintDocument
                 string username = GetUserName();
                 _logger.Verbose("Username :" + username);
                 string machineName = Environment.MachineName;
-                string securityIdentifier = string.Empty;
-                securityIdentifier = new NTAccount(username).Translate(typeof(SecurityIdentifier)).ToString();
+                string securityIdentifier = new NTAccount(username).Translate(typeof(SecurityIdentifier)).ToString();
                 _logger.Verbose("SID :" + securityIdentifier);
                 ManagementScope scope = new ManagementScope(@"\\" + machineName + @"\root\default");
                 ManagementPath path = new ManagementPath("StdRegProv");
                 ManagementClass registry = new ManagementClass(scope, path, null);
                 String strKeyPath = @"SOFTWARE\\Microsoft\\Windows NT\\CurrentVersion\\Print\\Providers\\Client Side Rendering Print Provider\\" + securityIdentifier + @"\Printers\Connections";
                 object[] parameters = new object[] { HIVE_HKCU, strKeyPath, null };
-                uint result1 = (uint)registry.InvokeMethod("EnumKey", parameters);
+                registry.InvokeMethod("EnumKey", parameters);
                 if (parameters[2] != null)
                 {
                     string[] keys = parameters[2] as string[];
@@ -420,7 +418,7 @@ namespace RenvaVik.Print.PrintDocument
             }
 
             // Add Virtual Printer
-            _Printers.printers.Insert(0, "Dorlafen Save as PDF");
+            _Printers.printers.Insert(0, PrinterConstants.SPSVirtualPrinter);
             _logger.Verbose("Added Virtual printer :" + string.Join(",", _Printers.printers.ToArray()));
             return _Printers;
         }
@@ -431,21 +429,21 @@ namespace RenvaVik.Print.PrintDocument
 
         private void MapPrintConfig(PrintConfiguration printConfig)
         {
-            StringBuilder sbrHighestpapersize = new StringBuilder();
+            StringBuilder sbrPrintSettings = new StringBuilder();
             Regex regexPaperName = new Regex("^(\\d*\\.?\\d+[Xx]\\d*\\.?\\d+)$");
             try
             {
                 fileName = printConfig.PrintFileName;
                 printersettings = new PrinterSettings();
                 PaperSize paperSize = new PaperSize();
-                sbrHighestpapersize.AppendLine("Report Type : " + printConfig.ReportType);
-                sbrHighestpapersize.AppendLine("Site ID : " + printConfig.SiteID);
-                sbrHighestpapersize.AppendLine("Lab Works User ID : " + printConfig.LWUserID);
-                sbrHighestpapersize.AppendLine("Lab Works Order No. : " + printConfig.OrderNo);
-                int doc1 = 1;
+                sbrPrintSettings.AppendLine("Report Type : " + printConfig.ReportType);
+                sbrPrintSettings.AppendLine("Site ID : " + printConfig.SiteID);
+                sbrPrintSettings.AppendLine("Lab Works User ID : " + printConfig.LWUserID);
+                sbrPrintSettings.AppendLine("Lab Works Order No. : " + printConfig.OrderNo);
+                int printMeasure = 1;
                 if (printConfig.PrintMeasure != 1)
                 {
-                    doc1 = printConfig.PrintMeasure;
+                    printMeasure = printConfig.PrintMeasure;
                 }
                 int paperSizeMeasure = 100;
                 if (printConfig.PaperSizeMeasure != 100)
@@ -457,7 +455,7 @@ namespace RenvaVik.Print.PrintDocument
                 {
                     printersettings.Copies = printConfig.Copies;
                 }
-                sbrHighestpapersize.AppendLine("No of copies : " + printConfig.Copies);
+                sbrPrintSettings.AppendLine("No of copies : " + printConfig.Copies);
 
                 // Printer Name as default printer when IsDefaultPrinter flag is set
                 if (printConfig.IsDefaultPrinter || string.IsNullOrWhiteSpace(printConfig.PrinterName))
@@ -471,15 +469,15 @@ namespace RenvaVik.Print.PrintDocument
                     {
                         _logger.Warning("Using Default printer: " + DefaultPrinter);
                         // The virtual printer is no device: Mono cannot load printer settings for an unknown name.
-                        if (DefaultPrinter.ToUpper() != "Dorlafen Save as PDF".ToUpper())
+                        if (DefaultPrinter.ToUpper() != PrinterConstants.SPSVirtualPrinter.ToUpper())
                             SetPrinterName(DefaultPrinter);
                     }
                 }
-                else if (printConfig.PrinterName.ToUpper() != "Dorlafen Save as PDF".ToUpper())
+                else if (printConfig.PrinterName.ToUpper() != PrinterConstants.SPSVirtualPrinter.ToUpper())
                 {
                     SetPrinterName(printConfig.PrinterName);
                 }
-                sbrHighestpapersize.AppendLine("Printer name : " + printConfig.PrinterName);
+                sbrPrintSettings.AppendLine("Printer name : " + printConfig.PrinterName);
 
                 // Print Range
                 switch (printConfig.DocumentPrintRange.ToString())
@@ -497,21 +495,21 @@ namespace RenvaVik.Print.PrintDocument
                         printersettings.PrintRange = System.Drawing.Printing.PrintRange.CurrentPage;
                         break;
                 }
-                sbrHighestpapersize.AppendLine("Print Range : " + printConfig.DocumentPrintRange.ToString());
+                sbrPrintSettings.AppendLine("Print Range : " + printConfig.DocumentPrintRange.ToString());
 
                 // Collate
                 printersettings.Collate = printConfig.IsCollate;
-                sbrHighestpapersize.AppendLine("Collate : " + printConfig.IsCollate.ToString());
+                sbrPrintSettings.AppendLine("Collate : " + printConfig.IsCollate.ToString());
 
                 // Margins
-                printersettings.DefaultPageSettings.Margins.Left = Convert.ToInt32(printConfig.LeftMargin * doc1);
-                sbrHighestpapersize.AppendLine("LeftMargin : " + Convert.ToInt32(printConfig.LeftMargin * doc1));
-                printersettings.DefaultPageSettings.Margins.Top = Convert.ToInt32(printConfig.TopMargin * doc1);
-                sbrHighestpapersize.AppendLine("TopMargin : " + Convert.ToInt32(printConfig.TopMargin * doc1));
-                printersettings.DefaultPageSettings.Margins.Right = Convert.ToInt32(printConfig.RightMargin * doc1);
-                sbrHighestpapersize.AppendLine("RightMargin : " + Convert.ToInt32(printConfig.RightMargin * doc1));
-                printersettings.DefaultPageSettings.Margins.Bottom = Convert.ToInt32(printConfig.BottomMargin * doc1);
-                sbrHighestpapersize.AppendLine("BottomMargin : " + Convert.ToInt32(printConfig.BottomMargin * doc1));
+                printersettings.DefaultPageSettings.Margins.Left = Convert.ToInt32(printConfig.LeftMargin * printMeasure);
+                sbrPrintSettings.AppendLine("LeftMargin : " + Convert.ToInt32(printConfig.LeftMargin * printMeasure));
+                printersettings.DefaultPageSettings.Margins.Top = Convert.ToInt32(printConfig.TopMargin * printMeasure);
+                sbrPrintSettings.AppendLine("TopMargin : " + Convert.ToInt32(printConfig.TopMargin * printMeasure));
+                printersettings.DefaultPageSettings.Margins.Right = Convert.ToInt32(printConfig.RightMargin * printMeasure);
+                sbrPrintSettings.AppendLine("RightMargin : " + Convert.ToInt32(printConfig.RightMargin * printMeasure));
+                printersettings.DefaultPageSettings.Margins.Bottom = Convert.ToInt32(printConfig.BottomMargin * printMeasure);
+                sbrPrintSettings.AppendLine("BottomMargin : " + Convert.ToInt32(printConfig.BottomMargin * printMeasure));
 
                 // PrintToFile
                 printersettings.PrintToFile = printConfig.IsPrintToFile;
@@ -521,14 +519,14 @@ namespace RenvaVik.Print.PrintDocument
                 {
                     PDFPrinter1.SelectedPages = printConfig.SelectedPages;
                 }
-                sbrHighestpapersize.AppendLine("Selected Pages : " + printConfig.SelectedPages);
+                sbrPrintSettings.AppendLine("Selected Pages : " + printConfig.SelectedPages);
                 // AutoCenter
                 PDFPrinter1.AutoCenter = printConfig.IsAutoCenter;
-                sbrHighestpapersize.AppendLine("AutoCenter  : " + PDFPrinter1.AutoCenter.ToString());
+                sbrPrintSettings.AppendLine("AutoCenter  : " + PDFPrinter1.AutoCenter.ToString());
 
                 // AutoRotate
                 PDFPrinter1.AutoRotate = printConfig.IsAutoRotate;
-                sbrHighestpapersize.AppendLine("AutoRotate  : " + PDFPrinter1.AutoRotate.ToString());
+                sbrPrintSettings.AppendLine("AutoRotate  : " + PDFPrinter1.AutoRotate.ToString());
 
                 // Printer settings to use metafile rendering
                 PDFPrinter1.Preferences.UseMetaFile = printConfig.UseMetaFile;
@@ -546,7 +544,7 @@ namespace RenvaVik.Print.PrintDocument
                         PDFPrinter1.PageScaleType = PrintScaleType.None;
                         break;
                 }
-                sbrHighestpapersize.AppendLine("DocumentPageScaleType : " + PDFPrinter1.PageScaleType.ToString());
+                sbrPrintSettings.AppendLine("DocumentPageScaleType : " + PDFPrinter1.PageScaleType.ToString());
 
                 printersettings.DefaultPageSettings.PaperSource = new PaperSource();
                 string paperSourceKind = "";
@@ -603,10 +601,10 @@ namespace RenvaVik.Print.PrintDocument
                             printersettings.DefaultPageSettings.PaperSource.RawKind = (int)PaperSourceKind.Custom;
                             break;
                         default:
-                            System.Drawing.Printing.PrintDocument document1 = new System.Drawing.Printing.PrintDocument();
-                            document1.PrinterSettings.PrinterName = printersettings.PrinterName;
+                            System.Drawing.Printing.PrintDocument printerDocument = new System.Drawing.Printing.PrintDocument();
+                            printerDocument.PrinterSettings.PrinterName = printersettings.PrinterName;
                             PaperSource sourceToSet = null;
-                            foreach (PaperSource source in document1.PrinterSettings.PaperSources)
+                            foreach (PaperSource source in printerDocument.PrinterSettings.PaperSources)
                             {
                                 if (source.SourceName.Trim().ToUpper().Equals(printConfig.DocumentPaperSource.ToUpper()))
                                 {
@@ -616,8 +614,7 @@ namespace RenvaVik.Print.PrintDocument
                             }
                             if (sourceToSet != null)
                             {
-                                var getKind = sourceToSet.RawKind;
-                                printersettings.DefaultPageSettings.PaperSource.RawKind = getKind;
+                                printersettings.DefaultPageSettings.PaperSource.RawKind = sourceToSet.RawKind;
                             }
                             else
                             {
@@ -627,14 +624,14 @@ namespace RenvaVik.Print.PrintDocument
                             break;
                     }
                 }
-                sbrHighestpapersize.AppendLine("PaperSourceKind : " + paperSourceKind);
+                sbrPrintSettings.AppendLine("PaperSourceKind : " + paperSourceKind);
                 int paperKind = -1;
                 int paperHeight = -1;
                 int paperWidth = -1;
                 string paperName = "";
 
 
-                if ((printConfig.IsDefaultPrinter || string.IsNullOrEmpty(printConfig.PrinterName)) && (!string.IsNullOrWhiteSpace(DefaultPrinter) && DefaultPrinter.ToUpper() != "Dorlafen Save as PDF".ToUpper()) || (!printConfig.IsDefaultPrinter && !string.IsNullOrEmpty(printConfig.PrinterName) && printConfig.PrinterName.ToUpper() != "Dorlafen Save as PDF".ToUpper()))
+                if ((printConfig.IsDefaultPrinter || string.IsNullOrEmpty(printConfig.PrinterName)) && (!string.IsNullOrWhiteSpace(DefaultPrinter) && DefaultPrinter.ToUpper() != PrinterConstants.SPSVirtualPrinter.ToUpper()) || (!printConfig.IsDefaultPrinter && !string.IsNullOrEmpty(printConfig.PrinterName) && printConfig.PrinterName.ToUpper() != PrinterConstants.SPSVirtualPrinter.ToUpper()))
                 {
                     // Document Paper Size
                     if (!String.IsNullOrWhiteSpace(printConfig.DocumentPaperSize))
@@ -660,29 +657,29 @@ namespace RenvaVik.Print.PrintDocument
                             else
                             {
                                 // Due to print driver issue, the Papersize is need to be created here. As only the Pages with same Papersize are printed
-                                PaperSize papersize2 = printersettings.PaperSizes.Cast<PaperSize>().FirstOrDefault(size => size.PaperName.Split()[0] == printConfig.DocumentPaperSize);
-                                if (papersize2 == null)
+                                PaperSize namedPaperSize = printersettings.PaperSizes.Cast<PaperSize>().FirstOrDefault(size => size.PaperName.Split()[0] == printConfig.DocumentPaperSize);
+                                if (namedPaperSize == null)
                                 {
                                     paperSize.RawKind = (int)value;
                                 }
                                 else
                                 {
-                                    paperSize = papersize2;
+                                    paperSize = namedPaperSize;
                                 }
                             }
                         }
                         else if (regexPaperName.IsMatch(printConfig.DocumentPaperSize.Replace("\"", "").ToUpper()))
                         {
                             paperSize.RawKind = (int)PaperKind.Custom;
-                            String paperName1 = printConfig.DocumentPaperSize.Replace("\"", "").ToUpper();
-                            paperSize.Height = (int)(Convert.ToDouble(paperName1.Split('X')[1]) * paperSizeMeasure);
-                            paperSize.Width = (int)(Convert.ToDouble(paperName1.Split('X')[0]) * paperSizeMeasure);
+                            String customPaperName = printConfig.DocumentPaperSize.Replace("\"", "").ToUpper();
+                            paperSize.Height = (int)(Convert.ToDouble(customPaperName.Split('X')[1]) * paperSizeMeasure);
+                            paperSize.Width = (int)(Convert.ToDouble(customPaperName.Split('X')[0]) * paperSizeMeasure);
                         }
                         else
                         {
                             // Due to print driver issue, the Papersize is need to be created here. As only the Pages with same Papersize are printed
-                            PaperSize papersize1 = printersettings.PaperSizes.Cast<PaperSize>().FirstOrDefault(size => size.PaperName.ToString() == printConfig.DocumentPaperSize);
-                            if (papersize1 == null)
+                            PaperSize installedPaperSize = printersettings.PaperSizes.Cast<PaperSize>().FirstOrDefault(size => size.PaperName.ToString() == printConfig.DocumentPaperSize);
+                            if (installedPaperSize == null)
                             {
                                 paperKind = 0;
                                 paperHeight = printersettings.DefaultPageSettings.Bounds.Height;
@@ -693,7 +690,7 @@ namespace RenvaVik.Print.PrintDocument
                             }
                             else
                             {
-                                paperSize = papersize1;
+                                paperSize = installedPaperSize;
                             }
                         }
                     }
@@ -708,9 +705,9 @@ namespace RenvaVik.Print.PrintDocument
                         paperSize.Width = paperWidth;
                         paperSize.PaperName = paperName;
                     }
-                    sbrHighestpapersize.AppendLine("PaperSize : " + paperKind);
-                    sbrHighestpapersize.AppendLine("PaperHeight : " + paperHeight);
-                    sbrHighestpapersize.AppendLine("PaperWidth : " + paperWidth);
+                    sbrPrintSettings.AppendLine("PaperSize : " + paperKind);
+                    sbrPrintSettings.AppendLine("PaperHeight : " + paperHeight);
+                    sbrPrintSettings.AppendLine("PaperWidth : " + paperWidth);
                     printersettings.DefaultPageSettings.PaperSize = paperSize;
                 }
 
@@ -736,7 +733,7 @@ namespace RenvaVik.Print.PrintDocument
             }
             finally
             {
-                _logger.Verbose("" + sbrHighestpapersize.ToString());
+                _logger.Verbose(sbrPrintSettings.ToString());
             }
         }
 
@@ -758,7 +755,7 @@ namespace RenvaVik.Print.PrintDocument
             foreach (ManagementObject mo in moc)
             {
                 string[] o = new String[] { String.Empty, String.Empty };
-                if (Convert.ToInt32(mo.InvokeMethod("GetOwner", (object[])o)) == 0)
+                if (Convert.ToInt32(mo.InvokeMethod("GetOwner", o)) == 0)
                     return o[1] + "\\" + o[0];
             }
             return OWNER;
@@ -771,7 +768,7 @@ namespace RenvaVik.Print.PrintDocument
                 printerName = DefaultPrinter;
             }
             //--> Returning True when virtual printer is getting used.
-            if (printerName.ToUpper() == "DORLAFEN SAVE AS PDF")
+            if (printerName.ToUpper() == PrinterConstants.SPSVirtualPrinter.ToUpper())
             {
                 return true;
             }
