@@ -26,7 +26,7 @@ namespace RenvaVik.WebApi.Controller
             this._requestParser = requestParser;
             this._printQueueDBSvc = printQueueDBSvc;
 
-            if (RenvaVikExceptionHandler._exception == null) RenvaVikExceptionHandler._exception = exceptionHandler;
+            if (RenvaVikExceptionHandler._exceptionHandler == null) RenvaVikExceptionHandler._exceptionHandler = exceptionHandler;
         }
 
         /// <summary>
@@ -42,7 +42,7 @@ namespace RenvaVik.WebApi.Controller
             _response.isSuccessfull = true;
             _response.StatusCode = 200;
 
-            _logger.Verbose(String.Format("Response values are set"));
+            _logger.Verbose("Response values are set");
 
             _logger.LogMessage("Status request returned..", Brividor.Management.Shared.Models.Enums.LogCategory.Information);
             return _response;
@@ -124,7 +124,7 @@ namespace RenvaVik.WebApi.Controller
                 }
                 catch (Exception ex)
                 {
-                    _logger.Error(ex.Message.ToString());
+                    _logger.Error(ex.Message);
                     throw new Exception("PrintQueueError");
                 }
             }
@@ -185,7 +185,7 @@ namespace RenvaVik.WebApi.Controller
             _printConfig.RequestData.AvailableMaxHeight = 793;
             _printConfig.RequestData.DocumentPaperSize = "Letter";
 
-            if (_printConfig.RequestData.PrinterName.ToUpper() == "Dorlafen Save as PDF".ToUpper())
+            if (_printConfig.RequestData.PrinterName.ToUpper() == PrinterConstants.SPSVirtualPrinter.ToUpper())
             {
                 _printConfig.RequestData.IsPrintToFile = true;
             }

@@ -22,7 +22,7 @@ namespace RenvaVik.WebApi.Controller
             this._logger = logger;
             this._requestParser = requestParser;
 
-            if (RenvaVikExceptionHandler._exception == null) RenvaVikExceptionHandler._exception = exceptionHandler;
+            if (RenvaVikExceptionHandler._exceptionHandler == null) RenvaVikExceptionHandler._exceptionHandler = exceptionHandler;
         }
 
         [HttpGet]

@@ -10,22 +10,22 @@ namespace RenvaVik.WebApi.Util
 {
     public class RenvaVikExceptionHandler : ExceptionHandler
     {
-        public static RenvaVik.Common.Interfaces.IExceptionHandler _exception;
+        public static RenvaVik.Common.Interfaces.IExceptionHandler _exceptionHandler;
         /// <summary>
         /// Handles the exception.
         /// </summary>
         /// <param name="context">The context.</param>
         public override void Handle(ExceptionHandlerContext context)
         {
-            string[] iError = _exception.HandleException(context.Exception).Split(new string[] { ": " }, StringSplitOptions.RemoveEmptyEntries);
+            string[] errorParts = _exceptionHandler.HandleException(context.Exception).Split(new string[] { ": " }, StringSplitOptions.RemoveEmptyEntries);
             ErrorData errDet = new ErrorData();
-            errDet.errorCode = iError[0];
-            errDet.errorMessage = iError[1];
+            errDet.errorCode = errorParts[0];
+            errDet.errorMessage = errorParts[1];
 
             Response<Printer> resp = new Response<Printer>()
             {
                 StatusCode = 500,
-                statusMessage = iError[1],
+                statusMessage = errorParts[1],
                 isSuccessfull = false,
                 responseData = null,
                 errorDetail = errDet
