@@ -38,7 +38,7 @@ namespace RenvaVik.Parser.PrintQueue
         CancellationToken cancellationTokenAPS;
 
         private ILogger _logger;
-        private IExceptionHandler _exception;
+        private IExceptionHandler _exceptionHandler;
         private IRequestParser _requestParser;
         private IPrintQueueDBSvc _printQueueDBSvc;
 
@@ -47,7 +47,7 @@ namespace RenvaVik.Parser.PrintQueue
             _logger = logger;
             _requestParser = requestParser;
             _printQueueDBSvc = printQueueDBSvc;
-            _exception = exceptionHandler;
+            _exceptionHandler = exceptionHandler;
         }
         /// <summary>
         /// Drains the in-memory queue. Each job is retried until it succeeds or its retry count
@@ -61,7 +61,7 @@ namespace RenvaVik.Parser.PrintQueue
                 {
                     if (_printRequestQueue.Count > 0)
                     {
-                        PrintRequestQueue<Request<PrintConfiguration>> printRequest = new PrintRequestQueue<Request<PrintConfiguration>>();
+                        PrintRequestQueue<Request<PrintConfiguration>> printRequest;
                         PrintRequestQueueLog<Request<PrintConfiguration>> printResponse = new PrintRequestQueueLog<Request<PrintConfiguration>>();
                         if (_printRequestQueue.TryDequeue(out printRequest))
                         {
@@ -179,7 +179,7 @@ namespace RenvaVik.Parser.PrintQueue
                 QueuedPrintRequest queuedPrintRequest = _printQueueDBSvc.FetchPrintRequest(0, 1);
                 if (queuedPrintRequest.PrintRequest != null)
                 {
-                    PrintRequestQueue<Request<PrintConfiguration>> queuedPrintRequestData = new PrintRequestQueue<Request<PrintConfiguration>>();
+                    PrintRequestQueue<Request<PrintConfiguration>> queuedPrintRequestData;
                     // The stored JSON is trusted only for the request body. Id, retry count and
                     // status are overwritten from the database row.
                     queuedPrintRequestData = JsonConvert.DeserializeObject<PrintRequestQueue<Request<PrintConfiguration>>>(Convert.ToString(queuedPrintRequest.PrintRequest));
@@ -201,7 +201,7 @@ namespace RenvaVik.Parser.PrintQueue
         {
             // Expects the handler to return "code: message". Without ": " in it, errStr[1] throws,
             // and the outer catch then logs the failure.
-            string[] errStr = _exception.HandleException(excep).Split(new string[] { ": " }, StringSplitOptions.RemoveEmptyEntries);
+            string[] errStr = _exceptionHandler.HandleException(excep).Split(new string[] { ": " }, StringSplitOptions.RemoveEmptyEntries);
             ErrorData errorData = new ErrorData();
             errorData.errorCode = errStr[0];
             errorData.errorMessage = errStr[1];

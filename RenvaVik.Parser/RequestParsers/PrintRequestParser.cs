@@ -245,7 +245,7 @@ namespace RenvaVik.Parser.RequestParsers
         }
 
         /// <summary>
-        /// Sends requests for the save-as-PDF printer to SaveToPDF. That happens when the printer
+        /// Sends requests for the save-as-PDF printer to PrintToFile. That happens when the printer
         /// is named explicitly, or when the default printer is used and it is that printer. The
         /// name is matched case-insensitively. The same request object is changed and returned.
         /// </summary>
@@ -253,12 +253,12 @@ namespace RenvaVik.Parser.RequestParsers
         {
             if (string.IsNullOrEmpty(printConfig.RequestData.PrinterName) || printConfig.RequestData.IsDefaultPrinter == true)
             {
-                if (DefaultPrinter?.ToUpper() == "Dorlafen Save as PDF".ToUpper())
+                if (DefaultPrinter?.ToUpper() == PrinterConstants.SPSVirtualPrinter.ToUpper())
                     printConfig.RequestType = RequestType.PrintToFile;
             }
             else
             {
-                if (printConfig.RequestData.PrinterName.ToUpper() == "Dorlafen Save as PDF".ToUpper())
+                if (printConfig.RequestData.PrinterName.ToUpper() == PrinterConstants.SPSVirtualPrinter.ToUpper())
                     printConfig.RequestType = RequestType.PrintToFile;
             }
             return printConfig;
