@@ -213,7 +213,7 @@ namespace Brividor.Management.Client.Core.Service
                             throw;
                         }
 
-                        // The refresh interval comes only from a SILENT_PRINTER subsystem's
+                        // The refresh interval comes only from an ATLASPRINTSERVICE_LISTENER subsystem's
                         // HeartBeatInterval, cut to whole seconds and then turned into
                         // milliseconds. For example, 90.7 s becomes 90 and then 90000 ms. If there
                         // is no such subsystem, or the download fails before one is read, the

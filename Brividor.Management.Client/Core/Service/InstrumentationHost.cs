@@ -255,7 +255,7 @@ namespace Brividor.Management.Client.Core.Service
 					var notificationResult = new UpdateResult();
 					notificationResult.UpdateId = $"{info.Id}";
 					notificationResult.Result = UpdateResultType.UPDATING;
-					notificationResult.ResultText = $"Agent is updating.";
+					notificationResult.ResultText = "Agent is updating.";
 					notificationResult.Exception = null;
 					notificationResult.PackageVersion = info.Version;
 
@@ -288,7 +288,7 @@ namespace Brividor.Management.Client.Core.Service
 						ServiceName = _info.Name,
 						URL = info.DownloadLink,
 						Version = info.Version,
-						UpdateId = $"{info.Id}" ?? "",
+						UpdateId = $"{info.Id}",
 						DoUpdate = true,
 						EmergencyNotification = emergency,
 						SourcePath = tmpFolder
@@ -465,7 +465,7 @@ namespace Brividor.Management.Client.Core.Service
 		{
 			// Validate
 			if (String.IsNullOrWhiteSpace(name))
-				throw new ArgumentNullException("nane");
+				throw new ArgumentNullException("name");
 
 
 			// Add the statistic

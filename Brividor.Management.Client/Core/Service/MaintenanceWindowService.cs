@@ -38,7 +38,6 @@ namespace Brividor.Management.Client.Core.Service
 			// Calculate the duration
 			var now = TimeZoneInfo.ConvertTime(DateTime.Now, Timezone);
 
-			DateTime x;
 			if (EndTime < StartTime)
 			{
 				DayOverlap = true;
@@ -46,29 +45,21 @@ namespace Brividor.Management.Client.Core.Service
 
 				if (now.TimeOfDay > EndTime)
 				{
-					x = now.Date;
-					CurrentStart = x.Add(StartTime);
-					x = now.Date;
-					x = x.AddDays(1.0);
-					CurrentEnd = x.Add(EndTime);
+					CurrentStart = now.Date.Add(StartTime);
+					CurrentEnd = now.Date.AddDays(1.0).Add(EndTime);
 				}
 				else
 				{
-					x = now.Date;
-					x = x.AddDays(-1.0);
-					CurrentStart = x.Add(StartTime);
-					x = now.Date;
-					CurrentEnd = x.Add(EndTime);
+					CurrentStart = now.Date.AddDays(-1.0).Add(StartTime);
+					CurrentEnd = now.Date.Add(EndTime);
 				}
 			}
 			else
 			{
 				DayOverlap = false;
 				Duration = EndTime - StartTime;
-				x = now.Date;
-				CurrentStart = x.Add(StartTime);
-				x = now.Date;
-				CurrentEnd = x.Add(EndTime);
+				CurrentStart = now.Date.Add(StartTime);
+				CurrentEnd = now.Date.Add(EndTime);
 			}
 
 			if (Duration > TimeSpan.FromHours(24))
