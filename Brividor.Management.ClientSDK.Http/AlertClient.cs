@@ -64,7 +64,7 @@ namespace Brividor.Management.ClientSDK.Http
             // A non-success status throws HttpRequestException. The timing line below is written
             // only after success, and its 200 is a fixed value, not the real status code.
             _client.PostAsync(uri, new StringContent(JsonConvert.SerializeObject(alert), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-            _logger?.Verbose($"{"POST"} {uri} ({200}) [{chrono.Elapsed}]");
+            _logger?.Verbose($"POST {uri} (200) [{chrono.Elapsed}]");
         }
 
 
@@ -87,7 +87,7 @@ namespace Brividor.Management.ClientSDK.Http
             // so the final return null is never reached.
             if (response.IsSuccessStatusCode)
             {
-                _logger?.Verbose($"{"GET"} {uri} ({200}) [{chrono.Elapsed}]");
+                _logger?.Verbose($"GET {uri} (200) [{chrono.Elapsed}]");
                 IEnumerable<Alert> ret = JsonConvert.DeserializeObject<IEnumerable<Alert>>(response.Content.ReadAsStringAsync().Result);
                 // Count() enumerates the deserialized result. A JSON null body gives ret as null,
                 // and this line then throws.
@@ -114,7 +114,7 @@ namespace Brividor.Management.ClientSDK.Http
 
             if (response.IsSuccessStatusCode)
             {
-                _logger?.Verbose($"{"GET"} {uri} ({200}) [{chrono.Elapsed}]");
+                _logger?.Verbose($"GET {uri} (200) [{chrono.Elapsed}]");
                 Alert ret = JsonConvert.DeserializeObject<Alert>(response.Content.ReadAsStringAsync().Result);
                 _logger?.Verbose($"Alert found: {ret.Id}-{ret.Message}");
                 return ret;
@@ -141,7 +141,7 @@ namespace Brividor.Management.ClientSDK.Http
             _client.SetBearerToken(_token.AccessToken);
 
             _client.DeleteAsync(uri).Result.EnsureSuccessStatusCode();
-            _logger?.Verbose($"{"DELETE"} {uri} ({200}) [{chrono.Elapsed}]");
+            _logger?.Verbose($"DELETE {uri} (200) [{chrono.Elapsed}]");
         }
 
         public void DeleteAlertBySourceUniqueId(Alert alert)
@@ -162,7 +162,7 @@ namespace Brividor.Management.ClientSDK.Http
             _logger?.Verbose($"Delete alert #{alert.Id}: {uri}");
             _client.SetBearerToken(_token.AccessToken);
             _client.DeleteAsync(uri).Result.EnsureSuccessStatusCode();
-            _logger?.Verbose($"{"DELETE"} {uri} ({200}) [{chrono.Elapsed}]");
+            _logger?.Verbose($"DELETE {uri} (200) [{chrono.Elapsed}]");
         }
         #endregion
 
@@ -186,7 +186,7 @@ namespace Brividor.Management.ClientSDK.Http
 
             if (response.IsSuccessStatusCode)
             {
-                _logger?.Verbose($"{"GET"} {uri} ({200}) [{chrono.Elapsed}]");
+                _logger?.Verbose($"GET {uri} (200) [{chrono.Elapsed}]");
                 AlertAgent ret = JsonConvert.DeserializeObject<AlertAgent>(response.Content.ReadAsStringAsync().Result);
                 _logger?.Verbose($"Alert found: {ret.Id}-{ret.Name}");
                 return ret;
@@ -218,7 +218,7 @@ namespace Brividor.Management.ClientSDK.Http
             agent.LastUpdate = DateTimeOffset.Now;
 
             _client.PutAsync(uri, new StringContent(JsonConvert.SerializeObject(agent), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-            _logger?.Verbose($"{"PUT"} {uri} ({200}) [{chrono.Elapsed}]");
+            _logger?.Verbose($"PUT {uri} (200) [{chrono.Elapsed}]");
         }
 
         /// <summary>
@@ -244,7 +244,7 @@ namespace Brividor.Management.ClientSDK.Http
             // log in later.
             ClientCredential ret = JsonConvert.DeserializeObject<ClientCredential>(response.Content.ReadAsStringAsync().Result);
 
-            _logger?.Verbose($"{"POST"} {uri} ({200}) [{chrono.Elapsed}]");
+            _logger?.Verbose($"POST {uri} (200) [{chrono.Elapsed}]");
             return ret;
         }
         #endregion
@@ -267,7 +267,7 @@ namespace Brividor.Management.ClientSDK.Http
 
             if (response.IsSuccessStatusCode)
             {
-                _logger?.Verbose($"{"GET"} {uri} ({200}) [{chrono.Elapsed}]");
+                _logger?.Verbose($"GET {uri} (200) [{chrono.Elapsed}]");
                 IEnumerable<WebsiteMonitoring> ret = JsonConvert.DeserializeObject<IEnumerable<WebsiteMonitoring>>(response.Content.ReadAsStringAsync().Result);
                 _logger?.Verbose($"Website monitoring definition found: {ret.Count()}");
                 return ret;
@@ -295,7 +295,7 @@ namespace Brividor.Management.ClientSDK.Http
             _client.SetBearerToken(_token.AccessToken);
 
             _client.PostAsync(uri, new StringContent(JsonConvert.SerializeObject(latencyBatch), Encoding.UTF8, "application/json")).Result.EnsureSuccessStatusCode();
-            _logger?.Verbose($"{"POST"} {uri} ({200}) [{chrono.Elapsed}]");
+            _logger?.Verbose($"POST {uri} (200) [{chrono.Elapsed}]");
         }
         #endregion
 

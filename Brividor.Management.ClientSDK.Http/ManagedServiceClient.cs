@@ -97,7 +97,7 @@ namespace Brividor.Management.ClientSDK.Http
                     catch (Exception ex)
                     {
                         _config.OfflineMode = true;
-                        _logger?.Warning($"Auth login failed: Attempt to run in offline mode.");
+                        _logger?.Warning("Auth login failed: Attempt to run in offline mode.");
                         _logger?.Error(ex,"Unable to login");
                     }
                 }
@@ -153,7 +153,7 @@ namespace Brividor.Management.ClientSDK.Http
         {
             if (data == null)
             {
-                throw new ArgumentNullException("events");
+                throw new ArgumentNullException(nameof(data));
             }
 
             // An empty batch returns before the token check, so no request or login is made for
@@ -408,11 +408,11 @@ namespace Brividor.Management.ClientSDK.Http
             using var response = _client.GetAsync(url).Result;
             if (response.IsSuccessStatusCode)
             {
-                dynamic reponse_data = Newtonsoft.Json.JsonConvert.DeserializeObject(response.Content.ReadAsStringAsync().Result);
+                dynamic response_data = Newtonsoft.Json.JsonConvert.DeserializeObject(response.Content.ReadAsStringAsync().Result);
                 _logger?.Verbose($"GET {url} (200) [{stw.Elapsed}]");
                 // Reads Id from the JSON response dynamically; a response with no Id property
                 // throws at runtime.
-                return reponse_data.Id;
+                return response_data.Id;
             }
             // A 404 is an expected result and returns the SERVICE_NOT_FOUND sentinel rather than
             // throwing.
@@ -464,7 +464,7 @@ namespace Brividor.Management.ClientSDK.Http
             if (info == null) { throw new ArgumentNullException(nameof(info)); }
             Stopwatch stw = new Stopwatch();
             stw.Start();
-            string url = $"service";
+            string url = "service";
 
             _logger?.Verbose($"Register new service {url}: {info.InstallPath}\\{info.ServiceName}");
 

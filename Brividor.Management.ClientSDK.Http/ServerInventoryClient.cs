@@ -128,7 +128,7 @@ namespace Brividor.Management.ClientSDK.Http
 
             Stopwatch stw = new Stopwatch();
             stw.Start();
-            string url = $"AlertAgent";
+            string url = "AlertAgent";
 
             _logger?.Verbose($"Retrieve all alert agent: {url}");
 
