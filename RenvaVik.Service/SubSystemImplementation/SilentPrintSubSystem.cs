@@ -56,8 +56,8 @@ namespace RenvaVik.Service.SubSystemImplementation
 
             _SilentPrintConfig = JsonConvert.DeserializeObject<SilentPrintClientSettings>(_subsystem.SettingsJson); 
             _logger.LogMessage(string.Format("AtlasPrintService Listener Config from server :{0}", _subsystem.SettingsJson), LogCategory.Information);
-            _listnerEndPoint = _listenerURL + Helper.ApplicationConfiguration.ListenerPort + "/";
-            _logger.LogMessage(string.Format("Listener End point :{0}", _listnerEndPoint), LogCategory.Information);
+            _listenerEndPoint = _listenerURL + Helper.ApplicationConfiguration.ListenerPort + "/";
+            _logger.LogMessage(string.Format("Listener End point :{0}", _listenerEndPoint), LogCategory.Information);
 
             _heartbeat = new HeartbeatService(_config, subsystem, _logger);
 
@@ -73,14 +73,14 @@ namespace RenvaVik.Service.SubSystemImplementation
                 StartPrintQueue(token);
             }
 
-            _server = InitializeApi.StartApi(this._listnerEndPoint, this._logger);
-            _logger.LogMessage(string.Format("Print Listener Ready at :{0}", this._listnerEndPoint), LogCategory.Information);
+            _server = InitializeApi.StartApi(this._listenerEndPoint, this._logger);
+            _logger.LogMessage(string.Format("Print Listener Ready at :{0}", this._listenerEndPoint), LogCategory.Information);
 
             while (!token.IsCancellationRequested)
             {
                 try
                 {
-                    this._heartbeat.SendHeartBeat(SUBSYSTEM_STATE.RUNNING, "Silent Print Subsystem running at " + this._listnerEndPoint);
+                    this._heartbeat.SendHeartBeat(SUBSYSTEM_STATE.RUNNING, "Silent Print Subsystem running at " + this._listenerEndPoint);
                 }
                 catch (Exception)
                 {
@@ -104,7 +104,7 @@ namespace RenvaVik.Service.SubSystemImplementation
         }
 
         private string _listenerURL = @"http://127.0.0.1:";
-        private string _listnerEndPoint = @"";
+        private string _listenerEndPoint = @"";
 
         private void StartPrintQueue(CancellationToken token)
         {
@@ -115,9 +115,9 @@ namespace RenvaVik.Service.SubSystemImplementation
 
             printQueueDBSvc = (IPrintQueueDBSvc)diResolver.GetService(typeof(IPrintQueueDBSvc));
             exceptionHandler = (IExceptionHandler)diResolver.GetService(typeof(IExceptionHandler));
-            PrintQueue prntQueue = new PrintQueue(this._logger, printParser, printQueueDBSvc, exceptionHandler);
+            PrintQueue printQueue = new PrintQueue(this._logger, printParser, printQueueDBSvc, exceptionHandler);
 
-            prntQueue.ProcessingQueue(token);
+            printQueue.ProcessingQueue(token);
 
         }
     }
