@@ -50,11 +50,11 @@ namespace LaunchAPSClientMonitor
                 if (Process.GetProcessesByName("ATLASPrintService").Length > 0)
                 {
                     string monitorpath = GetAPSClientMonitorPath();
-                    Process ms = new Process();
-                    ms.StartInfo.WorkingDirectory = Path.GetDirectoryName(monitorpath);
+                    Process monitorProcess = new Process();
+                    monitorProcess.StartInfo.WorkingDirectory = Path.GetDirectoryName(monitorpath);
                     // The relative name is found through the WorkingDirectory set above.
-                    ms.StartInfo.FileName = "APSClientMonitor.exe";
-                    ms.Start();
+                    monitorProcess.StartInfo.FileName = "APSClientMonitor.exe";
+                    monitorProcess.Start();
                 }
             }
             catch (Exception) { }
