@@ -77,7 +77,7 @@ namespace Atlas.IT.Instrumentation
 		/// </summary>
 		/// <param name="name"></param>
 		/// <returns></returns>
-		public static AgentEndpoint SelectAgentEnpoint(string name)
+		public static AgentEndpoint SelectAgentEndpoint(string name)
 		{
 			// trace 
 			System.Diagnostics.Trace.AutoFlush = true;
@@ -118,7 +118,7 @@ namespace Atlas.IT.Instrumentation
 				Type = known.Type,
 				Name = svc.ServiceName,
 				State = svc.Status.ToString(),
-				EndPoint = GenerateEnpointName(known, svc.ServiceName)
+				EndPoint = GenerateEndpointName(known, svc.ServiceName)
 			};
 		}
 
@@ -166,7 +166,7 @@ namespace Atlas.IT.Instrumentation
 							Type = known.Type,
 							Name = srvname,
 							State = srvstat,
-							EndPoint = GenerateEnpointName(known, srvname)
+							EndPoint = GenerateEndpointName(known, srvname)
 						});
 
 					}
@@ -207,7 +207,7 @@ namespace Atlas.IT.Instrumentation
 		/// <param name="reference"></param>
 		/// <param name="service_name"></param>
 		/// <returns></returns>
-		private static string GenerateEnpointName(KnownAgentReference reference, string service_name)
+		private static string GenerateEndpointName(KnownAgentReference reference, string service_name)
 		{
 			// trace 
 			if (AgentTrace.DO_LOG && !Trace.Listeners.Contains(AgentTrace.LISTENER))
@@ -537,7 +537,7 @@ namespace Atlas.IT.Instrumentation
 
 				// Agent is the service name set during enumeration, so binding resolves it through
 				// the same known-agent rules.
-				var endp = AgentEndpointManager.SelectAgentEnpoint(agent);
+				var endp = AgentEndpointManager.SelectAgentEndpoint(agent);
 				if (endp == null)
 					throw new InstanceNotFoundException();
 

@@ -884,7 +884,7 @@ namespace Atlas.IT.Instrumentation
 
         trace.TraceEvent(TraceEventType.Information, 5001, "Get Instances of Win32Agent with: " + name);
 
-        var agentEndpoint = AgentEndpointManager.SelectAgentEnpoint(name);
+        var agentEndpoint = AgentEndpointManager.SelectAgentEndpoint(name);
 
         if (agentEndpoint == null)
           throw new InstanceNotFoundException();
