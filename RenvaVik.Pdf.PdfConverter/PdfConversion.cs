@@ -55,7 +55,7 @@ namespace RenvaVik.Pdf.PdfConverter
                 }
                 catch (Exception ex)
                 {
-                    _logger.Error(ex.Message.ToString());
+                    _logger.Error(ex.Message);
                     // The original exception is only logged. Callers receive a new exception with
                     // a fixed message and no inner exception.
                     throw new Exception("PDFConversionError");
@@ -80,10 +80,8 @@ namespace RenvaVik.Pdf.PdfConverter
             {
                 SetDocHtmlOptions(pdfDoc, printConf);
 
-                string htmlToConvetToPdf = printConf.printContent;
-
                 //Converts the given Html Source to a pdf document
-                int theID = pdfDoc.AddImageHtml(htmlToConvetToPdf);
+                int theID = pdfDoc.AddImageHtml(printConf.printContent);
                 _logger.Verbose("html is converted and added to PDF doc..");
                 //continue converting while there is something to add first convert the html source
                 //then keep converting asmore content is available
@@ -215,7 +213,7 @@ namespace RenvaVik.Pdf.PdfConverter
                 pdfDoc.Rect.String = pdfDoc.MediaBox.String;
                 // Portrait measures from the top, landscape from the bottom. The rotation and
                 // translation defaults below assume this.
-                pdfDoc.TopDown = printConfig.IsLandscape ? false : true;
+                pdfDoc.TopDown = !printConfig.IsLandscape;
                 // if this is landscape
 
                 if (printConfig.IsLandscape)
