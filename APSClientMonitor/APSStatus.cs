@@ -17,7 +17,7 @@ namespace APSClientMonitor
     {
         public string GetAPSStatus(string processName, NotifyIcon notifyIcon)
         {
-            string status = checkPrintServiceAsync() ? "Running" : serviceIsRunning(processName) ? "Not responding" : "Stopped";
+            string status = checkPrintService() ? "Running" : serviceIsRunning(processName) ? "Not responding" : "Stopped";
             ChangeTrayIcon(status, notifyIcon);
             return status;
         }
@@ -27,7 +27,7 @@ namespace APSClientMonitor
             return Process.GetProcessesByName(ServiceName).Length > 0;
         }
 
-        public bool checkPrintServiceAsync()
+        public bool checkPrintService()
         {
             try
             {

@@ -10,7 +10,7 @@ namespace APSClientMonitor
         /// <summary>
         /// Used as a synchronous bool check before each HTTP call.
         /// </summary>
-        bool checkPrintServiceAsync();
+        bool checkPrintService();
         void ChangeTrayIcon(string status, NotifyIcon notifyIcon);
         /// <summary>
         /// Port of the local service's HTTP interface.

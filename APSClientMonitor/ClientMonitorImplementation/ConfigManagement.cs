@@ -134,9 +134,9 @@ namespace APSClientMonitor.ClientMonitorImplementation
                     foldertextbox.Focus();
                     return;
                 }
-                string message1 = "Failed to save PDF directory.";               
+                message = "Failed to save PDF directory.";
                 warningLabel.ForeColor = System.Drawing.Color.Brown;
-                warningLabel.Text = message1;
+                warningLabel.Text = message;
                 foldertextbox.Focus();
                 return;
             }
@@ -197,7 +197,7 @@ namespace APSClientMonitor.ClientMonitorImplementation
             try
             {
                 if (port == "false") { port = apsStatusObj.GetApsPort(); }
-                if (apsStatusObj.checkPrintServiceAsync())
+                if (apsStatusObj.checkPrintService())
                 {
 
                     using (var httpClient = new HttpClient())
@@ -210,12 +210,12 @@ namespace APSClientMonitor.ClientMonitorImplementation
                       
                         // Blocks on the async call; the 15-second timeout bounds how long the UI
                         // thread can wait.
-                        HttpResponseMessage respprt =  httpClient.GetAsync(endpoint).Result;                     
+                        HttpResponseMessage response =  httpClient.GetAsync(endpoint).Result;                     
 
-                        if (respprt.IsSuccessStatusCode)
+                        if (response.IsSuccessStatusCode)
                         {
                             
-                            Response<List<KeyValuePair<string, string>>> pdfDirReqObj =  JsonConvert.DeserializeObject<Response<List<KeyValuePair<string, string>>>>(respprt.Content.ReadAsStringAsync().Result);
+                            Response<List<KeyValuePair<string, string>>> pdfDirReqObj =  JsonConvert.DeserializeObject<Response<List<KeyValuePair<string, string>>>>(response.Content.ReadAsStringAsync().Result);
                             if (pdfDirReqObj.responseData!=null && pdfDirReqObj.responseData.Count>0)
                             {
                                 // FirstOrDefault on a KeyValuePair list gives a default pair when
@@ -259,7 +259,7 @@ namespace APSClientMonitor.ClientMonitorImplementation
                 {
                     port = apsStatusObj.GetApsPort();
                 }
-                if (apsStatusObj.checkPrintServiceAsync())
+                if (apsStatusObj.checkPrintService())
                 {
                     
                     using (var httpClient = new HttpClient())
@@ -268,10 +268,10 @@ namespace APSClientMonitor.ClientMonitorImplementation
                         httpClient.Timeout = new TimeSpan(0, 0, 15);
                         var endpoint = "api/services/getspsdefaults";
 
-                        HttpResponseMessage respprt = httpClient.GetAsync(endpoint).Result;
-                        if (respprt.IsSuccessStatusCode)
+                        HttpResponseMessage response = httpClient.GetAsync(endpoint).Result;
+                        if (response.IsSuccessStatusCode)
                         {                                                  
-                            Response<List<KeyValuePair<string, string>>> defaultConfigs = JsonConvert.DeserializeObject<Response<List<KeyValuePair<string, string>>>>(respprt.Content.ReadAsStringAsync().Result);
+                            Response<List<KeyValuePair<string, string>>> defaultConfigs = JsonConvert.DeserializeObject<Response<List<KeyValuePair<string, string>>>>(response.Content.ReadAsStringAsync().Result);
                             if (defaultConfigs.responseData != null && defaultConfigs.responseData.Count > 0)
                             {
                                 defaultPrinter = defaultConfigs.responseData.FirstOrDefault(x => x.Key == "DefaultPrinter").Value ?? "";
@@ -325,7 +325,7 @@ namespace APSClientMonitor.ClientMonitorImplementation
                     {
                         port = apsStatusObj.GetApsPort();
                     }
-                    if ( apsStatusObj.checkPrintServiceAsync())
+                    if ( apsStatusObj.checkPrintService())
                     {
                         // No timeout is set here, unlike the reads, so the client's default
                         // applies.
@@ -337,11 +337,11 @@ namespace APSClientMonitor.ClientMonitorImplementation
 
                             StringContent content = new StringContent(JsonConvert.SerializeObject(config), System.Text.Encoding.UTF8, "application/json");
 
-                            HttpResponseMessage respprt = httpClient.PostAsync("api/Services/ChangeSPSDefault", content).Result;
+                            HttpResponseMessage response = httpClient.PostAsync("api/Services/ChangeSPSDefault", content).Result;
                              
-                            if (respprt.IsSuccessStatusCode)
+                            if (response.IsSuccessStatusCode)
                             {                               
-                                    responseObject = JsonConvert.DeserializeObject<Response<string>>(respprt.Content.ReadAsStringAsync().Result);
+                                    responseObject = JsonConvert.DeserializeObject<Response<string>>(response.Content.ReadAsStringAsync().Result);
                             }
                         }
 
