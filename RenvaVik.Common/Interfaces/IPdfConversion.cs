@@ -8,6 +8,6 @@ namespace RenvaVik.Common.Interfaces
         /// <summary>
         /// Takes the whole configuration, not just the markup, and returns PDF bytes.
         /// </summary>
-        byte[] ConvertToPdf(PrintConfiguration strHtml);
+        byte[] ConvertToPdf(PrintConfiguration printConf);
     }
 }
