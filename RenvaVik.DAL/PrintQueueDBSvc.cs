@@ -17,32 +17,28 @@ namespace RenvaVik.DAL
         public DBResponse SavePrintRequest(string printRequest)
         {
             _logger.Verbose("Request received in method SavePrintRequest");
-            DBResponse dbResponse = new DBResponse();
 
             Dictionary<string, object> storedProcedureParams = new Dictionary<string, object>();
             storedProcedureParams["PrintRequestData"] = printRequest;
             // Success requires at least one affected row from QueuePrintRequest.
-            dbResponse = _dbService.ExecuteInsertUpdateStoredProcedure("QueuePrintRequest", storedProcedureParams);
+            DBResponse dbResponse = _dbService.ExecuteInsertUpdateStoredProcedure("QueuePrintRequest", storedProcedureParams);
 
             return dbResponse;
         }
 
-        public DBResponse UpdatePrintRequest(int recordId, int maxRetryCount, int printStatus, int printSuccess, string errorMessage)
+        public DBResponse UpdatePrintRequest(int recordId, int retryCount, int printStatus, int printSuccess, string errorMessage)
         {
             _logger.Verbose("Request received in method UpdatePrintRequest");
-            DBResponse dbResponse = new DBResponse();
 
             Dictionary<string, object> storedProcedureParams = new Dictionary<string, object>();
             storedProcedureParams["Id"] = recordId;
-            // The argument is named maxRetryCount but is sent as the record's RetryCount
-            // parameter.
-            storedProcedureParams["RetryCount"] = maxRetryCount;
+            storedProcedureParams["RetryCount"] = retryCount;
             storedProcedureParams["PrintStatus"] = printStatus;
             storedProcedureParams["PrintSuccess"] = printSuccess;
             // A null message is sent as a missing parameter, so the procedure needs a default for
             // it.
             storedProcedureParams["ErrorMessage"] = errorMessage;
-            dbResponse = _dbService.ExecuteInsertUpdateStoredProcedure("UpdatePrintRequest", storedProcedureParams);
+            DBResponse dbResponse = _dbService.ExecuteInsertUpdateStoredProcedure("UpdatePrintRequest", storedProcedureParams);
 
             return dbResponse;
         }
@@ -55,13 +51,12 @@ namespace RenvaVik.DAL
         {
             _logger.Verbose("Request received in method FetchPrintRequest");
 
-            QueuedPrintRequest printRequest = new QueuedPrintRequest();
             
             Dictionary<string, int> storedProcedureParams = new Dictionary<string, int>();
             storedProcedureParams["PrintStatus"] = printStatus;
             storedProcedureParams["UpdatedPrintStatus"] = updatedPrintStatus;
             // Failures are not reported here: an empty request with Id 0 comes back instead.
-            printRequest = _dbService.ExecuteRecordFetchStoredProcedure("FetchPrintRequest", storedProcedureParams);
+            QueuedPrintRequest printRequest = _dbService.ExecuteRecordFetchStoredProcedure("FetchPrintRequest", storedProcedureParams);
 
             return printRequest;
         }
@@ -72,13 +67,12 @@ namespace RenvaVik.DAL
         public DBResponse CleanUpPrintRequest(int delayBeforeMovingToError)
         {
             _logger.Verbose("Request received in method CleanUpPrintRequest");
-            DBResponse dbResponse = new DBResponse();
 
             Dictionary<string, object> storedProcedureParams = new Dictionary<string, object>();
             storedProcedureParams["DelayBeforeMovingToError"] = delayBeforeMovingToError;
             // Reports failure when no request was stale, because zero affected rows counts as
             // unsuccessful.
-            dbResponse = _dbService.ExecuteInsertUpdateStoredProcedure("CleanUpPrintRequest", storedProcedureParams);
+            DBResponse dbResponse = _dbService.ExecuteInsertUpdateStoredProcedure("CleanUpPrintRequest", storedProcedureParams);
             
             
             return dbResponse;
