@@ -176,7 +176,7 @@ namespace RenvaVik.Parser.PrintQueue
             int RetValue = 0;
             try
             {
-                QueuedPrintRequest queuedPrintRequest = _printQueueDBSvc.FetchPrintRequest(0, 1);
+                QueuedPrintRequest queuedPrintRequest = _printQueueDBSvc.FetchPrintRequest((int)PrintStatus.Queued, (int)PrintStatus.InProcess);
                 if (queuedPrintRequest.PrintRequest != null)
                 {
                     PrintRequestQueue<Request<PrintConfiguration>> queuedPrintRequestData;
