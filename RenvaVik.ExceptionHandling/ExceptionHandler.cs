@@ -90,10 +90,9 @@ namespace RenvaVik.ExceptionHandling
             // The key must equal a resource name, ignoring case; a type such as SecurityException
             // maps directly by its own name.
             ResourceManager rm = new ResourceManager("RenvaVik.ExceptionHandling.Resources.RenvaVikErrorCodes", this.GetType().Assembly);
-            StringComparison comparisonType = StringComparison.OrdinalIgnoreCase;
             var result = rm.GetResourceSet(CultureInfo.CurrentCulture, true, true)
                         .OfType<DictionaryEntry>()
-                        .FirstOrDefault(dictionaryEntry => dictionaryEntry.Key.ToString().Equals(exceptionType, comparisonType));
+                        .FirstOrDefault(dictionaryEntry => dictionaryEntry.Key.ToString().Equals(exceptionType, StringComparison.OrdinalIgnoreCase));
             // FirstOrDefault on DictionaryEntry returns a default struct, so a null Key means no
             // resource matched and the generic Exception code is used.
             if (result.Key == null)

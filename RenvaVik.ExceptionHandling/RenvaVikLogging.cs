@@ -68,7 +68,7 @@ namespace RenvaVik.ExceptionHandling
                     _loggerEntry.TimeStamp = DateTime.Now;
                     _loggerEntry.Message = message;
                     _loggerEntry.Categories.Clear();
-                    _loggerEntry.Categories.Add(Category.ToString());
+                    _loggerEntry.Categories.Add(Category);
 
                     _logger.Write(_loggerEntry);
                 }
