@@ -41,6 +41,9 @@ namespace ATLASPrintService.Tests
                 File.WriteAllText(Path.Combine(server.Dir, "subsystems.json"), "[]");
                 Hosts.Mono(dir, "mono-service", $"-l:{dir}/aps.lock -d:{dir} -m:ATLASPrintService ATLASPrintService.exe").WaitForExit();
                 Assert.True(Hosts.WaitFor(() => !File.Exists(cached), 60));
+                // With no listener to set it, the refresh interval stays the configured 30 s.
+                int listRequests = server.Calls("/subsystem -> ");
+                Assert.False(Hosts.WaitFor(() => server.Calls("/subsystem -> ") > listRequests, 5));
                 Process.Start("kill", File.ReadAllText(Path.Combine(dir, "aps.lock")).Trim()).WaitForExit();
                 Assert.True(Hosts.WaitFor(() => server.Count("serviceStates", s => (int)s["State"] == (int)SERVICE_STATE.STOPPED) == 3, 40));
 

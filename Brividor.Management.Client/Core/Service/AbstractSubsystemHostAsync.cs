@@ -120,7 +120,7 @@ namespace Brividor.Management.Client.Core.Service
 
                     while (!token.IsCancellationRequested)
                     {
-                        double serviceHeartbeatInterval = 0;
+                        double serviceHeartbeatInterval = _config.ServiceRefreshInterval / 1000;
                         try
                         {
                             var pending_subsystems = new List<ServiceSubsystem>();
@@ -213,12 +213,12 @@ namespace Brividor.Management.Client.Core.Service
                             throw;
                         }
 
-                        // The refresh interval comes only from an ATLASPRINTSERVICE_LISTENER subsystem's
+                        // The refresh interval comes from an ATLASPRINTSERVICE_LISTENER subsystem's
                         // HeartBeatInterval, cut to whole seconds and then turned into
                         // milliseconds. For example, 90.7 s becomes 90 and then 90000 ms. If there
                         // is no such subsystem, or the download fails before one is read, the
-                        // value stays 0 and the next pass starts at once. If there are several,
-                        // the last one in list order sets it.
+                        // interval stays as it was: the configured one or the last one read. If
+                        // there are several, the last one in list order sets it.
                         _config.ServiceRefreshInterval = (int)serviceHeartbeatInterval;
                         _config.ServiceRefreshInterval = _config.ServiceRefreshInterval * 1000;
 
